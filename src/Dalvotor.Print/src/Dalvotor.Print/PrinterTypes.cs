@@ -1,0 +1,7 @@
+using System.Drawing.Printing;
+using System.Text.Json.Serialization;
+
+namespace Dalvotor.Print;
+
+internal sealed record MediaSize(string Id, string Label, int WidthMils, int HeightMils);
+internal sealed record PrinterDefaults(string MediaId, string Color, string Duplex);

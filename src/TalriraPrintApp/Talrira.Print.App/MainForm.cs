@@ -1,0 +1,269 @@
+using System.Drawing.Drawing2D;
+using System.Globalization;
+using System.Linq;
+using System.Net.NetworkInformation;
+using System.Text.Json;
+using Dalvotor.Print.Protocol;
+using Talrira.Print;
+using Talrira.Print.Protocol;
+using QRCoder;
+
+namespace Dalvotor.Print;
+
+internal sealed partial class MainForm : Form
+{
+    private readonly Storage storage;
+    private readonly Settings settings;
+    private readonly Agent agent;
+    private readonly bool preview;
+    private readonly NotifyIcon tray;
+    private readonly Api pairingApi;
+    private readonly PairingFlow pairingFlow;
+    private PairingStart? previewSession;
+    private readonly UiUpdateGate updates;
+
+    internal static string BetaTransferNotice => UiText.Get("S079");
+    internal long RenderPasses { get; private set; }
+    private readonly Label state = TextLabel("", 10, true), pairingTitle = TextLabel(UiText.Get("S080"), 13, true), pairingDetail = TextLabel(UiText.Get("S081"), 9), manualCode = TextLabel("", 10, true), phoneRequest = TextLabel("", 11, true), printerName = TextLabel(UiText.Get("S082"), 16, true), printerDetail = TextLabel("", 10), activity = TextLabel(UiText.Get("S083"), 11), footer = TextLabel("", 9);
+    private readonly QrView qr = new();
+    private readonly Button pair = ActionButton(UiText.Get("S066")), copyManualCode = ActionButton(UiText.Get("O001"), true), pause = ActionButton(UiText.Get("S084"));
+    private readonly Label manualValidity = TextLabel(UiText.Get("O002"), 9);
+    private readonly Card pairingCard;
+    private readonly Label sidebarStatus = TextLabel("", 10, true), sidebarPhone = TextLabel("", 9), pageHeading = TextLabel(UiText.Get("S086"), 20, true);
+    private readonly LinkLabel manual = new() { Text = UiText.Get("S085"), AutoSize = true, LinkColor = Muted, Margin = new Padding(0, 5, 0, 10) };
+    private readonly Panel home = new() { Dock = DockStyle.Fill };
+    private readonly Panel activityPage = new() { Dock = DockStyle.Fill, Visible = false };
+    private readonly Panel phonesPage = new() { Dock = DockStyle.Fill, Visible = false };
+    private readonly Panel printersPage = new() { Dock = DockStyle.Fill, Visible = false };
+    private readonly Panel settingsPage;
+    private TextBox preferenceName = null!;
+    private CheckBox preferenceStartup = null!;
+    private readonly Label preferenceNameHint = TextLabel("", 9), preferenceNotice = TextLabel("", 10), receivingState = TextLabel("", 12, true), receivingHint = TextLabel("", 10), savedPrinterNotice = TextLabel("", 10);
+    private readonly Button savePreferences = ActionButton(UiText.Get("S087"), true), discardPreferences = ActionButton(UiText.Get("S088")), retryPreferences = ActionButton(UiText.Get("S089")), receiveToggle = ActionButton(UiText.Get("S090")), disconnectAll = ActionButton(UiText.Get("S091"));
+    private Button settingsPhones = null!;
+    private Card disconnectCard = null!;
+    private bool settingsDraftLoaded;
+    private bool settingsSaving;
+    private bool settingsLoading;
+    private bool settingsStartupReadable;
+    private string settingsSavedName = "";
+    private bool settingsSavedStartup;
+    private PrinterPickerUi? embeddedPicker;
+    private readonly IStartupPreferences startupPreferences;
+    private readonly Button homeNavigation = NavigationButton(UiText.Get("S095")), activityNavigation = NavigationButton(UiText.Get("S283")), phonesNavigation = NavigationButton(UiText.Get("S284")), settingsNavigation = NavigationButton(UiText.Get("S096"));
+    private readonly DataGridView historyGrid = Grid(), phonesGrid = Grid();
+    private readonly Label phonesSummary = TextLabel("", 10);
+    private readonly Button previousPhones = ActionButton(UiText.Get("S092")), nextPhones = ActionButton(UiText.Get("S093")), revokePhone = ActionButton(UiText.Get("S094"));
+    private readonly DashboardCharts charts = new();
+    private readonly ToolTip tips = new();
+    private readonly System.Windows.Forms.Timer qrExpiry = new();
+    private DateTimeOffset? qrDeadline;
+    private readonly Panel homeScroll;
+    private string? historySnapshot, phonesSnapshot;
+    private bool phonesBusy;
+    private string currentPage = "home";
+    private bool previewPending, manualExpanded, exiting, hidingTipShown, initialized, startupMinimized, wasForeground;
+    private string? displayedQr;
+    private float diagnosticExpectedFontPoints = 11;
+
+    private static int L(int value) => value;
+    private int Px(int value) => (int)Math.Round(value * DeviceDpi / 96d);
+
+    public MainForm(Storage storage, Settings settings, Agent agent, bool minimized, bool diagnosticPreview = false)
+    {
+        updates = new UiUpdateGate();
+        this.storage = storage;
+        this.settings = settings;
+        this.agent = agent;
+        preview = diagnosticPreview;
+        if (!preview) startupPreferences = new WindowsStartupPreferences();
+        else startupPreferences = new MemoryStartupPreferences(settings.StartWithWindows);
+        startupMinimized = minimized;
+        qrExpiry.Tick += (_, _) => { qrExpiry.Stop(); if (!preview && qrDeadline is not null && DateTimeOffset.UtcNow >= qrDeadline.Value) _ = pairingFlow.AutoRefreshAsync(); };
+        pairingApi = new Api(settings);
+        var coordinator = new PairingCoordinator(pairingApi, settings, storage);
+        pairingFlow = new PairingFlow(coordinator, () => CanOperate, Problem, null, true);
+        Text = "Remote print - QR inteligente • 1.0.1";
+        SuspendLayout();
+        AutoScaleDimensions = new SizeF(96f, 96f);
+        AutoScaleMode = AutoScaleMode.Dpi; Font = UiFont(11); BackColor = Canvas; ForeColor = Ink; DoubleBuffered = true;
+        Icon = Icon.ExtractAssociatedIcon(Environment.ProcessPath!) ?? SystemIcons.Application;
+        Size = new Size(1100, 840); MinimumSize = new Size(840, 600); StartPosition = FormStartPosition.CenterScreen;
+
+        var sidebar = new Panel { Dock = DockStyle.Left, Width = L(196), BackColor = Color.White, Padding = new Padding(L(18)) };
+        var brand = new Panel { Dock = DockStyle.Top, Height = L(88) };
+        using var brandIcon = new Icon(Icon, L(36), L(36));
+        brand.Controls.Add(new PictureBox { Image = brandIcon.ToBitmap(), SizeMode = PictureBoxSizeMode.Zoom, Bounds = new Rectangle(0, L(5), L(36), L(36)) });
+        var productName = TextLabel("Remote print", 13, true); productName.Location = new Point(L(44), L(3)); brand.Controls.Add(productName);
+        var productDetail = TextLabel("QR INTELIGENTE", 8); productDetail.ForeColor = Muted; productDetail.Location = new Point(L(44), L(29)); brand.Controls.Add(productDetail);
+        var navigation = Vertical(); navigation.Dock = DockStyle.Top;
+        phonesNavigation.AccessibleName = UiText.Get("S097");
+        phonesNavigation.Paint += (_, e) =>
+        {
+            if (e.Graphics is null) return;
+            if (!pairingApi.TryGetCachedDevices(out var cached, out var _) || cached is null) return;
+            int online = cached.OnlineDevices.Count();
+            if (online == 0) return;
+            using var badge = new SolidBrush(Teal);
+            e.Graphics.FillEllipse(badge, phonesNavigation.Width - L(28), L(10), L(18), L(18));
+            using var font = UiFont(7, true);
+            e.Graphics.DrawString(online.ToString(CultureInfo.CurrentCulture), font, Brushes.White, phonesNavigation.Width - L(25), L(12));
+        };
+        navigation.Controls.AddRange([homeNavigation, activityNavigation, settingsNavigation]);
+
+        var status = Vertical(); status.Dock = DockStyle.Bottom; status.Padding = new Padding(0, L(16), 0, 0);
+        sidebarStatus.ForeColor = Teal; sidebarPhone.ForeColor = Muted; sidebarPhone.MaximumSize = new Size(L(155), 0);
+        var hidingNote = TextLabel(UiText.Get("S098"), 8); hidingNote.ForeColor = Muted;
+        status.Controls.AddRange([sidebarStatus, sidebarPhone, hidingNote]);
+        sidebar.Controls.Add(navigation); sidebar.Controls.Add(brand); sidebar.Controls.Add(status);
+
+        var content = new Panel { Dock = DockStyle.Fill, Padding = new Padding(L(24), L(20), L(24), L(16)) };
+        var pageHeader = new Panel { Dock = DockStyle.Top, Height = L(54) };
+        pageHeader.Controls.Add(pageHeading);
+        var versionLabel = TextLabel("v1.0.1", 9, true); versionLabel.ForeColor = Muted; versionLabel.Dock = DockStyle.Right; pageHeader.Controls.Add(versionLabel);
+        settingsPage = CreateSettingsPage();
+        homeScroll = new Panel { Dock = DockStyle.Fill, AutoScroll = true };
+        var body = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 1, Margin = Padding.Empty };
+        body.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); homeScroll.Controls.Add(body);
+        home.Controls.Add(homeScroll);
+        content.Controls.Add(home); content.Controls.Add(activityPage); content.Controls.Add(phonesPage); content.Controls.Add(printersPage); content.Controls.Add(settingsPage); content.Controls.Add(pageHeader); content.Controls.Add(CreateTransferNotice());
+        Controls.Add(content); Controls.Add(sidebar);
+
+        state.ForeColor = Teal; state.Margin = new Padding(0, 0, 0, L(10));
+        body.Controls.Add(state);
+
+        var heroRow = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, Margin = new Padding(0, 0, 0, L(12)) };
+        heroRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        heroRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, L(308)));
+        var printerCard = new Card { Dock = DockStyle.Fill, AutoSize = true, Padding = new Padding(L(20)), Margin = new Padding(0, 0, L(12), 0) };
+        var printerBody = Vertical(); printerBody.Dock = DockStyle.Top;
+        var printerState = TextLabel(UiText.Get("S285"), 9, true); printerState.ForeColor = Muted;
+        var printerMark = new PrinterIllustration { Size = new Size(L(64), L(64)), Margin = new Padding(0, 0, 0, L(2)) };
+        var printerChange = ActionButton(UiText.Get("S100"), true);
+        savedPrinterNotice.ForeColor = Teal; savedPrinterNotice.Visible = false;
+        printerBody.Controls.AddRange([printerState, printerMark, printerName, printerDetail, printerChange, savedPrinterNotice]);
+        printerCard.Controls.Add(printerBody); printerBody.Resize += (_, _) => ApplyResponsiveLayout();
+
+        pairingCard = new Card { Dock = DockStyle.Fill, AutoSize = true, MinimumSize = new Size(0, L(340)), Padding = new Padding(L(18)), Margin = Padding.Empty };
+        var details = Vertical(); details.Dock = DockStyle.Top;
+        qr.Size = new Size(L(272), L(272)); qr.Margin = new Padding(0, 0, 0, L(6)); qr.AccessibleName = UiText.Get("S286");
+        pairingDetail.ForeColor = Muted; manualCode.ForeColor = Ink; manualCode.Font = UiFont(18, true); manualValidity.ForeColor = Muted;
+        var accessHint = TextLabel(UiText.Get("S101"), 8); accessHint.ForeColor = Muted;
+        manualCode.AccessibleName = UiText.Get("S085"); copyManualCode.AccessibleName = UiText.Get("O001");
+        details.Controls.AddRange([pairingTitle, pairingDetail, phoneRequest, manual, manualCode, copyManualCode, qr, manualValidity, accessHint, pair]);
+        pairingCard.Controls.Add(details);
+        heroRow.Controls.Add(printerCard, 0, 0); heroRow.Controls.Add(pairingCard, 1, 0); body.Controls.Add(heroRow);
+        details.Resize += (_, _) => { if (manualCode.Visible) CenterLabel(manualCode); ResizeControls(); };
+        body.Resize += (_, _) => ApplyResponsiveLayout();
+        DpiChanged += (_, _) => ApplyDpi();
+        charts.Dock = DockStyle.Bottom; charts.Height = L(234); charts.Margin = new Padding(0, 0, 0, L(12));
+        var clear = ActionButton(UiText.Get("S287")); var clearNote = TextLabel(UiText.Get("S102"), 9); clearNote.ForeColor = Muted;
+        body.Controls.Add(InfoCard(UiText.Get("S288"), activity, clearNote, clear, badge: true));
+        var controls = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Margin = new Padding(0, L(2), 0, L(6)) };
+        controls.Controls.Add(pause); controls.Visible = false; body.Controls.Add(controls);
+        footer.ForeColor = Muted; footer.MaximumSize = new Size(L(680), 0); body.Controls.Add(footer);
+        body.Resize += (_, _) =>
+        {
+            footer.MaximumSize = new Size(Math.Max(300, body.ClientSize.Width - L(24)), 0);
+            foreach (Control c in activityPage.Controls)
+                if (c is not DataGridView) c.MaximumSize = new Size(Math.Max(300, activityPage.ClientSize.Width - L(24)), 0);
+            foreach (Control c in phonesPage.Controls)
+                if (c is not DataGridView) c.MaximumSize = new Size(Math.Max(300, phonesPage.ClientSize.Width - L(24)), 0);
+            foreach (Control c in printersPage.Controls)
+                if (c is not DataGridView and not TableLayoutPanel) c.MaximumSize = new Size(Math.Max(300, printersPage.ClientSize.Width - L(24)), 0);
+            foreach (Control c in settingsPage.Controls)
+                if (c is not DataGridView and not TableLayoutPanel) c.MaximumSize = new Size(Math.Max(300, settingsPage.ClientSize.Width - L(24)), 0);
+        };
+        for (int i = 0; i < body.Controls.Count; i++) body.SetCellPosition(body.Controls[i], new TableLayoutPanelCellPosition(0, i));
+
+        historyGrid.ReadOnly = true;
+        AddLeadingIcon(historyGrid, RowIcon.Document);
+        historyGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = UiText.Get("S103"), Width = L(160) });
+        historyGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = UiText.Get("S104"), AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill });
+        historyGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = UiText.Get("S105"), Width = L(210) });
+        historyGrid.Columns[0].DisplayIndex = 1;
+        historyGrid.CellPainting += PaintStatusPill;
+        historyGrid.CellDoubleClick += (_, e) => { int r = historyGrid.HitTest(PointToClient(MousePosition).X, PointToClient(MousePosition).Y).RowIndex; if (this.updates.HistorySourceChanged(currentPage) && r == -1 && preview) { Problem(UiText.Get("S106")); return; } if (r < charts.Recent.Count && OpenBeside(Path.GetDirectoryName(charts.Recent[r].Path)!)) return; bool ready = e.RowIndex >= 0 && historyGrid["Status", e.RowIndex].Value as string == UiText.Get("S107"); if (historyGrid.CurrentCell is null || (historyGrid.CurrentCell.ColumnIndex != 1 && ready)) Problem(UiText.Get("S108")); };
+        historyGrid.KeyDown += (_, e) => { if (e.KeyCode is Keys.RWin or Keys.Apps) { int r = historyGrid.CurrentCell?.RowIndex ?? -1; if (r >= 0 && r < charts.Recent.Count) { var items = Os.HasCapability(NativeEditor.CapabilityOpen) ? new ToolStripItem[] { new ToolStripMenuItem(UiText.Get("S100"), null, (_, _) => NativeEditor.Open(charts.Recent[r].Path)), new ToolStripMenuItem(UiText.Get("S241"), null, (_, _) => NativeEditor.ShowInFolder(charts.Recent[r].Path)) } : [new ToolStripMenuItem(Os.UnavailableMessage(NativeEditor.CapabilityShowInFolder), null) { Enabled = false }]; new ContextMenuStrip().Items.AddRange(items); } } };
+        var bearings = TextLabel(UiText.Get("S109"), 10); bearings.ForeColor = Muted; bearings.AutoSize = false; bearings.Height = L(65); bearings.Dock = DockStyle.Top;
+        activityPage.Controls.Add(historyGrid); activityPage.Controls.Add(charts); activityPage.Controls.Add(bearings);
+
+        phonesGrid.ReadOnly = true;
+        AddLeadingIcon(phonesGrid, RowIcon.Phone);
+        phonesGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = UiText.Get("S110"), AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill });
+        phonesGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = UiText.Get("S289"), Width = L(170) });
+        var phoneTooling = Vertical(); phoneTooling.Dock = DockStyle.Top;
+        phonesSummary.MaximumSize = new Size(L(630), 0); phonesSummary.ForeColor = Muted;
+        var phoneActions = new FlowLayoutPanel { AutoSize = true };
+        var addPhone = ActionButton(UiText.Get("S080"), true); var clearPhones = ActionButton(UiText.Get("S111")); var resetAccess = ActionButton(UiText.Get("S112")); resetAccess.Click += (_, _) => ResetAccess();
+        phoneActions.Controls.AddRange([addPhone, clearPhones, resetAccess]); phoneTooling.Controls.AddRange([phonesSummary, phoneActions]);
+        var phonePaging = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
+        phonePaging.Controls.AddRange([previousPhones, nextPhones, revokePhone]);
+        phonesPage.Controls.Add(phonesGrid); phonesPage.Controls.Add(phonePaging); phonesPage.Controls.Add(phoneTooling);
+        previousPhones.Click += (_, _) => _ = LoadPhonesAsync(Math.Max(1, CurrentPhonesPage - 1));
+        nextPhones.Click += (_, _) => _ = LoadPhonesAsync(CurrentPhonesPage + 1);
+        clearPhones.Click += (_, _) => ClearPhones();
+        addPhone.Click += (_, _) => OpenPrinters(true);
+        revokePhone.Click += (_, _) =>
+        {
+            if (phonesGrid.CurrentRow?.Tag is not string id)
+            {
+                Problem(preview ? Display.Sample("phone_id") : UiText.Get("S113"));
+                return;
+            }
+
+            if (!pairingApi.TryGetCachedDevices(out var cached, out var _)) { Problem(UiText.Get("O064")); return; }
+            var row = cached!.OnlineDevices.FirstOrDefault(D => D.DeviceId == id);
+            if (row is null) { Problem(UiText.Get("S113")); return; }
+            using var confirm = Modal.Confirm(this, UiText.Get("S244"), string.Format(CultureInfo.CurrentCulture, UiText.Get("S499"), TrustedDevices.SafeLabel(row.PhoneName ?? "", row.DeviceId)), icon: MessageBoxIcon.Question);
+            if (confirm.ShowDialog(this) is not DialogResult.Yes and not DialogResult.OK) return;
+            _ = RunTrustedDeviceAsync(revokePhone, "POST", $"/api/v1/devices/revoke?device_id={Uri.EscapeDataString(row.DeviceId ?? "")}", null, UiText.Get("S140"));
+        };
+
+        homeNavigation.Click += (_, _) => Navigate("home"); activityNavigation.Click += (_, _) => Navigate("activity"); phonesNavigation.Click += (_, _) => Navigate("phones"); settingsNavigation.Click += (_, _) => Navigate("settings"); Navigate("home");
+
+        var menu = new ContextMenuStrip();
+        menu.Items.Add(UiText.Get("S291") + "Remote print - QR inteligente", null, (_, _) => OpenPrinters(manual: true));
+        menu.Items.Add(UiText.Get("S114"), null, (_, _) => ShowMainWindow());
+        menu.Items.Add(UiText.Get("S067"), null, (_, _) => ExitApplication());
+        tray = new NotifyIcon
+        {
+            Icon = Icon,
+            Text = "Remote print - QR inteligente",
+            Visible = !preview,
+            ContextMenuStrip = menu
+        };
+        tray.DoubleClick += (_, _) => ShowMainWindow();
+        pair.Click += (_, _) => _ = pairingFlow.StartPairingAsync(preview);
+        manual.LinkClicked += (_, _) => OpenPrinters(manual: true);
+        copyManualCode.Click += (_, _) => _ = CopyManualCodeAsync();
+        pause.Click += (_, _) => { if (preview) { settings.AcceptJobs = !settings.AcceptJobs; Problem(settings.AcceptJobs ? UiText.Get("S115") : UiText.Get("S116")); State(); } else _ = pairingFlow.RefreshStateAsync(); };
+        printerChange.Click += (_, _) => OpenPrinters(manual: true);
+        clear.Click += (_, _) => { storage.ClearCache(settings); NativeWindows.Use(); agent.Notify(); State(); Problem(UiText.Get("S124")); };
+        agent.Changed += AgentChanged;
+        pairingFlow.Changed += PairingChanged; pairingFlow.Completed += PairingCompleted;
+        VisibleChanged += (_, _) => { if (Visible) { _ = LoadHistoryAsync(); NativeWindows.Use(); State(); } };
+        Resize += (_, _) => { if (WindowState == FormWindowState.Minimized) HideToTray(); else agent.Notify(); };
+        Load += (_, _) => { if (updates.FitMonitor()) FitToMonitor(); NativeWindows.Activate(this); settingsStartupReadable = startupPreferences.TryRead(out var enabled, out var reason); settingsSavedName = Display.Editable(settings.PrinterName); settingsSavedStartup = enabled; preferenceStartup.Checked = enabled; if (startupMinimized) HideToTray(); };
+        DpiChanged += (_, e) => { if (updates.MonitorChanged(e.DeviceDpiNew)) { BeginInvoke(FitToMonitor); ApplyDpi(); } };
+        Shown += (_, _) =>
+        {
+            agent.Notify();
+            if (preview) { Navigate(Environment.GetEnvironmentVariable("REMOTE_PRINT_UI_PAGE") switch { "settings" => "settings", "activity" => "activity", "phones" => "phones", _ => "home" }); string? pending = Environment.GetEnvironmentVariable("MY_PRINT_PREVIEW_PENDING"); CommandLinePrintRequest? captured = pending is null ? null : CommandLinePrintRequest.Parse(pending, [pending], (_, _) => { }); Environment.SetEnvironmentVariable("MY_PRINT_PREVIEW_PENDING", null); if (captured is not null && Environment.GetEnvironmentVariable("MY_PRINT_PREVIEW_READY") != "0") _ = LoadPreviewImageAsync(captured); else State(); return; }
+            State(); _ = LoadHistoryAsync(); _ = ShowMonitorPromptAsync(); if (!startupMinimized) _ = pairingFlow.LoadOrCreateSessionAsync();
+            if (Environment.GetEnvironmentVariable("MY_PRINT_UI_IDLE_SECONDS") is { Length: > 0 } idleText && double.TryParse(idleText, NumberStyles.Float, CultureInfo.InvariantCulture, out double seconds)) { System.Windows.Forms.Timer quit = new() { Interval = Math.Max(1, (int)(seconds * 1000)) }; quit.Tick += (_, _) => { quit.Stop(); Application.Exit(); }; quit.Start(); }
+        };
+        FormClosing += (_, e) =>
+        {
+            if (!exiting && e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; HideToTray(); return; }
+        };
+        FormClosed += (_, _) => { qrExpiry.Dispose(); try { agent.Stop(); } catch (ObjectDisposedException) { } agent.Changed -= AgentChanged; pairingFlow.Changed -= PairingChanged; pairingFlow.Completed -= PairingCompleted; tray.Dispose(); };
+        ResumeLayout(false); PerformAutoScale();
+    }
+    private void FitToMonitor()
+    {
+        Rectangle work = Screen.FromControl(this).WorkingArea;
+        MinimumSize = new Size(Math.Min(Px(840), Math.Max(320, work.Width - 40)), Math.Min(Px(600), Math.Max(240, work.Height - 50)));
+        if (WindowState == FormWindowState.Normal && (Width > work.Width || Height > work.Height)) Size = new Size(Math.Min(Width, work.Width), Math.Min(Height, work.Height));
+    }
+}

@@ -1,0 +1,108 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace Dalvotor.Print;
+
+internal static partial class BufferedTests
+{
+    internal static async Task Run(string directory, Action<bool, string> assert)
+    {
+        var phase = "start";
+        try { await RunCore(directory, (ok, name) => { assert(ok, name); phase = name; }); }
+        catch (Exception error) { throw new InvalidOperationException($"Buffered self-test after {phase} failed ({error.GetType().Name}).", error); }
+    }
+
+    private static Response Json(int status, string body) => new(status, body, "application/json");
+
+    [JsonConverter(typeof(Utf8MetadataFixtureConverter))]
+    private sealed class Utf8MetadataFixture;
+
+    private sealed class Utf8MetadataFixtureConverter : JsonConverter<Utf8MetadataFixture>
+    {
+        public override Utf8MetadataFixture Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options) => throw new NotSupportedException();
+
+        public override void Write(Utf8JsonWriter writer, Utf8MetadataFixture value, JsonSerializerOptions options) => writer.WriteRawValue("{\"device_name\":\"Imprimantă · 印刷\"}"u8);
+    }
+
+    private sealed record Response(int Status, string Body, string Type = "application/octet-stream", string Extra = "");
+    private sealed record Request(string Method, string Target, Dictionary<string, string> Headers, byte[] Body);
+
+    private sealed class Server : IDisposable
+    {
+        private readonly TcpListener listener = new(IPAddress.Loopback, 0);
+        private readonly CancellationTokenSource lifetime = new(TimeSpan.FromSeconds(15));
+        internal string Origin { get; }
+        internal CancellationToken Token => lifetime.Token;
+        internal readonly List<Request> Requests = [];
+        internal Task Completion { get; }
+        internal Api Api() => new(new Settings { Origin = Origin, IsolatedTestMode = true, DeviceToken = "synthetic-device" });
+
+        internal Server(params Response[] responses)
+        {
+            listener.Start(); Origin = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+            Completion = Task.Run(async () =>
+            {
+                try
+                {
+                    foreach (var response in responses)
+                    {
+                        using var connection = await listener.AcceptTcpClientAsync(Token);
+                        await using var stream = connection.GetStream();
+                        using var headerBytes = new MemoryStream();
+                        var one = new byte[1];
+                        do
+                        {
+                            if (await stream.ReadAsync(one, Token) == 0 || headerBytes.Length >= 32 * 1024) throw new IOException("synthetic request");
+                            headerBytes.WriteByte(one[0]);
+                        } while (!Encoding.ASCII.GetString(headerBytes.GetBuffer(), 0, (int)headerBytes.Length).EndsWith("\r\n\r\n", StringComparison.Ordinal));
+                        var text = Encoding.ASCII.GetString(headerBytes.GetBuffer(), 0, (int)headerBytes.Length); var lines = text.Split("\r\n"); var first = lines[0].Split(' ');
+                        var headers = lines.Skip(1).Where(l => l.Contains(':')).Select(l => l.Split(':', 2)).ToDictionary(p => p[0], p => p[1].Trim(), StringComparer.OrdinalIgnoreCase);
+                        var count = headers.TryGetValue("Content-Length", out var rawLength) ? int.Parse(rawLength) : 0;
+                        var chunked = headers.GetValueOrDefault("Transfer-Encoding") == "chunked";
+                        using var receivedBody = new MemoryStream();
+                        do
+                        {
+                            if (chunked) count = Convert.ToInt32(await ReadLine(stream, Token), 16);
+                            if (count < 0 || receivedBody.Length + count > 64 * 1024) throw new IOException("synthetic request bound");
+                            if (count == 0) { if (chunked) await ReadLine(stream, Token); break; }
+                        var chunk = new byte[count]; await stream.ReadExactlyAsync(chunk, Token); receivedBody.Write(chunk);
+                            if (chunked) await ReadLine(stream, Token);
+                        } while (chunked);
+                        var body = receivedBody.ToArray();
+                        Requests.Add(new(first[0], first[1], headers, body));
+                        var encoded = Encoding.UTF8.GetBytes(response.Body);
+                        await stream.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 {response.Status} Synthetic\r\nContent-Type: {response.Type}\r\nContent-Length: {encoded.Length}\r\n{response.Extra}Connection: close\r\n\r\n"), Token);
+                        await stream.WriteAsync(encoded, Token);
+                        await stream.FlushAsync(Token);
+                    }
+                }
+                catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
+            });
+        }
+
+        private static async Task<string> ReadLine(Stream stream, CancellationToken token)
+        {
+            using MemoryStream bytes = new(); var one = new byte[1];
+            do { if (await stream.ReadAsync(one, token) == 0 || bytes.Length >= 128) throw new IOException("synthetic chunk framing"); bytes.WriteByte(one[0]); } while (one[0] != '\n');
+            return Encoding.ASCII.GetString(bytes.ToArray()).TrimEnd('\r', '\n');
+        }
+        public void Dispose() { lifetime.Cancel(); listener.Stop(); Completion.GetAwaiter().GetResult(); lifetime.Dispose(); }
+    }
+
+    private sealed class SyntheticStream(long remaining) : Stream
+    {
+        public override bool CanRead => true; public override bool CanSeek => false; public override bool CanWrite => false;
+        public override long Length => throw new NotSupportedException(); public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+        public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
+        {
+            if (remaining < 0) { await Task.Delay(-1, cancellationToken); return 0; }
+            var count = (int)Math.Min(buffer.Length, remaining); buffer.Span[..count].Fill((byte)'A'); remaining -= count; return count;
+        }
+        public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+        public override void Flush() => throw new NotSupportedException(); public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException(); public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+    }
+}
