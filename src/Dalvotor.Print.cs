@@ -22,17 +22,7 @@ using System.Text.Json;
 using Jose;
 using Microsoft.Win32;
 using QRCoder;
-using Windows.Graphics.Printing;
-using Windows.Graphics.Printing.PrintSupport;
-using Windows.Win32;
-using Windows.Win32.Foundation;
-using Windows.Win32.Graphics.Gdi;
-using Windows.Win32.Security;
-using Windows.Win32.Storage.Xps.Printing;
-using WinRT;
 using Talrira.Print.Protocols;
-using static Windows.Win32.PInvoke;
-using Transfer = Talrira.Print.Protocols.PrintTransfer;
 
 namespace Dalvotor.Print;
 

@@ -20,7 +20,7 @@ internal sealed partial class MainForm : Form {
             base.OnColumnRemoved(e);
         }
         protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); ScaleColumnWidths(); }
-        protected override void OnDpiChangedAfterParent(EventArgs e) { base.OnDpiChangedAfterParent(e); ScaleColumnWidths(); }
+        protected void OnDpiChangedAfterParent(EventArgs e) { ScaleColumnWidths(); }
         private void ScaleColumnWidths() {
             foreach (var entry in logicalWidths) if (entry.Key.AutoSizeMode != DataGridViewAutoSizeColumnMode.Fill) entry.Key.Width = (int)Math.Round(entry.Value * (diagnosticDpi ?? DeviceDpi) / 96d);
         }
@@ -83,7 +83,7 @@ internal sealed partial class MainForm : Form {
         }
     }
     private Form? ShowPrinterPicker(string? preselect = null) {
-        if (InvokeRequired) return Invoke<Form?>(() => ShowPrinterPicker(preselect));
+        if (InvokeRequired) return (Form?)Invoke(new Func<Form?>(() => ShowPrinterPicker(preselect)));
         if (printerPickers.Count is not 0) {
             var activePicker = printerPickers.Last();
             var existing = activePicker.Window;

@@ -18,7 +18,6 @@ using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Qri.Print.Protocols;
 using QRCoder;
 
 namespace Dalvotor.Print {

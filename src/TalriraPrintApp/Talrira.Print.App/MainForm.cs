@@ -3,9 +3,6 @@ using System.Globalization;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Text.Json;
-using Dalvotor.Print.Protocol;
-using Talrira.Print;
-using Talrira.Print.Protocol;
 using QRCoder;
 
 namespace Dalvotor.Print;
