@@ -129,6 +129,7 @@ internal static class Program
         Test("SettingsTests", () => { SettingsTests.Run(Directory("settings"), Assert); return Task.CompletedTask; });
         Test("LocalStateTests", () => LocalStateTests.Run(Directory("state"), Assert));
         Test("LocalizationTests", () => { LocalizationTests.Run(Directory("localization"), Assert); return Task.CompletedTask; });
+        Test("LanTests", () => { LanTests.Run(Assert); return Task.CompletedTask; });
         Test("BufferedTests", () => BufferedTests.Run(Directory("buffered"), Assert));
         Test("LegalPreviewDialog", () => { LegalPreviewDialog.RunSelfTests(Assert); return Task.CompletedTask; });
         Test("UpdateDrain", async () => { foreach (string check in await Agent.UpdateDrainSelfTest()) Assert(true, check); });

@@ -152,7 +152,7 @@ sealed partial class MainForm : Form
             if (!form.phonesBusy && form.phonesGrid.CurrentRow?.Tag is LinkedPhone phone && MessageBox.Show(form, UiText.Get("S290") + CleanText(phone.Name) + UiText.Get("S113"), UiText.Get("S094"), MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
             {
                 form.phonesBusy = true; form.RefreshPhoneView();
-                try { await form.RunUi(async () => { await agent.RenamePhone(phone.LinkedPhoneId); await form.RefreshPhonesUi(agent.PhoneOffset); }); }
+                try { await form.RunUi(async () => { await agent.RevokePhone(phone.Id); await form.RefreshPhonesUi(agent.PhoneOffset); }); }
                 finally { form.phonesBusy = false; if (!form.IsDisposed) form.RefreshPhoneView(); }
             }
         }

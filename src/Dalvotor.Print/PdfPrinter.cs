@@ -12,8 +12,7 @@ internal static class PdfPrinter
     public const int MaxPages = 200;
     public const long MaxCacheBytes = 512L * 1024 * 1024;
 
-    [DllImport("user32.dll")]
-    private static extern uint GetDpiForSystem();
+    private static uint GetDpiForSystem() { using var screen = Graphics.FromHwnd(IntPtr.Zero); return (uint)screen.DpiX; }
 
     internal static long AddCacheBytes(long current, long additional)
     {
@@ -85,7 +84,7 @@ internal static class PdfPrinter
         var settings = new PrinterSettings { PrinterName = printerName };
         if (!settings.IsValid) throw new InvalidOperationException(UiText.Get("S253"));
         if (Printers.IsVirtual(printerName) && testOutput is null) throw new InvalidOperationException(UiText.Get("S254"));
-        if (job.Copies is < 1 or > 99 || job.Copies > settings.MaximumCopies) throw new InvalidOperationException(UiText.Get("S255"));
+        if (job.Copies is < 1 or > 99 || job.Copies > Printers.MaximumCopies(settings)) throw new InvalidOperationException(UiText.Get("S255"));
         if (job.Color is not "color" and not "mono" ||
             job.Duplex is not "simplex" and not "long_edge" and not "short_edge" ||
             string.IsNullOrWhiteSpace(job.Paper)) throw new InvalidDataException(UiText.Get("S256"));
@@ -111,6 +110,8 @@ internal static class PdfPrinter
         };
         document.DefaultPageSettings.Color = job.Color == "color";
         document.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
+        document.DefaultPageSettings.PaperSize = FindPaper(document.PrinterSettings, job.Paper) ?? document.DefaultPageSettings.PaperSize;
+        document.DefaultPageSettings.Landscape = pdf.Pages[0].Width > pdf.Pages[0].Height;
         if (testOutput is not null)
         {
             if (printerName != "Microsoft Print to PDF") throw new InvalidOperationException(UiText.Get("S260"));
@@ -134,7 +135,7 @@ internal static class PdfPrinter
             Graphics graphics = e.Graphics ?? throw new InvalidOperationException(UiText.Get("S262"));
             graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
             graphics.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
-            RectangleF area = e.PageSettings.PrintableArea;
+            RectangleF area = e.PageSettings.PrintableArea is { IsEmpty: false } printable ? printable : e.PageBounds;
             float printableWidth = area.Width;
             float printableHeight = area.Height;
             if (e.PageSettings.Landscape && printableWidth < printableHeight)

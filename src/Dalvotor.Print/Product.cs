@@ -64,7 +64,7 @@ internal sealed partial class MainForm : Form
         Margin = Padding.Empty
     };
 
-    Button NavigationButton(string text)
+    static Button NavigationButton(string text)
     {
         var button = ActionButton(text);
         button.AutoSize = false;
@@ -97,6 +97,8 @@ internal sealed partial class MainForm : Form
         activityNavigation.ForeColor = page == "activity" ? Teal : Ink;
         phonesNavigation.BackColor = page == "phones" ? Color.FromArgb(226, 245, 248) : Color.White;
         phonesNavigation.ForeColor = page == "phones" ? Teal : Ink;
+        printersNavigation.BackColor = page == "printers" ? Color.FromArgb(226, 245, 248) : Color.White;
+        printersNavigation.ForeColor = page == "printers" ? Teal : Ink;
         settingsNavigation.BackColor = page is "settings" or "phones" ? Color.FromArgb(226, 245, 248) : Color.White;
         settingsNavigation.ForeColor = page is "settings" or "phones" ? Teal : Ink;
         if (page == "activity") RefreshActivity();

@@ -92,15 +92,15 @@ internal sealed partial class MainForm : Form {
         }
         if ((agent.PrinterList.Count == 0 || agent.IsLoadingPrinters) && printerLoadTask is not { IsCompleted: false }) printerLoadTask = Task.Run(agent.RefreshPrinters);
         var preferred = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
-        var dialog = new Form { Text = Product.Name, StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(Px(120), Px(120), Px(720), Px(560)), ClientSize = new Size(Px(720), Px(560)), MinimumSize = new Size(Px(640), Px(500)), BackColor = Mist, Font = Font, Icon = Icon };
-        WindowActivator.Register(dialog);
+        var dialog = new Form { Text = Product.DisplayName, StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(Px(120), Px(120), Px(720), Px(560)), ClientSize = new Size(Px(720), Px(560)), MinimumSize = new Size(Px(640), Px(500)), BackColor = Mist, Font = Font, Icon = Icon };
+        dialog.Shown += (_, _) => dialog.Activate();
         bool filling = false, selecting = false, diagnostic = false; string? operationMessage = null, gridSnapshot = null;
         var (buttons, description, makeDefault, refresh, cancel) = ChooserButtons();
         var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 5, BackColor = Mist, Padding = new Padding(Px(30), Px(23), Px(30), Px(29)) };
         layout.RowStyles.Add(new RowStyle()); layout.RowStyles.Add(new RowStyle()); layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100)); layout.RowStyles.Add(new RowStyle()); layout.RowStyles.Add(new RowStyle());
         var heading = new TableLayoutPanel { ColumnCount = 2, Height = Px(35), BackColor = Mist }; heading.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); heading.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, Px(170)));
         heading.Controls.Add(Label("S428", 18, FontStyle.Bold), 0, 0);
-        var status = new Label { Text = UiText.Get(storage.HasConfiguredToken ? "S114" : "S026"), ForeColor = storage.HasConfiguredToken ? Success : Teal, Font = new Font(dialog.Font.FontFamily, Px(8.5f), FontStyle.Bold), TextAlign = ContentAlignment.MiddleRight, Dock = DockStyle.Fill };
+        var status = new Label { Text = UiText.Get(!string.IsNullOrEmpty(settings.DeviceToken) ? "S114" : "S026"), ForeColor = !string.IsNullOrEmpty(settings.DeviceToken) ? Success : Teal, Font = new Font(dialog.Font.FontFamily, Px(8.5f), FontStyle.Bold), TextAlign = ContentAlignment.MiddleRight, Dock = DockStyle.Fill };
         heading.Controls.Add(status, 1, 0);
         var notice = Label("S429", 9, FontStyle.Regular); notice.ForeColor = Muted; notice.Margin = new Padding(0, Px(12), 0, Px(20)); notice.Visible = false;
         var table = new PickerGrid { Dock = DockStyle.Fill, BackColor = Mist, BorderStyle = BorderStyle.None, GridColor = Mist, AllowUserToAddRows = false, AllowUserToDeleteRows = false, RowHeadersVisible = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect, MultiSelect = false, EditMode = DataGridViewEditMode.EditOnEnter, AllowUserToResizeRows = false, AllowUserToResizeColumns = false, CellBorderStyle = DataGridViewCellBorderStyle.None, ColumnHeadersBorderStyle = DataGridViewHeaderBorderStyle.None, EnableHeadersVisualStyles = false, Margin = new Padding(0), ScrollBars = ScrollBars.Vertical };
@@ -137,7 +137,7 @@ internal sealed partial class MainForm : Form {
                 }
             } finally { filling = false; UpdatePreferredControl(); SyncButtons(); }
         }
-        var dialogUpdates = new UiUpdateGate(dialog, () => { if (!dialog.IsDisposed) FillGrid(); });
+        var dialogUpdates = new UiUpdateGate();
         void QueueGridFill() { if (!dialog.IsHandleCreated || dialog.IsDisposed || !dialogUpdates.Queue()) return; try { dialog.BeginInvoke(() => { dialogUpdates.Drain(); FillGrid(); }); } catch (InvalidOperationException) { dialogUpdates.Drain(); } }
         void SyncButtons() {
             if (dialog.IsDisposed || filling) return;
@@ -185,12 +185,12 @@ internal sealed partial class MainForm : Form {
             } finally { if (!dialog.IsDisposed) refresh.Enabled = true; }
         };
         cancel.Click += (_, _) => dialog.Close();
-        var preferenceHint = DialogCopy().label;
+        var preferenceHint = Label("S166", 9, FontStyle.Regular);
         var preferredRow = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, ColumnCount = 1, BackColor = Mist, Visible = false, Margin = new Padding(0, Px(8), 0, Px(10)) };
         preferredRow.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         preferred.Dock = DockStyle.Top;
         preferred.Width = Px(360);
-        AccessibleDescriptionExtension.SetAccessibleDescription(preferred, preferenceHint.Text);
+        preferred.AccessibleDescription = preferenceHint.Text;
         preferredRow.Controls.Add(preferenceHint, 0, 0);
         var preferenceActions = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, ColumnCount = 2, BackColor = Mist, Margin = new Padding(0, Px(4), 0, 0) };
         preferenceActions.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize)); preferenceActions.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
@@ -198,9 +198,8 @@ internal sealed partial class MainForm : Form {
         preferredRow.Controls.Add(preferenceActions, 0, 1);
         layout.Controls.Add(heading, 0, 0); layout.Controls.Add(notice, 0, 1); layout.Controls.Add(table, 0, 2); layout.Controls.Add(preferredRow, 0, 3); layout.Controls.Add(buttons, 0, 4);
         WhenSelectorHandleAvailable(dialog, preferred, FillGrid);
-        var operationChange = agent.OperationChanged(() => { if (dialog.IsHandleCreated && !dialog.IsDisposed) QueueGridFill(); });
-        var allPrintersChange = agent.Changed(nameof(agent.AllPrinters), () => { if (dialog.IsHandleCreated && !dialog.IsDisposed) QueueGridFill(); });
-        var deserializedChange = agent.Changed(nameof(agent.PrinterList), () => { if (dialog.IsHandleCreated && !dialog.IsDisposed) QueueGridFill(); });
+        var inventory = new hq { bqt = this, bqz = FillGrid, brb = () => { if (dialog.IsHandleCreated && !dialog.IsDisposed) QueueGridFill(); }, diagnostic = diagnostic };
+        agent.Changed += inventory.brb; dialog.FormClosed += inventory.UnsubscribeOnClosed; dialog.Disposed += inventory.UnsubscribeOnDisposed; dialog.Shown += inventory.RefreshInventory;
         dialog.Controls.Add(layout);
         void FillPreferenceWidth(object? _, EventArgs __) {
             var layoutWidth = new Size(Math.Max(1, layout.ClientSize.Width - description.Margin.Horizontal), 0);
@@ -208,7 +207,6 @@ internal sealed partial class MainForm : Form {
             preferred.Width = Math.Min(Px(360), layoutWidth.Width);
         }
         layout.Layout += FillPreferenceWidth;
-        dialog.Load += (_, _) => controller.MarkActivated();
         dialog.FormClosing += (_, close) => { if (selecting) { close.Cancel = true; description.Text = UiText.Get("S165"); } };
         var pickerView = new PrinterPickerUi(dialog, table, makeDefault, description, preferred, Choose);
         RegisterPrinterPicker(pickerView, FillGrid);

@@ -333,7 +333,7 @@ internal static class PairingDiagnostic
         var origin = Api.ValidateOrigin(args[index + 1], isolatedTest: true);
         if (!origin.IsLoopback) throw new ArgumentException("Pairing-flow diagnostic is loopback-only.");
         string directory = Path.Combine(Path.GetFullPath(args[index + 2]), "isolated-pairing-" + Guid.NewGuid().ToString("N"));
-        var storage = new Storage(directory, isolated: true);
+        var storage = new Storage(directory, isolatedTest: true);
         var settings = new Settings
         {
             IsolatedTestMode = true,
@@ -343,7 +343,7 @@ internal static class PairingDiagnostic
         using var api = new Api(settings);
         var coordinator = new PairingCoordinator(api, settings, storage);
         using var flow = new PairingFlow(coordinator, () => !string.IsNullOrEmpty(settings.DeviceToken),
-            error => storage.Log("diagnostic_pairing", error: error), isolatedTest: true);
+            error => storage.Log("diagnostic_pairing", error: error));
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
         string? mobileToken = null;
         bool paired = false, phoneApproved = false, cleanupDevice = false, cleanupMobile = false;

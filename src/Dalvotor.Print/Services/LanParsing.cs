@@ -39,6 +39,26 @@ internal static class LanDns
         foreach (var label in service.Split('.')) { var b = System.Text.Encoding.ASCII.GetBytes(label); ms.WriteByte((byte)b.Length); ms.Write(b); }
         ms.Write([0, 0, 12, 0x80, 1]); return ms.ToArray();
     }
+    internal static Record[] Parse(byte[] data)
+    {
+        var result = new List<Record>();
+        try
+        {
+            if (data.Length < 12 || data.Length > 9000 || (data[2] & 0x80) == 0) return [];
+            int p = 12;
+            for (int q = U16(data, 4); q > 0; q--) { Name(data, ref p); p += 4; }
+            for (int n = U16(data, 6) + U16(data, 8) + U16(data, 10); n > 0 && result.Count < 256; n--)
+            {
+                string name = Name(data, ref p), target = null; ushort type = U16(data, p); int length = U16(data, p + 8), port = 0, t = p + 10; p = t + length;
+                if (p > data.Length) break;
+                if (type == 33 && length >= 7) { port = U16(data, t + 4); t += 6; target = Name(data, ref t); }
+                else if (type == 12) target = Name(data, ref t);
+                result.Add(new(name, type, data[(p - length)..p], target, port));
+            }
+        }
+        catch (Exception e) when (e is InvalidDataException or ArgumentOutOfRangeException) { }
+        return [.. result];
+    }
     static Dictionary<string, string> Text(byte[] value)
     {
         var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase); int p = 0;

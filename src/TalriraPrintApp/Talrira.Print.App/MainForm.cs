@@ -47,7 +47,7 @@ internal sealed partial class MainForm : Form
     private bool settingsSavedStartup;
     private PrinterPickerUi? embeddedPicker;
     private readonly IStartupPreferences startupPreferences;
-    private readonly Button homeNavigation = NavigationButton(UiText.Get("S095")), activityNavigation = NavigationButton(UiText.Get("S283")), phonesNavigation = NavigationButton(UiText.Get("S284")), settingsNavigation = NavigationButton(UiText.Get("S096"));
+    private readonly Button homeNavigation = NavigationButton(UiText.Get("S095")), activityNavigation = NavigationButton(UiText.Get("S283")), phonesNavigation = NavigationButton(UiText.Get("S284")), printersNavigation = NavigationButton(UiText.Get("S293")), settingsNavigation = NavigationButton(UiText.Get("S096"));
     private readonly DataGridView historyGrid = Grid(), phonesGrid = Grid();
     private readonly Label phonesSummary = TextLabel("", 10);
     private readonly Button previousPhones = ActionButton(UiText.Get("S092")), nextPhones = ActionButton(UiText.Get("S093")), revokePhone = ActionButton(UiText.Get("S094"));
@@ -69,6 +69,7 @@ internal sealed partial class MainForm : Form
     public MainForm(Storage storage, Settings settings, Agent agent, bool minimized, bool diagnosticPreview = false)
     {
         updates = new UiUpdateGate();
+        var handlers = new WindowHandlers { form = this, settings = settings, storage = storage, agent = agent };
         this.storage = storage;
         this.settings = settings;
         this.agent = agent;
@@ -76,10 +77,10 @@ internal sealed partial class MainForm : Form
         if (!preview) startupPreferences = new WindowsStartupPreferences();
         else startupPreferences = new MemoryStartupPreferences(settings.StartWithWindows);
         startupMinimized = minimized;
-        qrExpiry.Tick += (_, _) => { qrExpiry.Stop(); if (!preview && qrDeadline is not null && DateTimeOffset.UtcNow >= qrDeadline.Value) _ = pairingFlow.AutoRefreshAsync(); };
+        qrExpiry.Tick += handlers.ExpireQr;
         pairingApi = new Api(settings);
         var coordinator = new PairingCoordinator(pairingApi, settings, storage);
-        pairingFlow = new PairingFlow(coordinator, () => CanOperate, Problem, null, true);
+        pairingFlow = new PairingFlow(coordinator, handlers.HasDeviceToken, handlers.LogPairingRetry, null, true);
         Text = "Remote print - QR inteligente • 1.0.1";
         SuspendLayout();
         AutoScaleDimensions = new SizeF(96f, 96f);
@@ -106,7 +107,7 @@ internal sealed partial class MainForm : Form
             using var font = UiFont(7, true);
             e.Graphics.DrawString(online.ToString(CultureInfo.CurrentCulture), font, Brushes.White, phonesNavigation.Width - L(25), L(12));
         };
-        navigation.Controls.AddRange([homeNavigation, activityNavigation, settingsNavigation]);
+        navigation.Controls.AddRange([homeNavigation, activityNavigation, printersNavigation, settingsNavigation]);
 
         var status = Vertical(); status.Dock = DockStyle.Bottom; status.Padding = new Padding(0, L(16), 0, 0);
         sidebarStatus.ForeColor = Teal; sidebarPhone.ForeColor = Muted; sidebarPhone.MaximumSize = new Size(L(155), 0);
@@ -120,7 +121,7 @@ internal sealed partial class MainForm : Form
         var versionLabel = TextLabel("v1.0.1", 9, true); versionLabel.ForeColor = Muted; versionLabel.Dock = DockStyle.Right; pageHeader.Controls.Add(versionLabel);
         settingsPage = CreateSettingsPage();
         homeScroll = new Panel { Dock = DockStyle.Fill, AutoScroll = true };
-        var body = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 1, Margin = Padding.Empty };
+        body = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 1, Margin = Padding.Empty };
         body.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); homeScroll.Controls.Add(body);
         home.Controls.Add(homeScroll);
         content.Controls.Add(home); content.Controls.Add(activityPage); content.Controls.Add(phonesPage); content.Controls.Add(printersPage); content.Controls.Add(settingsPage); content.Controls.Add(pageHeader); content.Controls.Add(CreateTransferNotice());
@@ -129,17 +130,17 @@ internal sealed partial class MainForm : Form
         state.ForeColor = Teal; state.Margin = new Padding(0, 0, 0, L(10));
         body.Controls.Add(state);
 
-        var heroRow = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, Margin = new Padding(0, 0, 0, L(12)) };
+        heroRow = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, Margin = new Padding(0, 0, 0, L(12)) };
         heroRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         heroRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, L(308)));
-        var printerCard = new Card { Dock = DockStyle.Fill, AutoSize = true, Padding = new Padding(L(20)), Margin = new Padding(0, 0, L(12), 0) };
+        printerCard = new Card { Dock = DockStyle.Fill, AutoSize = true, Padding = new Padding(L(20)), Margin = new Padding(0, 0, L(12), 0) };
         var printerBody = Vertical(); printerBody.Dock = DockStyle.Top;
         var printerState = TextLabel(UiText.Get("S285"), 9, true); printerState.ForeColor = Muted;
         var printerMark = new PrinterIllustration { Size = new Size(L(64), L(64)), Margin = new Padding(0, 0, 0, L(2)) };
         var printerChange = ActionButton(UiText.Get("S100"), true);
         savedPrinterNotice.ForeColor = Teal; savedPrinterNotice.Visible = false;
         printerBody.Controls.AddRange([printerState, printerMark, printerName, printerDetail, printerChange, savedPrinterNotice]);
-        printerCard.Controls.Add(printerBody); printerBody.Resize += (_, _) => ApplyResponsiveLayout();
+        printerCard.Controls.Add(printerBody); cards = new ic { printerBody = printerBody, body = body, heroRow = heroRow, printerCard = printerCard, handlers = handlers }; printerBody.Resize += cards.FitPrinterLabels;
 
         pairingCard = new Card { Dock = DockStyle.Fill, AutoSize = true, MinimumSize = new Size(0, L(340)), Padding = new Padding(L(18)), Margin = Padding.Empty };
         var details = Vertical(); details.Dock = DockStyle.Top;
@@ -150,12 +151,12 @@ internal sealed partial class MainForm : Form
         details.Controls.AddRange([pairingTitle, pairingDetail, phoneRequest, manual, manualCode, copyManualCode, qr, manualValidity, accessHint, pair]);
         pairingCard.Controls.Add(details);
         heroRow.Controls.Add(printerCard, 0, 0); heroRow.Controls.Add(pairingCard, 1, 0); body.Controls.Add(heroRow);
-        details.Resize += (_, _) => { if (manualCode.Visible) CenterLabel(manualCode); ResizeControls(); };
-        body.Resize += (_, _) => ApplyResponsiveLayout();
-        DpiChanged += (_, _) => ApplyDpi();
+        cards.details = details; cards.accessHint = accessHint; details.Resize += cards.FitPairingLabels;
+        body.Resize += OnBodyResize;
+        DpiChanged += OnDpiChanged;
         charts.Dock = DockStyle.Bottom; charts.Height = L(234); charts.Margin = new Padding(0, 0, 0, L(12));
         var clear = ActionButton(UiText.Get("S287")); var clearNote = TextLabel(UiText.Get("S102"), 9); clearNote.ForeColor = Muted;
-        body.Controls.Add(InfoCard(UiText.Get("S288"), activity, clearNote, clear, badge: true));
+        body.Controls.Add(InfoCard(UiText.Get("S288"), activity, clearNote, clear, document: true));
         var controls = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Margin = new Padding(0, L(2), 0, L(6)) };
         controls.Controls.Add(pause); controls.Visible = false; body.Controls.Add(controls);
         footer.ForeColor = Muted; footer.MaximumSize = new Size(L(680), 0); body.Controls.Add(footer);
@@ -180,8 +181,7 @@ internal sealed partial class MainForm : Form
         historyGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = UiText.Get("S105"), Width = L(210) });
         historyGrid.Columns[0].DisplayIndex = 1;
         historyGrid.CellPainting += PaintStatusPill;
-        historyGrid.CellDoubleClick += (_, e) => { int r = historyGrid.HitTest(PointToClient(MousePosition).X, PointToClient(MousePosition).Y).RowIndex; if (this.updates.HistorySourceChanged(currentPage) && r == -1 && preview) { Problem(UiText.Get("S106")); return; } if (r < charts.Recent.Count && OpenBeside(Path.GetDirectoryName(charts.Recent[r].Path)!)) return; bool ready = e.RowIndex >= 0 && historyGrid["Status", e.RowIndex].Value as string == UiText.Get("S107"); if (historyGrid.CurrentCell is null || (historyGrid.CurrentCell.ColumnIndex != 1 && ready)) Problem(UiText.Get("S108")); };
-        historyGrid.KeyDown += (_, e) => { if (e.KeyCode is Keys.RWin or Keys.Apps) { int r = historyGrid.CurrentCell?.RowIndex ?? -1; if (r >= 0 && r < charts.Recent.Count) { var items = Os.HasCapability(NativeEditor.CapabilityOpen) ? new ToolStripItem[] { new ToolStripMenuItem(UiText.Get("S100"), null, (_, _) => NativeEditor.Open(charts.Recent[r].Path)), new ToolStripMenuItem(UiText.Get("S241"), null, (_, _) => NativeEditor.ShowInFolder(charts.Recent[r].Path)) } : [new ToolStripMenuItem(Os.UnavailableMessage(NativeEditor.CapabilityShowInFolder), null) { Enabled = false }]; new ContextMenuStrip().Items.AddRange(items); } } };
+        historyGrid.CellDoubleClick += handlers.HistoryCellDoubleClick; historyGrid.KeyDown += handlers.HistoryKeyDown;
         var bearings = TextLabel(UiText.Get("S109"), 10); bearings.ForeColor = Muted; bearings.AutoSize = false; bearings.Height = L(65); bearings.Dock = DockStyle.Top;
         activityPage.Controls.Add(historyGrid); activityPage.Controls.Add(charts); activityPage.Controls.Add(bearings);
 
@@ -192,37 +192,27 @@ internal sealed partial class MainForm : Form
         var phoneTooling = Vertical(); phoneTooling.Dock = DockStyle.Top;
         phonesSummary.MaximumSize = new Size(L(630), 0); phonesSummary.ForeColor = Muted;
         var phoneActions = new FlowLayoutPanel { AutoSize = true };
-        var addPhone = ActionButton(UiText.Get("S080"), true); var clearPhones = ActionButton(UiText.Get("S111")); var resetAccess = ActionButton(UiText.Get("S112")); resetAccess.Click += (_, _) => ResetAccess();
+        var addPhone = ActionButton(UiText.Get("S080"), true); var clearPhones = ActionButton(UiText.Get("S111")); var resetAccess = ActionButton(UiText.Get("S112")); resetAccess.Click += async (_, _) => await Disconnect();
         phoneActions.Controls.AddRange([addPhone, clearPhones, resetAccess]); phoneTooling.Controls.AddRange([phonesSummary, phoneActions]);
         var phonePaging = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
         phonePaging.Controls.AddRange([previousPhones, nextPhones, revokePhone]);
         phonesPage.Controls.Add(phonesGrid); phonesPage.Controls.Add(phonePaging); phonesPage.Controls.Add(phoneTooling);
-        previousPhones.Click += (_, _) => _ = LoadPhonesAsync(Math.Max(1, CurrentPhonesPage - 1));
-        nextPhones.Click += (_, _) => _ = LoadPhonesAsync(CurrentPhonesPage + 1);
-        clearPhones.Click += (_, _) => ClearPhones();
-        addPhone.Click += (_, _) => OpenPrinters(true);
-        revokePhone.Click += (_, _) =>
-        {
-            if (phonesGrid.CurrentRow?.Tag is not string id)
-            {
-                Problem(preview ? Display.Sample("phone_id") : UiText.Get("S113"));
-                return;
-            }
+        var printerChoice = ActionButton(UiText.Get("S100"), true); printerChoice.Click += handlers.OpenPrinterDialog;
+        var lanFound = TextLabel("", 10); lanFound.ForeColor = Muted; printersPage.AutoScroll = true;
+        var printerTools = Vertical(); printerTools.Dock = DockStyle.Top; printerTools.Controls.AddRange([printerChoice, lanFound]);
+        printersPage.Controls.Add(new LanPrinterPanel(storage, settings, () => agent.PrinterList.ToArray(), found => lanFound.Text = UiText.Format("S340", found), preview)); printersPage.Controls.Add(printerTools);
+        previousPhones.Click += handlers.PreviousPhones;
+        nextPhones.Click += handlers.NextPhones;
+        clearPhones.Click += async (_, _) => { if (MessageBox.Show(this, UiText.Get("S126"), UiText.Get("S111"), MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes) await RunUi(async () => { foreach (var phone in agent.Phones) await agent.RevokePhone(phone.Id); }); };
+        addPhone.Click += handlers.ConnectAnotherPhone;
+        revokePhone.Click += handlers.RenamePhone;
 
-            if (!pairingApi.TryGetCachedDevices(out var cached, out var _)) { Problem(UiText.Get("O064")); return; }
-            var row = cached!.OnlineDevices.FirstOrDefault(D => D.DeviceId == id);
-            if (row is null) { Problem(UiText.Get("S113")); return; }
-            using var confirm = Modal.Confirm(this, UiText.Get("S244"), string.Format(CultureInfo.CurrentCulture, UiText.Get("S499"), TrustedDevices.SafeLabel(row.PhoneName ?? "", row.DeviceId)), icon: MessageBoxIcon.Question);
-            if (confirm.ShowDialog(this) is not DialogResult.Yes and not DialogResult.OK) return;
-            _ = RunTrustedDeviceAsync(revokePhone, "POST", $"/api/v1/devices/revoke?device_id={Uri.EscapeDataString(row.DeviceId ?? "")}", null, UiText.Get("S140"));
-        };
-
-        homeNavigation.Click += (_, _) => Navigate("home"); activityNavigation.Click += (_, _) => Navigate("activity"); phonesNavigation.Click += (_, _) => Navigate("phones"); settingsNavigation.Click += (_, _) => Navigate("settings"); Navigate("home");
+        homeNavigation.Click += (_, _) => Navigate("home"); activityNavigation.Click += (_, _) => Navigate("activity"); phonesNavigation.Click += (_, _) => Navigate("phones"); printersNavigation.Click += (_, _) => Navigate("printers"); settingsNavigation.Click += (_, _) => Navigate("settings"); Navigate("home");
 
         var menu = new ContextMenuStrip();
-        menu.Items.Add(UiText.Get("S291") + "Remote print - QR inteligente", null, (_, _) => OpenPrinters(manual: true));
-        menu.Items.Add(UiText.Get("S114"), null, (_, _) => ShowMainWindow());
-        menu.Items.Add(UiText.Get("S067"), null, (_, _) => ExitApplication());
+        menu.Items.Add(UiText.Get("S291") + "Remote print - QR inteligente", null, handlers.OpenPrinterDialog);
+        menu.Items.Add(UiText.Get("S114"), null, handlers.OpenWindow);
+        menu.Items.Add(UiText.Get("S067"), null, handlers.Exit);
         tray = new NotifyIcon
         {
             Icon = Icon,
@@ -230,31 +220,26 @@ internal sealed partial class MainForm : Form
             Visible = !preview,
             ContextMenuStrip = menu
         };
-        tray.DoubleClick += (_, _) => ShowMainWindow();
-        pair.Click += (_, _) => _ = pairingFlow.StartPairingAsync(preview);
-        manual.LinkClicked += (_, _) => OpenPrinters(manual: true);
-        copyManualCode.Click += (_, _) => _ = CopyManualCodeAsync();
-        pause.Click += (_, _) => { if (preview) { settings.AcceptJobs = !settings.AcceptJobs; Problem(settings.AcceptJobs ? UiText.Get("S115") : UiText.Get("S116")); State(); } else _ = pairingFlow.RefreshStateAsync(); };
-        printerChange.Click += (_, _) => OpenPrinters(manual: true);
-        clear.Click += (_, _) => { storage.ClearCache(settings); NativeWindows.Use(); agent.Notify(); State(); Problem(UiText.Get("S124")); };
+        tray.DoubleClick += handlers.TrayOpenWindow;
+        pair.Click += handlers.RetryPair;
+        manual.LinkClicked += handlers.ToggleManual;
+        copyManualCode.Click += handlers.CopyManualCode;
+        pause.Click += handlers.PauseClick;
+        printerChange.Click += handlers.OpenPrinterDialog;
+        clear.Click += (_, _) => storage.ClearCache(); activity.Click += handlers.ActivityClick;
         agent.Changed += AgentChanged;
         pairingFlow.Changed += PairingChanged; pairingFlow.Completed += PairingCompleted;
-        VisibleChanged += (_, _) => { if (Visible) { _ = LoadHistoryAsync(); NativeWindows.Use(); State(); } };
-        Resize += (_, _) => { if (WindowState == FormWindowState.Minimized) HideToTray(); else agent.Notify(); };
-        Load += (_, _) => { if (updates.FitMonitor()) FitToMonitor(); NativeWindows.Activate(this); settingsStartupReadable = startupPreferences.TryRead(out var enabled, out var reason); settingsSavedName = Display.Editable(settings.PrinterName); settingsSavedStartup = enabled; preferenceStartup.Checked = enabled; if (startupMinimized) HideToTray(); };
-        DpiChanged += (_, e) => { if (updates.MonitorChanged(e.DeviceDpiNew)) { BeginInvoke(FitToMonitor); ApplyDpi(); } };
+        VisibleChanged += handlers.VisibilityChanged;
+        Resize += handlers.VisibilityChanged;
+        Load += handlers.FitToMonitor;
+        DpiChanged += handlers.DpiChanged;
         Shown += (_, _) =>
         {
-            agent.Notify();
-            if (preview) { Navigate(Environment.GetEnvironmentVariable("REMOTE_PRINT_UI_PAGE") switch { "settings" => "settings", "activity" => "activity", "phones" => "phones", _ => "home" }); string? pending = Environment.GetEnvironmentVariable("MY_PRINT_PREVIEW_PENDING"); CommandLinePrintRequest? captured = pending is null ? null : CommandLinePrintRequest.Parse(pending, [pending], (_, _) => { }); Environment.SetEnvironmentVariable("MY_PRINT_PREVIEW_PENDING", null); if (captured is not null && Environment.GetEnvironmentVariable("MY_PRINT_PREVIEW_READY") != "0") _ = LoadPreviewImageAsync(captured); else State(); return; }
-            State(); _ = LoadHistoryAsync(); _ = ShowMonitorPromptAsync(); if (!startupMinimized) _ = pairingFlow.LoadOrCreateSessionAsync();
+            if (preview) { Navigate(Environment.GetEnvironmentVariable("REMOTE_PRINT_UI_PAGE") switch { "settings" => "settings", "activity" => "activity", "phones" => "phones", _ => "home" }); return; }
             if (Environment.GetEnvironmentVariable("MY_PRINT_UI_IDLE_SECONDS") is { Length: > 0 } idleText && double.TryParse(idleText, NumberStyles.Float, CultureInfo.InvariantCulture, out double seconds)) { System.Windows.Forms.Timer quit = new() { Interval = Math.Max(1, (int)(seconds * 1000)) }; quit.Tick += (_, _) => { quit.Stop(); Application.Exit(); }; quit.Start(); }
         };
-        FormClosing += (_, e) =>
-        {
-            if (!exiting && e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; HideToTray(); return; }
-        };
-        FormClosed += (_, _) => { qrExpiry.Dispose(); try { agent.Stop(); } catch (ObjectDisposedException) { } agent.Changed -= AgentChanged; pairingFlow.Changed -= PairingChanged; pairingFlow.Completed -= PairingCompleted; tray.Dispose(); };
+        FormClosing += handlers.HideOnClosing;
+        FormClosed += handlers.ReleaseOnClosed;
         ResumeLayout(false); PerformAutoScale();
     }
     private void FitToMonitor()

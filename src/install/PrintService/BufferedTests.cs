@@ -15,6 +15,24 @@ internal static partial class BufferedTests
         catch (Exception error) { throw new InvalidOperationException($"Buffered self-test after {phase} failed ({error.GetType().Name}).", error); }
     }
 
+    private static async Task RunCore(string directory, Action<bool, string> assert)
+    {
+        var job = PrivateTests.Job("synthetic-recipient", "synthetic-sender"); var pdf = "%PDF-1.4 synthetic"u8.ToArray();
+        var descriptor = new PrivateRelayTicket(null, null, job.Id, job.PrivateAttemptId, DateTimeOffset.UtcNow.AddMinutes(2), job.LeaseExpiresAt, PrivateBuffered.Transport);
+        using var server = new Server(Json(409, "{\"error\":\"envelope_not_ready\"}"), new Response(200, "synthetic.jwe.envelope", "application/jose"),
+            Json(200, "{\"ok\":true}"), Json(409, "{\"error\":\"buffer_busy\"}"));
+        using var api = server.Api();
+        var envelope = await PrivateBuffered.Receive(api, descriptor, job, server.Token);
+        assert(envelope == "synthetic.jwe.envelope" && server.Requests.Count == 2 && server.Requests.All(r => r.Target == $"/v2/private/agent/jobs/{job.Id}/envelope"
+            && r.Headers["Authorization"] == "Bearer synthetic-device"), "buffered_waits_until_ready_then_returns_envelope_unread");
+        var spool = Path.Combine(directory, "spool.pdf"); var durable = false;
+        await PrivateBuffered.StoreAndAcknowledge(pdf, spool, t => { durable = File.ReadAllBytes(spool).SequenceEqual(pdf); return api.AcknowledgePrivateEnvelope(job, t); }, server.Token);
+        assert(durable && server.Requests[2].Target.EndsWith("/envelope/ack") && Encoding.UTF8.GetString(server.Requests[2].Body).Contains(job.AttemptToken), "buffered_acknowledges_after_durable_spool");
+        string? code = null;
+        try { await PrivateBuffered.Receive(api, descriptor, job, server.Token); } catch (ApiException e) { code = e.BackendErrorCode; }
+        assert(code == "buffer_busy" && server.Requests.Count == 4, "buffered_other_conflict_fails_without_retry");
+    }
+
     private static Response Json(int status, string body) => new(status, body, "application/json");
 
     [JsonConverter(typeof(Utf8MetadataFixtureConverter))]

@@ -32,7 +32,7 @@ internal sealed class LocalStateLease : IDisposable
     private static bool SharingViolation(IOException error)
     {
         int code = error.HResult & 0xffff;
-        return code is 32 or 33;
+        return code is 32 or 33 or 11; // 11: EWOULDBLOCK, .NET's sharing violation on Linux
     }
 
     public void Dispose() => handle.Dispose();

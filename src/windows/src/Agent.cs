@@ -25,13 +25,13 @@ internal static class PrivateBridgeDiagnostic {
         using var api=new Api(settings,default);
         using var agent=new Agent(storage,settings,output,true);
         var coordinator=new PairingCoordinator(api,settings,storage);
-        using var flow=new PairingFlow(coordinator,() => !string.IsNullOrEmpty(settings.DeviceToken), error => storage.Log("private_bridge_pairing",null,error),publishQrWindow:true);
+        using var flow=new PairingFlow(coordinator,() => !string.IsNullOrEmpty(settings.DeviceToken), error => storage.Log("private_bridge_pairing",null,error));
         using var timeout=new CancellationTokenSource(TimeSpan.FromMinutes(8)); var t=timeout.Token;
         try {
             flow.SetVisible(true); flow.Start();
             while(flow.View.Session==null) await Task.Delay(100,t);
             var session=flow.View.Session!;
-            await File.WriteAllTextAsync(pairingPath,JsonSerializer.Serialize(new { payload=PairingCoordinator.QrPayload(origin,session,true), expiresAt=session.ExpiresAt, ready=true },Product.Json),t);
+            await File.WriteAllTextAsync(pairingPath,JsonSerializer.Serialize(new { qr_payload=PairingCoordinator.QrPayload(origin,session,true), expiresAt=session.ExpiresAt, ready=true },Product.Json),t);
             while(string.IsNullOrEmpty(settings.DeviceToken) || flow.View.Session!=null) await Task.Delay(100,t);
             await flow.Stop();
             await agent.PublishTestPrinter(api,t);

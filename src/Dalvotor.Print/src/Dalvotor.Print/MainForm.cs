@@ -6,7 +6,7 @@ namespace Dalvotor.Print;
 
 internal sealed partial class MainForm : Form
 {
-    private enum RowIcon { Document, Phone }
+    private enum RowIcon { Document, Phone, Printer }
     protected override async void OnShown(EventArgs e)
     {
         base.OnShown(e);
@@ -20,9 +20,9 @@ internal sealed partial class MainForm : Form
         VisibilityChanged();
         pairingFlow.Start();
         agent.Start();
-        if (Visible && !string.IsNullOrEmpty(settings.DeviceToken)) RefreshPhonesUi();
+        if (Visible && !string.IsNullOrEmpty(settings.DeviceToken)) _ = RefreshPhonesUi(agent.PhoneOffset);
         if (firstSetup && !IsDisposed) await PrinterDialog(false);
-        try { await agent.RefreshPrinters(); } catch (Exception ex) { storage.Log("inventory_failed", ex: ex); }
+        try { await agent.RefreshPrinters(); } catch (Exception ex) { storage.Log("inventory_failed", error: ex); }
         RequestRender();
     }
     private void CenterBodyWindow(object? sender, EventArgs e)

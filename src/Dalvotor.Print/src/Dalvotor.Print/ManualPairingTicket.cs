@@ -23,9 +23,9 @@ internal static class ManualPairingTicket
     internal static string Display(string code) =>
         string.Join(" ", Normalize(code).Chunk(4).Select(c => new string(c)));
     internal static string Lookup(string code) => Convert.ToHexStringLower(SHA256.HashData(
-        Encoding.ASCII.GetBytes("talrira-manual-v1:" + Normalize(code))));
+        Encoding.ASCII.GetBytes("qri-manual-v1:" + Normalize(code))));
 
-    private static readonly byte[] Aad = Encoding.ASCII.GetBytes("TALRIRA-MANUAL-PAIR-V1");
+    private static readonly byte[] Aad = Encoding.ASCII.GetBytes("QRI-MANUAL-PAIR-V1");
 
     internal static string Seal(string code, string qr, byte[]? salt = null, byte[]? iv = null)
     {
@@ -61,7 +61,7 @@ internal static class ManualTicketTests
         byte[] salt = Convert.FromHexString("000102030405060708090A0B0C0D0E0F"),
                iv = Convert.FromHexString("101112131415161718191A1B");
         using var sealed_ticket = JsonDocument.Parse(ManualPairingTicket.Seal("ABCDEFGH7284", """
-talrira-print://pair?v=2&server=https%3A%2F%2Fpairing.example&id=aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa&secret=cccccccccccccccccccccccccccccccccccccccccccccccccccccccccccccccc&rk=AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA&ek=AQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQE&exp=1893456000
+qri-print://pair?v=2&server=https%3A%2F%2Fqri.ro&id=aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa&secret=cccccccccccccccccccccccccccccccccccccccccccccccccccccccccccccccc&rk=AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA&ek=AQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQE&exp=1893456000
 """, salt, iv));
         check(sealed_ticket.RootElement.GetProperty("ciphertext").GetString() ==
             "34dz2AfbzQwdJko91LF-1UboDUKAl-ZRirj1YOhGYT-k9MOfzq0nYPObmbly4mg9sYZ9TXY8DBGMjCaTgO2ZzonaSMHZZ-ZoXH120-BFkqnnfzx5_Yjfx5CKan7-TkaDrRZDaL_PUmiW2qBPV2AoMVNS-V3G70FQCBafvNJPGnHRQIp_pXp9TXzSBElShRngkwKYx1ggb5IbctNO_SkcFmyhYsuJOuFgyMTrVdvL61FqvoByfT8FJ3ynuEsLDENu23BLeh0arIfdBdJ8mTCZjeziu_qiHkX5hJLAftIyhbToBPDcDZGRBoxvPAcJ4cv1sgKFvYc1QCaSAPnANisTGNox2I7EsdJ_xUqEik61LTmzmaf9ZY6Axu8", "manual_ticket_matches_independent_openssl_vector");
