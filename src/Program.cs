@@ -121,7 +121,7 @@ internal static class Program
         string Directory(string name) => System.IO.Directory.CreateDirectory(Path.Combine(root, name)).FullName;
         void Test(string name, Func<Task> test)
         {
-            try { test().GetAwaiter().GetResult(); }
+            Console.Error.WriteLine("TEMP " + name); SynchronizationContext.SetSynchronizationContext(null); try { test().GetAwaiter().GetResult(); }
             catch (Exception error) { Assert(false, $"{name}: {error.GetType().Name}: {error.Message}"); }
         }
         Test("UxTests", () => UxTests.Run(Directory("ux"), Assert));

@@ -459,7 +459,7 @@ internal sealed partial class MainForm : Form
                 {
                     displayedQr = qrId;
                     SetQr(pairing is null ? null : PairingCoordinator.RenderQr(
-                        PairingCoordinator.QrPayload(settings.Origin, pairing, false), 8));
+                        PairingCoordinator.QrPayload(settings.Origin, pairing, settings.IsolatedTestMode), 8));
                 }
                 manualCode.Text = ManualPairingCode(pairing);
                 phoneRequest.Text = view.Request?.MobileName is { } mobileName ? CleanText(mobileName) : "";

@@ -28,17 +28,17 @@ internal sealed class Storage {
  internal static bool MigrateLegacyOrigin(Settings settings) {
   try {
    Api.ValidateOrigin(settings.Origin,false);
-   bool changed=settings.Origin!="https://talrira.ro";var pending=settings.PendingPairing;
+   bool changed=settings.Origin!=Product.DefaultOrigin;var pending=settings.PendingPairing;
    if(pending!=null) {
-    try {Api.ValidateOrigin(pending.Origin,false);changed|=pending.Origin!="https://talrira.ro";settings.PendingPairing=pending with{Origin="https://talrira.ro"};}
+    try {Api.ValidateOrigin(pending.Origin,false);changed|=pending.Origin!=Product.DefaultOrigin;settings.PendingPairing=pending with{Origin=Product.DefaultOrigin};}
     catch(ArgumentException){settings.PendingPairing=null;changed=true;}
    }
-   settings.Origin="https://talrira.ro";
+   settings.Origin=Product.DefaultOrigin;
    return changed;
   }
   catch(ArgumentException){}
   bool wasPaired=!string.IsNullOrWhiteSpace(settings.DeviceToken)||!string.IsNullOrWhiteSpace(settings.DeviceId);
-  settings.Origin="https://talrira.ro";settings.DeviceToken=null;settings.DeviceId=null;settings.PendingPairing=null;settings.PairedPhoneName=null;
+  settings.Origin=Product.DefaultOrigin;settings.DeviceToken=null;settings.DeviceId=null;settings.PendingPairing=null;settings.PairedPhoneName=null;
   settings.RequiresRePairAfterDomainChange|=wasPaired;
   return true;
  }

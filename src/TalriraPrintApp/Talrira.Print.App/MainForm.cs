@@ -160,7 +160,7 @@ internal sealed partial class MainForm : Form
         var controls = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Margin = new Padding(0, L(2), 0, L(6)) };
         controls.Controls.Add(pause); controls.Visible = false; body.Controls.Add(controls);
         footer.ForeColor = Muted; footer.MaximumSize = new Size(L(680), 0); body.Controls.Add(footer);
-        body.Resize += (_, _) =>
+        EventHandler fitPages = (_, _) =>
         {
             footer.MaximumSize = new Size(Math.Max(300, body.ClientSize.Width - L(24)), 0);
             foreach (Control c in activityPage.Controls)
@@ -172,6 +172,7 @@ internal sealed partial class MainForm : Form
             foreach (Control c in settingsPage.Controls)
                 if (c is not DataGridView and not TableLayoutPanel) c.MaximumSize = new Size(Math.Max(300, settingsPage.ClientSize.Width - L(24)), 0);
         };
+        body.Resize += fitPages; activityPage.Resize += fitPages; phonesPage.Resize += fitPages; printersPage.Resize += fitPages; settingsPage.Resize += fitPages;
         for (int i = 0; i < body.Controls.Count; i++) body.SetCellPosition(body.Controls[i], new TableLayoutPanelCellPosition(0, i));
 
         historyGrid.ReadOnly = true;
