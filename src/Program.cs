@@ -121,7 +121,8 @@ internal static class Program
         string Directory(string name) => System.IO.Directory.CreateDirectory(Path.Combine(root, name)).FullName;
         void Test(string name, Func<Task> test)
         {
-            Console.Error.WriteLine("TEMP " + name); SynchronizationContext.SetSynchronizationContext(null); try { test().GetAwaiter().GetResult(); }
+            SynchronizationContext.SetSynchronizationContext(null); // no WinForms context: the tests block on their own tasks
+            try { test().GetAwaiter().GetResult(); }
             catch (Exception error) { Assert(false, $"{name}: {error.GetType().Name}: {error.Message}"); }
         }
         Test("UxTests", () => UxTests.Run(Directory("ux"), Assert));

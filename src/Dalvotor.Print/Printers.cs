@@ -41,7 +41,10 @@ internal static class Printers
     public static IEnumerable<PaperSize> SupportedPaper(PrinterSettings settings) => settings.PaperSizes.Cast<PaperSize>()
         .Where(p => p.Width > 0 && p.Height > 0).DistinctBy(MediaId);
 
-    public static string MediaId(PaperSize paper) => $"win-{paper.RawKind}-{paper.Width}-{paper.Height}";
+    // Common sizes by their portable name (matched by size: Mono lists A4 as 826 x 1169 of kind Custom), others by the driver's.
+    private static readonly (string Id, int Width, int Height)[] Standard = [("a4", 827, 1169), ("letter", 850, 1100), ("legal", 850, 1400), ("a3", 1169, 1654), ("a5", 583, 827)];
+    public static string MediaId(PaperSize paper) => Standard.FirstOrDefault(s => Math.Abs(s.Width - paper.Width) <= 2 && Math.Abs(s.Height - paper.Height) <= 2).Id
+        ?? $"win-{paper.RawKind}-{paper.Width}-{paper.Height}";
 
     private static PrinterCapabilities Probe(string name)
     {
