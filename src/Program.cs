@@ -82,20 +82,24 @@ internal static class Program
     private static object Preview(string screenshot)
     {
         string directory = Path.Combine(Path.GetTempPath(), "dalvotor-ui-preview-" + Guid.NewGuid().ToString("N"));
-        var settings = new Settings { IsolatedTestMode = true };
+        var settings = new Settings { IsolatedTestMode = true, DeviceToken = "synthetic-ui-only", DeviceId = "synthetic-device" };
         using var agent = new Agent(new Storage(directory, true), settings, null, false);
         agent.ConfigureDiagnosticSnapshot(false);
         using var form = new MainForm(new Storage(directory, true), settings, agent, false, true);
-        form.ConfigurePreview(true);
+        object Capture(Func<object> capture)
+        {
+            Application.DoEvents();
+            try { return capture(); }
+            catch (InvalidOperationException error) { return new { ok = false, error = error.Message }; }
+        }
         form.Show();
-        Application.DoEvents();
-        var qr = form.CaptureDiagnosticQrExpiry();
+        form.ConfigurePreview(true);
+        var qr = Capture(form.CaptureDiagnosticQrExpiry);
         form.ConfigureDiagnosticViewport(true, 144);
         form.NavigateDiagnosticActivity();
-        Application.DoEvents();
-        var dpi = form.CaptureDiagnosticDpi();
+        var dpi = Capture(form.CaptureDiagnosticDpi);
         form.NavigateDiagnosticSettings();
-        return new { passed = true, qr, dpi, settings = form.CaptureSettingsDiagnostic(screenshot) };
+        return new { qr, dpi, settings = Capture(() => form.CaptureSettingsDiagnostic(screenshot)) };
     }
 
     private static int Report(string path, Func<Task<object>> run)
