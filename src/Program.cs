@@ -23,14 +23,13 @@ internal static class Program
         protected override Assembly? Load(AssemblyName name)
         {
             string mono = $"/usr/lib/mono/4.5/{name.Name}.dll", local = Path.Combine(app, name.Name + ".dll");
-            if (name.Name is "System.Windows.Forms" or "System.Drawing" or "Accessibility")
+            if (name.Name is "System.Windows.Forms" or "System.Drawing")
             {
                 var assembly = LoadFromAssemblyPath(mono);
                 NativeLibrary.SetDllImportResolver(assembly, (library, _, _) => library switch
                 {
                     "gdiplus" or "gdiplus.dll" or "libgdiplus" => NativeLibrary.Load("libgdiplus.so.0"),
                     "libcups" => NativeLibrary.Load("libcups.so.2"),
-                    "libX11" => NativeLibrary.Load("libX11.so.6"),
                     _ => IntPtr.Zero
                 });
                 return assembly;
