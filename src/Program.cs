@@ -53,6 +53,7 @@ internal static class Program
         if (diagnostic != null) return Report(Option("--report") ?? throw new ArgumentException("--report FILE"), () => diagnostic(args));
 
         string origin = Option("--origin"), directory = Option("--data") ?? Product.DefaultDataDirectory;
+        if (origin != null && !Api.ValidateOrigin(origin, true).IsLoopback) throw new ArgumentException("--origin takes only a loopback address.");
         try
         {
             using var lease = LocalStateLease.Agent(directory);

@@ -206,7 +206,7 @@ sealed partial class MainForm : Form
 
         internal void HideOnClosing(object? sender, FormClosingEventArgs e)
         {
-            if (form.exiting || form.preview) return;
+            if (form.exiting || form.preview || e.CloseReason != CloseReason.UserClosing) return;
             e.Cancel = true;
             form.Hide();
             if (!form.hidingTipShown)

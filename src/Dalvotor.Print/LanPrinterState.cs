@@ -18,7 +18,7 @@ internal sealed class LanPrinterState {
     Printers.Add(candidate); Ignored.Remove(LanAddress.Key(candidate.Identity));
   }
   internal void Ignore(LanCandidate candidate) {
-    Printers.RemoveAll(p=>p.Identity==candidate.Identity);
+    if(Printers.RemoveAll(p=>p.Identity==candidate.Identity)!=0) return;
     if(!Ignored.Contains(LanAddress.Key(candidate.Identity))) Ignored.Add(LanAddress.Key(candidate.Identity));
     if(Ignored.Count>256) Ignored.RemoveAt(0);
   }

@@ -16,7 +16,7 @@ static class LanTests
         state.Observe([a with { Address = "192.168.50.9", IppUri = "ipp://192.168.50.9:631/ipp/print" }]);
         assert(state.Printers.Single().Address == "192.168.50.9", "lan_saved_printer_follows_its_new_address");
         state.Ignore(state.Printers[0]); state.Add(b);
-        assert(state.Printers.Single() == b && state.Ignored.Single() == LanAddress.Key(a.Identity), "lan_ignore_removes_saved_and_add_unignores");
+        assert(state.Printers.Single() == b && state.Ignored.Count == 0, "lan_remove_saved_does_not_ignore_and_add_unignores");
         for (int i = 0; state.Printers.Count < LanPrinterState.Limit; i++) state.Add(b with { Identity = "dns:" + i });
         Reject<InvalidOperationException>(() => state.Add(a), "lan_full_list_refuses_another_printer");
         Reject<InvalidDataException>(() => new LanPrinterState { Printers = [b with { Address = "203.0.113.5" }] }.Checked(), "lan_stored_public_address_rejected");

@@ -129,7 +129,7 @@ internal sealed partial class MainForm : Form {
                     if (!choices.ContainsKey(p.Key)) choices[p.Key] = !p.IsVirtual && agent.IsShared(p.Key);
                     string note = p.IsVirtual ? UiText.Get("S154") : p.Capabilities is null ? UiText.Get("S133") : p.Online ? UiText.Get("S155") : UiText.Get("S156");
                     if (p.IsDefault) note += UiText.Get("S157"); if (p.Key == agent.SelectedDefaultKey) note += UiText.Get("S158");
-                    int i = table.Rows.Add(new object[] { choices[p.Key], p.Name, note });
+                    int i = table.Rows.Add(new object[] { choices[p.Key], p.Name, note }); table.CancelEdit(); // Mono's EditOnEnter edits the first box before its value is set; leaving it would commit it unticked
                     table.Rows[i].Tag = p;
                     table.Rows[i].Cells[0].ReadOnly = !PrinterSelection.CanChoose(p) && !choices[p.Key];
                     if (!PrinterSelection.CanChoose(p)) table.Rows[i].DefaultCellStyle.ForeColor = Muted;

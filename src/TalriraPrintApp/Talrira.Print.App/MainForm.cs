@@ -201,7 +201,7 @@ internal sealed partial class MainForm : Form
         var printerChoice = ActionButton(UiText.Get("S100"), true); printerChoice.Click += handlers.OpenPrinterDialog;
         var lanFound = TextLabel("", 10); lanFound.ForeColor = Muted; printersPage.AutoScroll = true;
         var printerTools = Vertical(); printerTools.Dock = DockStyle.Top; printerTools.Controls.AddRange([printerChoice, lanFound]);
-        printersPage.Controls.Add(new LanPrinterPanel(storage, settings, () => agent.PrinterList.ToArray(), found => lanFound.Text = UiText.Format("S340", found), preview)); printersPage.Controls.Add(printerTools);
+        printersPage.Controls.Add(new LanPrinterPanel(storage, settings, () => agent.PrinterList.ToArray(), found => lanFound.Text = LanText.Get("L015") + ". " + LanText.Format("L016", found), preview)); printersPage.Controls.Add(printerTools);
         previousPhones.Click += handlers.PreviousPhones;
         nextPhones.Click += handlers.NextPhones;
         clearPhones.Click += async (_, _) => { if (MessageBox.Show(this, UiText.Get("S126"), UiText.Get("S111"), MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes) await RunUi(async () => { foreach (var phone in agent.Phones) await agent.RevokePhone(phone.Id); }); };
