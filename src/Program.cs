@@ -135,6 +135,7 @@ internal static class Program
         Test("LocalStateTests", () => LocalStateTests.Run(Directory("state"), Assert));
         Test("LocalizationTests", () => { LocalizationTests.Run(Directory("localization"), Assert); return Task.CompletedTask; });
         Test("LanTests", () => { LanTests.Run(Assert); return Task.CompletedTask; });
+        Test("PrintTests", () => PrintTests.Run(Directory("print"), Assert));
         Test("BufferedTests", () => BufferedTests.Run(Directory("buffered"), Assert));
         Test("LegalPreviewDialog", () => { LegalPreviewDialog.RunSelfTests(Assert); return Task.CompletedTask; });
         Test("UpdateDrain", async () => { foreach (string check in await Agent.UpdateDrainSelfTest()) Assert(true, check); });

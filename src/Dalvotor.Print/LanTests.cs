@@ -22,6 +22,15 @@ static class LanTests
         Reject<InvalidDataException>(() => new LanPrinterState { Printers = [b with { Address = "203.0.113.5" }] }.Checked(), "lan_stored_public_address_rejected");
         Reject<InvalidDataException>(() => new LanPrinterState { Printers = [a with { IppUri = "http://192.168.50.7/" }] }.Checked(), "lan_stored_non_ipp_uri_rejected");
 
+        static byte[] Name(string name) => [.. name.Split('.').SelectMany(l => new[] { (byte)l.Length }.Concat(Encoding.UTF8.GetBytes(l))), 0];
+        static byte[] Answer(string name, ushort type, byte[] data) => [.. Name(name), 0, (byte)type, 0x80, 1, 0, 0, 0, 120, (byte)(data.Length >> 8), (byte)data.Length, .. data];
+        const string instance = "Hall Printer._ipp._tcp.local";
+        byte[] mdns = [0, 0, 0x84, 0, 0, 0, 0, 4, 0, 0, 0, 0, .. Answer("_ipp._tcp.local", 12, Name(instance)), .. Answer(instance, 33, [0, 0, 0, 0, 2, 119, .. Name("hall.local")]),
+            .. Answer(instance, 16, [12, .. "rp=ipp/print"u8, 11, .. "ty=Hall 500"u8]), .. Answer("hall.local", 1, [192, 168, 50, 20])];
+        var found = LanDns.Candidates(LanDns.Parse(mdns), "eth0");
+        assert(found.Length == 1 && found[0].IppUri == "ipp://192.168.50.20:631/ipp/print" && found[0].Name == "Hall 500" && found[0].Address == "192.168.50.20", "lan_dnssd_answer_gives_ipp_candidate");
+        assert(LanDns.Parse([0, 0, 0x84, 0, 0, 0, 0, 1, 0, 0, 0, 0, 0xc0, 12, 0, 1, 0x80, 1, 0, 0, 0, 120, 0, 4, 192, 168, 50, 21]).Length == 0, "lan_dns_compression_loop_gives_nothing");
+
         using var rsa = RSA.Create(3072);
         using var phone = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var kid = PrivateProtocol.Thumbprint(PrivateProtocol.PublicJwk(rsa)); var phoneJwk = PrivateProtocol.PublicJwk(phone); var phoneKid = PrivateProtocol.Thumbprint(phoneJwk);

@@ -19,10 +19,12 @@ internal static partial class BufferedTests
     {
         var job = PrivateTests.Job("synthetic-recipient", "synthetic-sender"); var pdf = "%PDF-1.4 synthetic"u8.ToArray();
         var descriptor = new PrivateRelayTicket(null, null, job.Id, job.PrivateAttemptId, DateTimeOffset.UtcNow.AddMinutes(2), job.LeaseExpiresAt, PrivateBuffered.Transport);
-        using var server = new Server(Json(409, "{\"error\":\"envelope_not_ready\"}"), new Response(200, "synthetic.jwe.envelope", "application/jose"),
+        using var server = new Server(new Response(409, "{\"error\":\"envelope_not_ready\"}", "application/json", "Retry-After: 3\r\n"), new Response(200, "synthetic.jwe.envelope", "application/jose"),
             Json(200, "{\"ok\":true}"), Json(409, "{\"error\":\"buffer_busy\"}"));
         using var api = server.Api();
+        var waited = System.Diagnostics.Stopwatch.StartNew();
         var envelope = await PrivateBuffered.Receive(api, descriptor, job, server.Token);
+        assert(waited.Elapsed >= TimeSpan.FromSeconds(3), "buffered_not_ready_waits_the_service_retry_hint");
         assert(envelope == "synthetic.jwe.envelope" && server.Requests.Count == 2 && server.Requests.All(r => r.Target == $"/v2/private/agent/jobs/{job.Id}/envelope"
             && r.Headers["Authorization"] == "Bearer synthetic-device"), "buffered_waits_until_ready_then_returns_envelope_unread");
         var spool = Path.Combine(directory, "spool.pdf"); var durable = false;
@@ -31,6 +33,50 @@ internal static partial class BufferedTests
         string? code = null;
         try { await PrivateBuffered.Receive(api, descriptor, job, server.Token); } catch (ApiException e) { code = e.BackendErrorCode; }
         assert(code == "buffer_busy" && server.Requests.Count == 4, "buffered_other_conflict_fails_without_retry");
+
+        string name = "Imprimantă · 印刷";
+        using (var metadata = new Server(Json(200, $"{{\"device_name\":\"{name}\"}}")))
+        using (var metadataApi = metadata.Api())
+        {
+            var answer = await metadataApi.Post<JsonElement>("/v1/agent/heartbeat", new Utf8MetadataFixture(), metadata.Token);
+            assert(Encoding.UTF8.GetString(metadata.Requests[0].Body) == $"{{\"device_name\":\"{name}\"}}" && metadata.Requests[0].Headers["Content-Type"].Contains("charset=utf-8")
+                && answer.GetProperty("device_name").GetString() == name, "buffered_utf8_metadata_arrives_intact_both_ways");
+        }
+        async Task<Exception?> Body(long length, DateTimeOffset expires)
+        {
+            using var synthetic = new Api(new Settings { Origin = "http://127.0.0.1:9", IsolatedTestMode = true, DeviceToken = "synthetic-device" },
+                new Handler(() => new HttpResponseMessage(HttpStatusCode.OK) { Content = new StreamContent(new SyntheticStream(length)) }));
+            using var guard = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+            try { await PrivateBuffered.Receive(synthetic, descriptor with { ExpiresAt = expires }, job, guard.Token); return null; } catch (Exception e) { return e; }
+        }
+        assert(await Body(30_000_001, descriptor.ExpiresAt) is InvalidDataException, "buffered_oversized_envelope_cut_off");
+        var stalled = System.Diagnostics.Stopwatch.StartNew();
+        assert(await Body(-1, DateTimeOffset.UtcNow.AddSeconds(1)) is OperationCanceledException && stalled.Elapsed < TimeSpan.FromSeconds(10), "buffered_stalled_envelope_cut_off_at_descriptor_expiry");
+
+        await ReconcileTests(directory, assert);
+    }
+
+    // Finished statuses of this device that the service has not acknowledged are sent again; a transient failure only defers its entry.
+    private static async Task ReconcileTests(string directory, Action<bool, string> assert)
+    {
+        using var server = new Server(Json(503, "{\"error\":\"unavailable\"}"), Json(200, "{\"ok\":true}"));
+        var storage = new Storage(Path.Combine(directory, "reconcile"), true);
+        var settings = new Settings { Origin = server.Origin, IsolatedTestMode = true, DeviceToken = "synthetic-device", DeviceId = "this-device" };
+        JournalEntry Entry(string id, string device, string status) => new() { Id = id, DeviceId = device, Status = status, AttemptToken = "token-" + id, IsPrivate = true, PrivateAttemptId = Guid.NewGuid().ToString("D") };
+        storage.SaveJournal([Entry("deferred", "this-device", "submitted"), Entry("foreign", "other-device", "failed"), Entry("finished", "this-device", "failed")]);
+        using var agent = new Agent(storage, settings);
+        await agent.ReconcileDiagnostic();
+        await agent.ReconcileDiagnostic();
+        var journal = storage.LoadJournal().ToDictionary(e => e.Id);
+        assert(server.Requests.Count == 2 && server.Requests[1].Target == "/v2/private/agent/jobs/finished/status" && JsonDocument.Parse(server.Requests[1].Body).RootElement.GetProperty("status").GetString() == "failed"
+            && journal["finished"].Acknowledged, "reconcile_sends_own_unacknowledged_status_and_marks_it");
+        assert(server.Requests.All(r => !r.Target.Contains("foreign")) && !journal["foreign"].Acknowledged, "reconcile_skips_other_device_entries");
+        assert(server.Requests[0].Target == "/v2/private/agent/jobs/deferred/status" && !journal["deferred"].Acknowledged, "reconcile_transient_failure_defers_entry_and_continues");
+    }
+
+    private sealed class Handler(Func<HttpResponseMessage> answer) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) => Task.FromResult(answer());
     }
 
     private static Response Json(int status, string body) => new(status, body, "application/json");
