@@ -59,7 +59,7 @@ internal static partial class BufferedTests
     // Finished statuses of this device that the service has not acknowledged are sent again; a transient failure only defers its entry.
     private static async Task ReconcileTests(string directory, Action<bool, string> assert)
     {
-        using var server = new Server(Json(503, "{\"error\":\"unavailable\"}"), Json(200, "{\"ok\":true}"));
+        using var server = new Server(Json(503, "{\"error\":\"unavailable\"}"), Json(200, "{\"ok\":true}"), Json(200, "{\"ok\":true}"), Json(200, "{\"ok\":true}"));
         var storage = new Storage(Path.Combine(directory, "reconcile"), true);
         var settings = new Settings { Origin = server.Origin, IsolatedTestMode = true, DeviceToken = "synthetic-device", DeviceId = "this-device" };
         JournalEntry Entry(string id, string device, string status) => new() { Id = id, DeviceId = device, Status = status, AttemptToken = "token-" + id, IsPrivate = true, PrivateAttemptId = Guid.NewGuid().ToString("D") };
