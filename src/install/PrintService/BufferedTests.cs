@@ -51,7 +51,7 @@ internal static partial class BufferedTests
         }
         assert(await Body(30_000_001, descriptor.ExpiresAt) is InvalidDataException, "buffered_oversized_envelope_cut_off");
         var stalled = System.Diagnostics.Stopwatch.StartNew();
-        assert(await Body(-1, DateTimeOffset.UtcNow.AddSeconds(1)) is OperationCanceledException && stalled.Elapsed < TimeSpan.FromSeconds(10), "buffered_stalled_envelope_cut_off_at_descriptor_expiry");
+        assert(await Body(-1, DateTimeOffset.UtcNow.AddSeconds(2)) is OperationCanceledException && stalled.Elapsed < TimeSpan.FromSeconds(10), "buffered_stalled_envelope_cut_off_at_descriptor_expiry");
 
         await ReconcileTests(directory, assert);
     }
