@@ -53,7 +53,7 @@ internal static class Program
         if (diagnostic != null) return Report(Option("--report") ?? throw new ArgumentException("--report FILE"), () => diagnostic(args));
 
         string origin = Option("--origin"), directory = Option("--data") ?? Product.DefaultDataDirectory;
-        if (origin != null && !Api.ValidateOrigin(origin, true).IsLoopback) throw new ArgumentException("--origin takes only a loopback address.");
+        if (origin != null) origin = Api.ValidateOrigin(origin, true) is { IsLoopback: true } loopback ? loopback.ToString().TrimEnd('/') : throw new ArgumentException("--origin takes only a loopback address.");
         try
         {
             using var lease = LocalStateLease.Agent(directory);
@@ -61,7 +61,7 @@ internal static class Program
             var settings = storage.LoadSettings();
             if (origin != null && !settings.IsolatedTestMode)
             {
-                settings.Origin = Api.ValidateOrigin(origin, true).ToString().TrimEnd('/');
+                settings.Origin = origin;
                 settings.IsolatedTestMode = true;
                 storage.SaveSettings(settings);
             }
@@ -83,9 +83,10 @@ internal static class Program
     {
         string directory = Path.Combine(Path.GetTempPath(), "dalvotor-ui-preview-" + Guid.NewGuid().ToString("N"));
         var settings = new Settings { IsolatedTestMode = true, DeviceToken = "synthetic-ui-only", DeviceId = "synthetic-device" };
-        using var agent = new Agent(new Storage(directory, true), settings, null, false);
+        var storage = new Storage(directory, true);
+        using var agent = new Agent(storage, settings, null, false);
         agent.ConfigureDiagnosticSnapshot(false);
-        using var form = new MainForm(new Storage(directory, true), settings, agent, false, true);
+        using var form = new MainForm(storage, settings, agent, false, true);
         object Capture(Func<object> capture)
         {
             Application.DoEvents();
