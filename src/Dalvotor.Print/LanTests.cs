@@ -29,6 +29,8 @@ static class LanTests
             .. Answer(instance, 16, [12, .. "rp=ipp/print"u8, 11, .. "ty=Hall 500"u8]), .. Answer("hall.local", 1, [192, 168, 50, 20])];
         var found = LanDns.Candidates(LanDns.Parse(mdns), "eth0");
         assert(found.Length == 1 && found[0].IppUri == "ipp://192.168.50.20:631/ipp/print" && found[0].Name == "Hall 500" && found[0].Address == "192.168.50.20", "lan_dnssd_answer_gives_ipp_candidate");
+        found = LanDns.Candidates([new LanDns.Record("hall.local", 28, [0xfe, 0x80, .. new byte[13], 1]), .. LanDns.Parse(mdns)], "eth0");
+        assert(found.Length == 1 && found[0].Address == "192.168.50.20", "lan_link_local_ipv6_listed_first_keeps_ipv4_address");
         assert(LanDns.Parse([0, 0, 0x84, 0, 0, 0, 0, 1, 0, 0, 0, 0, 0xc0, 12, 0, 1, 0x80, 1, 0, 0, 0, 120, 0, 4, 192, 168, 50, 21]).Length == 0, "lan_dns_compression_loop_gives_nothing");
 
         using var rsa = RSA.Create(3072);

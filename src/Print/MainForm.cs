@@ -108,7 +108,7 @@ internal sealed partial class MainForm : Form {
         table.ColumnHeadersDefaultCellStyle.BackColor = Color.White; table.ColumnHeadersDefaultCellStyle.ForeColor = Muted; table.ColumnHeadersDefaultCellStyle.Font = new Font(Font.FontFamily, Px(8), FontStyle.Bold); table.ColumnHeadersDefaultCellStyle.Padding = new Padding(Px(12), 0, Px(12), 0); table.DefaultCellStyle.BackColor = Color.White; table.DefaultCellStyle.SelectionBackColor = Color.White; table.DefaultCellStyle.SelectionForeColor = Ink; table.DefaultCellStyle.Font = new Font(Font.FontFamily, 9); table.DefaultCellStyle.ForeColor = Ink; table.DefaultCellStyle.Padding = new Padding(Px(12), Px(8), Px(12), Px(8));
         table.AccessibleName = UiText.Get("S430");
         table.AccessibleDescription = UiText.Get("S431");
-        var share = new DataGridViewCheckBoxColumn { HeaderText = UiText.Get("S432"), ToolTipText = UiText.Get("S430"), Width = Px(50), ReadOnly = false, SortMode = DataGridViewColumnSortMode.NotSortable };
+        var share = new DataGridViewCheckBoxColumn { HeaderText = UiText.Get("S432"), ToolTipText = UiText.Get("S430"), Width = 50, ReadOnly = false, SortMode = DataGridViewColumnSortMode.NotSortable };
         share.HeaderCell.ToolTipText = UiText.Get("S430");
         var nameColumn = new DataGridViewTextBoxColumn { HeaderText = UiText.Get("S045"), ReadOnly = true, SortMode = DataGridViewColumnSortMode.NotSortable, FillWeight = 55, AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill };
         nameColumn.HeaderCell.ToolTipText = UiText.Get("S045");
@@ -121,7 +121,7 @@ internal sealed partial class MainForm : Form {
             string snapshot = JsonSerializer.Serialize(new { devices = agent.PrinterList.Select(p => new { p, shared = agent.IsShared(p.Key) }), selected = agent.SelectedDefaultKey }, Product.Json);
             if (snapshot == gridSnapshot) { SyncButtons(); return; }
             gridSnapshot = snapshot;
-            var selected = (table.CurrentRow?.Tag as PrinterInfo)?.Key ?? agent.SelectedDefaultKey ?? agent.PrinterList.FirstOrDefault(p => p.IsDefault && !p.IsVirtual)?.Key;
+            var selected = (table.CurrentRow?.Tag as PrinterInfo)?.Key ?? preselect ?? agent.SelectedDefaultKey ?? agent.PrinterList.FirstOrDefault(p => p.IsDefault && !p.IsVirtual)?.Key;
             filling = true;
             try {
                 table.Rows.Clear();

@@ -129,6 +129,9 @@ static class PrivateTests
         Reject(() => PrivateRelay.Validate(ticket with { LeaseExpiresAt = default }, job, false, DateTimeOffset.UtcNow), "relay_requires_explicit_attempt_lease");
         assert(ticket.ExpiresAt < ticket.LeaseExpiresAt && Manifest(job, pdf)["expires_at"].Equals(ticket.LeaseExpiresAt.ToUnixTimeSeconds()),
             "private_manifest_uses_attempt_lease_not_short_relay_ticket");
+        var vectorPath = Path.Combine(directory, "private-interop-vector.json"); Export(vectorPath);
+        var pinned = JsonDocument.Parse(File.ReadAllBytes(vectorPath)).RootElement.GetProperty("pinned_sender");
+        assert(PrivateProtocol.Thumbprint(pinned.GetProperty("jwk")) == pinned.GetProperty("kid").GetString(), "private_interop_vector_pins_sender_key_under_its_kid");
         IdentityTests(directory, assert, Reject);
         RecoveryTests(directory, job, assert);
     }
@@ -243,7 +246,7 @@ static class PrivateTests
             recipient_kid = kid, sender_jwk = senderJwk, sender_kid = job.SenderKid, qr_payload = PairingCoordinator.QrPayload("https://vendor.example", session, false),
             client_nonce = new string('e', 64), session, pending, job, print_metadata = new { job.IdempotencyKey, document_name = "SYNTHETIC private.pdf",
                 document_sha256 = Convert.ToHexString(SHA256.HashData(pdf)).ToLowerInvariant(), target = new { device_id = job.DeviceId, printer_id = job.PrinterId },
-                options = new { settings = new { copies = job.Copies, paper = job.Paper, color = job.Color, duplex = job.Duplex } } }, pinned_sender = new { installation_id = job.InstallationId, phone_fingerprint = kid, kid = job.SenderKid, jwk = recipientJwk },
+                options = new { settings = new { copies = job.Copies, paper = job.Paper, color = job.Color, duplex = job.Duplex } } }, pinned_sender = new { installation_id = job.InstallationId, phone_fingerprint = kid, kid = job.SenderKid, jwk = senderJwk },
             enrollment = pending.PrivateEnrollment, document_envelope = Envelope(recipient, sender, job, pdf), pdf_base64 = Convert.ToBase64String(pdf), expires_at = job.LeaseExpiresAt.ToUnixTimeSeconds() };
         File.WriteAllText(path, JsonSerializer.Serialize(vector, Product.Json)); return new { ok = true, path, synthetic_only = true };
     }

@@ -388,13 +388,14 @@ internal static class PairingDiagnostic
                     cleanupDevice = true;
                 }
             }
+            catch { storage.Log("diagnostic_pairing_cleanup_pending"); }
             finally
             {
                 if (!string.IsNullOrEmpty(mobileToken))
                 {
                     using var mobile = new Api(new Settings { IsolatedTestMode = true, Origin = settings.Origin, DeviceToken = mobileToken });
-                    await mobile.Post<JsonElement>("/v1/auth/logout", new { }, cleanup.Token, authenticated: true);
-                    cleanupMobile = true;
+                    try { await mobile.Post<JsonElement>("/v1/auth/logout", new { }, cleanup.Token, authenticated: true); cleanupMobile = true; }
+                    catch { storage.Log("diagnostic_pairing_cleanup_pending"); }
                 }
             }
             settings.DeviceToken = settings.DeviceId = null;
