@@ -81,9 +81,9 @@ internal static class LanDns
             var texts = records.Where(r => r.Type == 16 && r.Name.Equals(srv.Name, StringComparison.OrdinalIgnoreCase))
                               .SelectMany(r => Text(r.Value)).GroupBy(p => p.Key, StringComparer.OrdinalIgnoreCase)
                               .ToDictionary(g => g.Key, g => g.Last().Value, StringComparer.OrdinalIgnoreCase);
-            var addr = records.FirstOrDefault(r => r.Name.Equals(srv.Target, StringComparison.OrdinalIgnoreCase) && ((r.Type == 1 && r.Value.Length == 4) || (r.Type == 28 && r.Value.Length == 16)) && LanAddress.Private(new System.Net.IPAddress(r.Value)) && !new System.Net.IPAddress(r.Value).IsIPv6LinkLocal);
+            var addr = records.FirstOrDefault(r => r.Name.Equals(srv.Target, StringComparison.OrdinalIgnoreCase) && ((r.Type == 1 && r.Value.Length == 4) || (r.Type == 28 && r.Value.Length == 16)) && new System.Net.IPAddress(r.Value) is var a && LanAddress.Private(a) && !a.IsIPv6LinkLocal);
             if (addr is null) continue;
-            var ip = new System.Net.IPAddress(addr.Value); if (ip.IsIPv6LinkLocal) continue;
+            var ip = new System.Net.IPAddress(addr.Value);
             var model = LanAddress.Clean(texts.GetValueOrDefault("ty", srv.Name[..srv.Name.IndexOf("._", StringComparison.Ordinal)]));
             if (string.IsNullOrWhiteSpace(model)) model = LanAddress.Clean(srv.Name[..srv.Name.IndexOf("._", StringComparison.Ordinal)]);
             string identity = LanAddress.Uuid(texts.GetValueOrDefault("UUID")) ?? "dns:" + LanAddress.Key(scope + "|" + srv.Name.ToLowerInvariant());
