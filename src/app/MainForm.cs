@@ -1,363 +1,252 @@
-using System.Diagnostics;
-using System.Drawing;
-using System.Runtime.InteropServices;
-using System.Windows.Forms;
+using System.Drawing.Drawing2D;
+using System.Globalization;
+using System.Linq;
+using System.Net.NetworkInformation;
+using System.Text.Json;
+using QRCoder;
 
 namespace Dalvotor.Print;
 
 internal sealed partial class MainForm : Form
 {
-    private const int WmDpiChanged = 0x02E0;
+    private readonly Storage storage;
+    private readonly Settings settings;
+    private readonly Agent agent;
+    private readonly bool preview;
+    private readonly NotifyIcon tray;
+    private readonly Api pairingApi;
+    private readonly PairingFlow pairingFlow;
+    private PairingStart? previewSession;
+    private readonly UiUpdateGate updates;
 
-    private void ReadStartupDraft()
-    {
-        try
-        {
-            bool enabled = startupPreferences.Enabled;
-            bool loading = settingsLoading;
-            settingsLoading = true;
-            try { preferenceStartup.Checked = settingsSavedStartup = enabled; }
-            finally { settingsLoading = loading; }
-            settingsStartupReadable = true;
-            retryPreferences.Visible = false;
-            preferenceNotice.Visible = false;
-        }
-        catch (Exception error)
-        {
-            try { storage.Log("settings_startup_read_failed", null, error); } catch { }
-            settingsStartupReadable = false;
-            preferenceNotice.Text = UiText.Get("S178");
-            preferenceNotice.ForeColor = Color.FromArgb(166, 55, 59);
-            preferenceNotice.Visible = retryPreferences.Visible = true;
-        }
-        if (settingsStartupReadable && !settingsLoading) { PreferencesChanged(); return; }
-        RefreshSettingsState();
-    }
+    internal static string BetaTransferNotice => UiText.Get("S079");
+    internal long RenderPasses { get; private set; }
+    private readonly Label state = TextLabel("", 10, true), pairingTitle = TextLabel(UiText.Get("S080"), 13, true), pairingDetail = TextLabel(UiText.Get("S081"), 9), manualCode = TextLabel("", 10, true), phoneRequest = TextLabel("", 11, true), printerName = TextLabel(UiText.Get("S082"), 16, true), printerDetail = TextLabel("", 10), activity = TextLabel(UiText.Get("S083"), 11), footer = TextLabel("", 9);
+    private readonly QrView qr = new();
+    private readonly Button pair = ActionButton(UiText.Get("S066")), copyManualCode = ActionButton(UiText.Get("O001"), true), pause = ActionButton(UiText.Get("S084"));
+    private readonly Label manualValidity = TextLabel(UiText.Get("O002"), 9);
+    private readonly Card pairingCard;
+    private readonly Label sidebarStatus = TextLabel("", 10, true), sidebarPhone = TextLabel("", 9), pageHeading = TextLabel(UiText.Get("S086"), 20, true);
+    private readonly LinkLabel manual = new() { Text = UiText.Get("S085"), AutoSize = true, LinkColor = Muted, Margin = new Padding(0, 5, 0, 10) };
+    private readonly Panel home = new() { Dock = DockStyle.Fill };
+    private readonly Panel activityPage = new() { Dock = DockStyle.Fill, Visible = false };
+    private readonly Panel phonesPage = new() { Dock = DockStyle.Fill, Visible = false };
+    private readonly Panel printersPage = new() { Dock = DockStyle.Fill, Visible = false };
+    private readonly Panel settingsPage;
+    private TextBox preferenceName = null!;
+    private CheckBox preferenceStartup = null!;
+    private readonly Label preferenceNameHint = TextLabel("", 9), preferenceNotice = TextLabel("", 10), receivingState = TextLabel("", 12, true), receivingHint = TextLabel("", 10), savedPrinterNotice = TextLabel("", 10);
+    private readonly Button savePreferences = ActionButton(UiText.Get("S087"), true), discardPreferences = ActionButton(UiText.Get("S088")), retryPreferences = ActionButton(UiText.Get("S089")), receiveToggle = ActionButton(UiText.Get("S090")), disconnectAll = ActionButton(UiText.Get("S091"));
+    private Button settingsPhones = null!;
+    private Card disconnectCard = null!;
+    private bool settingsDraftLoaded;
+    private bool settingsSaving;
+    private bool settingsLoading;
+    private bool settingsStartupReadable;
+    private string settingsSavedName = "";
+    private bool settingsSavedStartup;
+    private PrinterPickerUi? embeddedPicker;
+    private readonly IStartupPreferences startupPreferences;
+    private readonly Button homeNavigation = NavigationButton(UiText.Get("S095")), activityNavigation = NavigationButton(UiText.Get("S283")), phonesNavigation = NavigationButton(UiText.Get("S284")), printersNavigation = NavigationButton(UiText.Get("S293")), settingsNavigation = NavigationButton(UiText.Get("S096"));
+    private readonly DataGridView historyGrid = Grid(), phonesGrid = Grid();
+    private readonly Label phonesSummary = TextLabel("", 10);
+    private readonly Button previousPhones = ActionButton(UiText.Get("S092")), nextPhones = ActionButton(UiText.Get("S093")), revokePhone = ActionButton(UiText.Get("S094"));
+    private readonly DashboardCharts charts = new();
+    private readonly ToolTip tips = new();
+    private readonly System.Windows.Forms.Timer qrExpiry = new();
+    private DateTimeOffset? qrDeadline;
+    private readonly Panel homeScroll;
+    private string? historySnapshot, phonesSnapshot;
+    private bool phonesBusy;
+    private string currentPage = "home";
+    private bool previewPending, manualExpanded, exiting, hidingTipShown, initialized, startupMinimized, wasForeground;
+    private string? displayedQr;
+    private float diagnosticExpectedFontPoints = 11;
 
-    private void PreferencesChanged()
-    {
-        if (settingsLoading) return;
-        bool dirty = preferenceName.Text.Trim() != settingsSavedName || preferenceStartup.Checked != settingsSavedStartup;
-        if (settingsStartupReadable)
-        {
-            preferenceNotice.Visible = dirty;
-            preferenceNotice.Text = UiText.Get("S179");
-            preferenceNotice.ForeColor = Color.FromArgb(146, 94, 25);
-        }
-        RefreshSettingsState();
-    }
+    private static int L(int value) => value;
+    private int Px(int value) => (int)Math.Round(value * DeviceDpi / 96d);
 
-    private bool SavePreferences()
+    public MainForm(Storage storage, Settings settings, Agent agent, bool minimized, bool diagnosticPreview = false)
     {
-        if (settingsSaving || !settingsStartupReadable) return false;
-        settingsSaving = true;
-        preferenceNotice.Text = UiText.Get("S159");
-        preferenceNotice.ForeColor = Muted;
-        preferenceNotice.Visible = true;
-        RefreshSettingsState();
-        try
-        {
-            bool canEditName = CanEditComputerName;
-            string name = preferenceName.Text.Trim();
-            if (name.Length < 1 || name.Length > 100) throw new ArgumentException(UiText.Get("S180"));
-            if (name != settings.DeviceName)
-            {
-                if (!canEditName) throw new InvalidOperationException(UiText.Get("S181"));
-                if (!preview && !pairingFlow.ResetForSettings())
-                    throw new InvalidOperationException(UiText.Get("S182"));
-            }
-            SettingsPreferences.Save(settings, storage, name, preferenceStartup.Checked, canEditName, startupPreferences);
-            settingsSavedName = settings.DeviceName;
-            settingsSavedStartup = settings.StartWithWindows;
-            settingsLoading = true;
-            try { preferenceName.Text = settingsSavedName; }
-            finally { settingsLoading = false; }
-            preferenceNotice.Text = UiText.Get("S183");
-            preferenceNotice.ForeColor = Teal;
-            preferenceNotice.Visible = true;
-            return true;
-        }
-        catch (Exception error)
-        {
-            try { storage.Log("settings_preferences_save_failed", null, error); } catch { }
-            preferenceNotice.Text = (error is ArgumentException or InvalidOperationException
-                ? error.Message : UiText.Get("S184")) + UiText.Get("S185");
-            preferenceNotice.ForeColor = Color.FromArgb(166, 55, 59);
-            preferenceNotice.Visible = true;
-            return false;
-        }
-        finally
-        {
-            settingsSaving = false;
-            RefreshSettingsState();
-            RequestRender();
-        }
-    }
+        updates = new UiUpdateGate();
+        var handlers = new WindowHandlers { form = this, settings = settings, storage = storage, agent = agent };
+        this.storage = storage;
+        this.settings = settings;
+        this.agent = agent;
+        preview = diagnosticPreview;
+        if (!preview) startupPreferences = new WindowsStartupPreferences();
+        else startupPreferences = new MemoryStartupPreferences(settings.StartWithWindows);
+        startupMinimized = minimized;
+        qrExpiry.Tick += handlers.ExpireQr;
+        pairingApi = new Api(settings);
+        var coordinator = new PairingCoordinator(pairingApi, settings, storage);
+        pairingFlow = new PairingFlow(coordinator, handlers.HasDeviceToken, handlers.LogPairingRetry, null, true);
+        Text = "Remote print - QR inteligente • 1.0.1";
+        SuspendLayout();
+        AutoScaleDimensions = new SizeF(96f, 96f);
+        AutoScaleMode = AutoScaleMode.Dpi; Font = UiFont(11); BackColor = Canvas; ForeColor = Ink; DoubleBuffered = true;
+        Icon = Icon.ExtractAssociatedIcon(Environment.ProcessPath!) ?? SystemIcons.Application;
+        Size = new Size(1100, 840); MinimumSize = new Size(840, 600); StartPosition = FormStartPosition.CenterScreen;
 
-    private void RefreshSettingsState()
-    {
-        if (preferenceName is null || IsDisposed) return;
-        bool canEditName = CanEditComputerName;
-        preferenceName.ReadOnly = !canEditName;
-        preferenceName.Enabled = !settingsSaving;
-        preferenceName.BackColor = canEditName ? Color.White : Canvas;
-        preferenceNameHint.Text = canEditName ? UiText.Get("S186") :
-            string.IsNullOrEmpty(settings.DeviceToken) ? UiText.Get("S187") : UiText.Get("S188");
-        preferenceStartup.Enabled = settingsStartupReadable && !settingsSaving;
-        bool dirty = preferenceName.Text.Trim() != settingsSavedName || preferenceStartup.Checked != settingsSavedStartup;
-        savePreferences.Enabled = settingsDraftLoaded && settingsStartupReadable && dirty && !settingsSaving;
-        savePreferences.BackColor = savePreferences.Enabled ? Teal : Color.FromArgb(232, 239, 243);
-        savePreferences.ForeColor = savePreferences.Enabled ? Color.White : Muted;
-        discardPreferences.Enabled = settingsDraftLoaded && dirty && !settingsSaving;
-        receivingState.Text = agent.Paused ? UiText.Get("S189") : UiText.Get("S190");
-        receivingState.ForeColor = agent.Paused ? Color.FromArgb(146, 94, 25) : Teal;
-        receivingHint.Text = agent.Paused ? UiText.Get("S191") : UiText.Get("S192");
-        receiveToggle.Text = agent.Paused ? UiText.Get("S316") : UiText.Get("S193");
-        bool paired = !string.IsNullOrEmpty(settings.DeviceToken);
-        settingsPhones.Text = paired
-            ? UiText.Get("S317") + (agent.PhoneCount is int count
-                ? UiText.Format("S341", new object[] { count }) : UiText.Get("S171"))
-            : UiText.Get("S196");
-        settingsPhones.AccessibleName = paired ? UiText.Get("S292") : UiText.Get("S080");
-        settingsPhones.AccessibleDescription = paired ? UiText.Get("S171") : UiText.Get("S197");
-        disconnectCard.Visible = paired;
-    }
-
-    internal void ConfigurePreview(bool awaitingConfirmation)
-    {
-        if (!preview) throw new InvalidOperationException("Preview only.");
-        PairingStart session = previewSession = PrivateTests.Session(null) with
+        var sidebar = new Panel { Dock = DockStyle.Left, Width = L(196), BackColor = Color.White, Padding = new Padding(L(18)) };
+        var brand = new Panel { Dock = DockStyle.Top, Height = L(88) };
+        using var brandIcon = new Icon(Icon, L(36), L(36));
+        brand.Controls.Add(new PictureBox { Image = brandIcon.ToBitmap(), SizeMode = PictureBoxSizeMode.Zoom, Bounds = new Rectangle(0, L(5), L(36), L(36)) });
+        var productName = TextLabel("Remote print", 13, true); productName.Location = new Point(L(44), L(3)); brand.Controls.Add(productName);
+        var productDetail = TextLabel("QR INTELIGENTE", 8); productDetail.ForeColor = Muted; productDetail.Location = new Point(L(44), L(29)); brand.Controls.Add(productDetail);
+        var navigation = Vertical(); navigation.Dock = DockStyle.Top;
+        phonesNavigation.AccessibleName = UiText.Get("S097");
+        phonesNavigation.Paint += (_, e) =>
         {
-            ManualSupported = true, ManualReady = true, ManualCode = "ABCDEFGH7284",
-            ExpiresAt = DateTimeOffset.UtcNow.AddMinutes(5)
+            if (e.Graphics is null) return;
+            if (!pairingApi.TryGetCachedDevices(out var cached, out var _) || cached is null) return;
+            int online = cached.OnlineDevices.Count();
+            if (online == 0) return;
+            using var badge = new SolidBrush(Teal);
+            e.Graphics.FillEllipse(badge, phonesNavigation.Width - L(28), L(10), L(18), L(18));
+            using var font = UiFont(7, true);
+            e.Graphics.DrawString(online.ToString(CultureInfo.CurrentCulture), font, Brushes.White, phonesNavigation.Width - L(25), L(12));
         };
-        SetQr(PairingCoordinator.RenderQr(PairingCoordinator.QrPayload(settings.Origin, session, false), 8));
-        manualCode.Text = ManualPairingCode(session);
-        previewPending = awaitingConfirmation;
-        if (awaitingConfirmation)
+        navigation.Controls.AddRange([homeNavigation, activityNavigation, printersNavigation, settingsNavigation]);
+
+        var status = Vertical(); status.Dock = DockStyle.Bottom; status.Padding = new Padding(0, L(16), 0, 0);
+        sidebarStatus.ForeColor = Teal; sidebarPhone.ForeColor = Muted; sidebarPhone.MaximumSize = new Size(L(155), 0);
+        var hidingNote = TextLabel(UiText.Get("S098"), 8); hidingNote.ForeColor = Muted;
+        status.Controls.AddRange([sidebarStatus, sidebarPhone, hidingNote]);
+        sidebar.Controls.Add(navigation); sidebar.Controls.Add(brand); sidebar.Controls.Add(status);
+
+        var content = new Panel { Dock = DockStyle.Fill, Padding = new Padding(L(24), L(20), L(24), L(16)) };
+        var pageHeader = new Panel { Dock = DockStyle.Top, Height = L(54) };
+        pageHeader.Controls.Add(pageHeading);
+        var versionLabel = TextLabel("v1.0.1", 9, true); versionLabel.ForeColor = Muted; versionLabel.Dock = DockStyle.Right; pageHeader.Controls.Add(versionLabel);
+        settingsPage = CreateSettingsPage();
+        homeScroll = new Panel { Dock = DockStyle.Fill, AutoScroll = true };
+        body = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 1, Margin = Padding.Empty };
+        body.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); homeScroll.Controls.Add(body);
+        home.Controls.Add(homeScroll);
+        content.Controls.Add(home); content.Controls.Add(activityPage); content.Controls.Add(phonesPage); content.Controls.Add(printersPage); content.Controls.Add(settingsPage); content.Controls.Add(pageHeader); content.Controls.Add(CreateTransferNotice());
+        Controls.Add(content); Controls.Add(sidebar);
+
+        state.ForeColor = Teal; state.Margin = new Padding(0, 0, 0, L(10));
+        body.Controls.Add(state);
+
+        heroRow = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, Margin = new Padding(0, 0, 0, L(12)) };
+        heroRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        heroRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, L(308)));
+        printerCard = new Card { Dock = DockStyle.Fill, AutoSize = true, Padding = new Padding(L(20)), Margin = new Padding(0, 0, L(12), 0) };
+        var printerBody = Vertical(); printerBody.Dock = DockStyle.Top;
+        var printerState = TextLabel(UiText.Get("S285"), 9, true); printerState.ForeColor = Muted;
+        var printerMark = new PrinterIllustration { Size = new Size(L(64), L(64)), Margin = new Padding(0, 0, 0, L(2)) };
+        var printerChange = ActionButton(UiText.Get("S100"), true);
+        savedPrinterNotice.ForeColor = Teal; savedPrinterNotice.Visible = false;
+        printerBody.Controls.AddRange([printerState, printerMark, printerName, printerDetail, printerChange, savedPrinterNotice]);
+        printerCard.Controls.Add(printerBody); cards = new ic { printerBody = printerBody, body = body, heroRow = heroRow, printerCard = printerCard, handlers = handlers }; printerBody.Resize += cards.FitPrinterLabels;
+
+        pairingCard = new Card { Dock = DockStyle.Fill, AutoSize = true, MinimumSize = new Size(0, L(340)), Padding = new Padding(L(18)), Margin = Padding.Empty };
+        var details = Vertical(); details.Dock = DockStyle.Top;
+        qr.Size = new Size(L(272), L(272)); qr.Margin = new Padding(0, 0, 0, L(6)); qr.AccessibleName = UiText.Get("S286");
+        pairingDetail.ForeColor = Muted; manualCode.ForeColor = Ink; manualCode.Font = UiFont(18, true); manualValidity.ForeColor = Muted;
+        var accessHint = TextLabel(UiText.Get("S101"), 8); accessHint.ForeColor = Muted;
+        manualCode.AccessibleName = UiText.Get("S085"); copyManualCode.AccessibleName = UiText.Get("O001");
+        details.Controls.AddRange([pairingTitle, pairingDetail, phoneRequest, manual, manualCode, copyManualCode, qr, manualValidity, accessHint, pair]);
+        pairingCard.Controls.Add(details);
+        heroRow.Controls.Add(printerCard, 0, 0); heroRow.Controls.Add(pairingCard, 1, 0); body.Controls.Add(heroRow);
+        cards.details = details; cards.accessHint = accessHint; details.Resize += cards.FitPairingLabels;
+        body.Resize += OnBodyResize;
+        DpiChanged += OnDpiChanged;
+        charts.Dock = DockStyle.Bottom; charts.Height = L(234); charts.Margin = new Padding(0, 0, 0, L(12));
+        var clear = ActionButton(UiText.Get("S287")); var clearNote = TextLabel(UiText.Get("S102"), 9); clearNote.ForeColor = Muted;
+        body.Controls.Add(InfoCard(UiText.Get("S288"), activity, clearNote, clear, document: true));
+        var controls = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Margin = new Padding(0, L(2), 0, L(6)) };
+        controls.Controls.Add(pause); controls.Visible = false; body.Controls.Add(controls);
+        footer.ForeColor = Muted; footer.MaximumSize = new Size(L(680), 0); body.Controls.Add(footer);
+        EventHandler fitPages = (_, _) =>
         {
-            phoneRequest.Text = "Pixel 8";
-            pairingDetail.Text = UiText.Get("S318");
-        }
-        Render();
-    }
-
-    internal void NavigateDiagnosticActivity()
-    {
-        if (!preview) throw new InvalidOperationException("Preview only.");
-        Navigate("activity");
-    }
-
-    internal void NavigateDiagnosticSettings()
-    {
-        if (!preview || !settings.IsolatedTestMode || startupPreferences is not MemoryStartupPreferences)
-            throw new InvalidOperationException("Isolated Settings preview only.");
-        Navigate("settings");
-    }
-
-    internal object CaptureSettingsDiagnostic(string screenshot)
-    {
-        if (!preview || !settings.IsolatedTestMode || startupPreferences is not MemoryStartupPreferences)
-            throw new InvalidOperationException("Isolated Settings preview only.");
-        List<string> checks = new();
-        void Assert(bool valid, string name)
-        {
-            if (!valid) throw new InvalidOperationException("Settings diagnostic: " + name);
-            checks.Add(name);
-        }
-
-        Navigate("settings");
-        Application.DoEvents();
-        Assert(settingsPage.Visible && settingsPage.Parent == home.Parent &&
-            settingsNavigation.BackColor == Color.FromArgb(226, 245, 248),
-            "settings_integrated_in_parent_with_selected_sidebar");
-        Assert(!settingsPage.HorizontalScroll.Visible, "settings_has_no_horizontal_scroll");
-        Assert(preferenceName.ReadOnly == !string.IsNullOrEmpty(settings.DeviceToken),
-            "settings_paired_name_readonly_with_explanation");
-        Assert(!savePreferences.Enabled, "settings_clean_preferences_have_no_save_action");
-        using (Form confirmation = CreateDisconnectConfirmation())
-        {
-            Button? accept = confirmation.AcceptButton as Button;
-            Assert(accept is not null && accept.DialogResult == DialogResult.Cancel &&
-                accept.Text == UiText.Get("S127") && confirmation.CancelButton == confirmation.AcceptButton,
-                "settings_disconnect_confirmation_defaults_to_cancel");
-        }
-
-        string originalName = settings.DeviceName;
-        bool originalStartup = settings.StartWithWindows;
-        string? originalToken = settings.DeviceToken;
-        bool originalPaused = agent.Paused;
-        storage.SaveSettings(settings);
-        preferenceStartup.Checked = !settingsSavedStartup;
-        bool draftStartup = preferenceStartup.Checked;
-        Assert(savePreferences.Enabled && preferenceNotice.Text == UiText.Get("S179"),
-            "settings_dirty_preference_has_local_save_and_status");
-        Navigate("phones");
-        Navigate("settings");
-        Assert(preferenceStartup.Checked == draftStartup && settings.StartWithWindows == originalStartup,
-            "settings_phone_navigation_preserves_draft_without_autosave");
-        using (new FileStream(Path.Combine(storage.DirectoryPath, "settings.dpapi"),
-            FileMode.Open, FileAccess.Read, FileShare.None))
-        {
-            Assert(!SavePreferences(), "settings_storage_failure_reports_no_success");
-            Assert(currentPage == "settings" && preferenceStartup.Checked == draftStartup &&
-                settings.StartWithWindows == originalStartup && startupPreferences.Enabled == originalStartup &&
-                preferenceNotice.Text.EndsWith(UiText.Get("S185"), StringComparison.Ordinal),
-                "settings_error_keeps_draft_and_rolls_back_live_preferences");
-        }
-        Assert(SavePreferences() && currentPage == "settings" &&
-            storage.LoadSettings().StartWithWindows == draftStartup && preferenceNotice.Text == UiText.Get("S183"),
-            "settings_success_persists_and_stays_on_settings_page");
-
-        settings.DeviceToken = null;
-        RefreshSettingsState();
-        preferenceName.Text = UiText.Get("S200");
-        settings.DeviceToken = originalToken ?? "synthetic-paired-during-edit";
-        RefreshSettingsState();
-        Assert(preferenceName.ReadOnly && preferenceName.Text == UiText.Get("S200") &&
-            !SavePreferences() && settings.DeviceName == originalName,
-            "settings_pairing_during_edit_locks_name_and_refuses_stale_draft");
-        settings.DeviceToken = originalToken;
-        LoadPreferencesDraft();
-        preferenceStartup.Checked = originalStartup;
-        Assert(SavePreferences(), "settings_fixture_restores_original_preferences");
-
-        preferenceStartup.Checked = !originalStartup;
-        receiveToggle.PerformClick();
-        Assert(agent.Paused != originalPaused && preferenceStartup.Checked != originalStartup &&
-            settings.StartWithWindows == originalStartup, "settings_pause_is_immediate_and_does_not_save_draft");
-        receiveToggle.PerformClick();
-        Assert(agent.Paused == originalPaused, "settings_resume_restores_receiving_state");
-        LoadPreferencesDraft();
-
-        settingsPage.AutoScrollPosition = Point.Empty;
-        Application.DoEvents();
-        settingsPage.ScrollControlIntoView(savePreferences);
-        Application.DoEvents();
-        Rectangle viewport = settingsPage.RectangleToScreen(settingsPage.ClientRectangle);
-        Rectangle save = savePreferences.RectangleToScreen(savePreferences.ClientRectangle);
-        Assert(viewport.Contains(save) && save.Height >= Px(36),
-            "settings_save_accessible_without_overlap_at_current_dpi_and_window_size");
-
-        settingsPage.AutoScrollPosition = Point.Empty;
-        Application.DoEvents();
-        using (Bitmap top = new(Width, Height))
-        {
-            DrawToBitmap(top, new Rectangle(Point.Empty, Size));
-            top.Save(screenshot + ".settings-top.png");
-        }
-        settingsPage.ScrollControlIntoView(disconnectCard.Visible ? disconnectAll : settingsPhones);
-        Application.DoEvents();
-        using (Bitmap bottom = new(Width, Height))
-        {
-            DrawToBitmap(bottom, new Rectangle(Point.Empty, Size));
-            bottom.Save(screenshot + ".settings-bottom.png");
-        }
-        settingsPage.AutoScrollPosition = Point.Empty;
-        return new
-        {
-            ok = true, version = "1.0.1", checks, deviceDpi = DeviceDpi, width = Width, height = Height,
-            persistence = "memory_only", registryWritten = false, networkUsed = false, realPhoneUsed = false
+            footer.MaximumSize = new Size(Math.Max(300, body.ClientSize.Width - L(24)), 0);
+            foreach (Control c in activityPage.Controls)
+                if (c is not DataGridView) c.MaximumSize = new Size(Math.Max(300, activityPage.ClientSize.Width - L(24)), 0);
+            foreach (Control c in phonesPage.Controls)
+                if (c is not DataGridView) c.MaximumSize = new Size(Math.Max(300, phonesPage.ClientSize.Width - L(24)), 0);
+            foreach (Control c in printersPage.Controls)
+                if (c is not DataGridView and not TableLayoutPanel) c.MaximumSize = new Size(Math.Max(300, printersPage.ClientSize.Width - L(24)), 0);
+            foreach (Control c in settingsPage.Controls)
+                if (c is not DataGridView and not TableLayoutPanel) c.MaximumSize = new Size(Math.Max(300, settingsPage.ClientSize.Width - L(24)), 0);
         };
-    }
+        body.Resize += fitPages; activityPage.Resize += fitPages; phonesPage.Resize += fitPages; printersPage.Resize += fitPages; settingsPage.Resize += fitPages;
+        for (int i = 0; i < body.Controls.Count; i++) body.SetCellPosition(body.Controls[i], new TableLayoutPanelCellPosition(0, i));
 
-    internal object CaptureDiagnosticDpi()
-    {
-        if (!preview) throw new InvalidOperationException("Preview only.");
-        using Graphics graphics = CreateGraphics();
-        int expectedWidth = Px(160);
-        int expectedHeight = Px(48);
-        int textHeight = TextRenderer.MeasureText(graphics, homeNavigation.Text, homeNavigation.Font).Height;
-        double textRatio = (double)textHeight / homeNavigation.Height;
-        bool mismatch = homeNavigation.Width != expectedWidth || homeNavigation.Height != expectedHeight ||
-            Font.Unit != GraphicsUnit.Point || Math.Abs(Font.SizeInPoints - diagnosticExpectedFontPoints) > 0.01 ||
-            textRatio < 0.32 || textRatio > 0.56;
-        if (mismatch)
-            throw new InvalidOperationException(
-                $"DPI geometry or point font mismatch: device={DeviceDpi}, graphics={graphics.DpiX}, navigation={homeNavigation.Width}x{homeNavigation.Height}, expected={expectedWidth}x{expectedHeight}, font={Font.SizeInPoints}/{Font.Unit}, autoscale={AutoScaleDimensions.Width}.");
+        historyGrid.ReadOnly = true;
+        AddLeadingIcon(historyGrid, RowIcon.Document);
+        historyGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = UiText.Get("S103"), Width = L(160) });
+        historyGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = UiText.Get("S104"), AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill });
+        historyGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = UiText.Get("S105"), Width = L(210) });
+        historyGrid.Columns[0].DisplayIndex = 1;
+        historyGrid.CellPainting += PaintStatusPill;
+        historyGrid.CellDoubleClick += handlers.HistoryCellDoubleClick; historyGrid.KeyDown += handlers.HistoryKeyDown;
+        var bearings = TextLabel(UiText.Get("S109"), 10); bearings.ForeColor = Muted; bearings.AutoSize = false; bearings.Height = L(65); bearings.Dock = DockStyle.Top;
+        activityPage.Controls.Add(historyGrid); activityPage.Controls.Add(charts); activityPage.Controls.Add(bearings);
 
-        DataGridView? grid = currentPage == "phones" ? phonesGrid : currentPage == "activity" ? historyGrid : null;
-        if (grid is not null &&
-            (grid.Columns[0].Width != Px(34) || grid.Columns[0].DisplayIndex != (currentPage == "activity" ? 1 : 0)))
-            throw new InvalidOperationException("Row icon DPI or document adjacency mismatch.");
+        phonesGrid.ReadOnly = true;
+        AddLeadingIcon(phonesGrid, RowIcon.Phone);
+        phonesGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = UiText.Get("S110"), AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill });
+        phonesGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = UiText.Get("S289"), Width = L(170) });
+        var phoneTooling = Vertical(); phoneTooling.Dock = DockStyle.Top;
+        phonesSummary.MaximumSize = new Size(L(630), 0); phonesSummary.ForeColor = Muted;
+        var phoneActions = new FlowLayoutPanel { AutoSize = true };
+        var addPhone = ActionButton(UiText.Get("S080"), true); var clearPhones = ActionButton(UiText.Get("S111")); var resetAccess = ActionButton(UiText.Get("S112")); resetAccess.Click += async (_, _) => await Disconnect();
+        phoneActions.Controls.AddRange([addPhone, clearPhones, resetAccess]); phoneTooling.Controls.AddRange([phonesSummary, phoneActions]);
+        var phonePaging = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
+        phonePaging.Controls.AddRange([previousPhones, nextPhones, revokePhone]);
+        phonesPage.Controls.Add(phonesGrid); phonesPage.Controls.Add(phonePaging); phonesPage.Controls.Add(phoneTooling);
+        var printerChoice = ActionButton(UiText.Get("S100"), true); printerChoice.Click += handlers.OpenPrinterDialog;
+        var lanFound = TextLabel("", 10); lanFound.ForeColor = Muted; printersPage.AutoScroll = true;
+        var printerTools = Vertical(); printerTools.Dock = DockStyle.Top; printerTools.Controls.AddRange([printerChoice, lanFound]);
+        printersPage.Controls.Add(new LanPrinterPanel(storage, settings, () => agent.PrinterList.ToArray(), found => lanFound.Text = LanText.Get("L015") + ". " + LanText.Format("L016", found), preview)); printersPage.Controls.Add(printerTools);
+        previousPhones.Click += handlers.PreviousPhones;
+        nextPhones.Click += handlers.NextPhones;
+        clearPhones.Click += async (_, _) => { if (MessageBox.Show(this, UiText.Get("S126"), UiText.Get("S111"), MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes) await RunUi(async () => { foreach (var phone in agent.Phones) await agent.RevokePhone(phone.Id); }); };
+        addPhone.Click += handlers.ConnectAnotherPhone;
+        revokePhone.Click += handlers.RenamePhone;
 
-        Rectangle qrBounds = homeScroll.RectangleToClient(qr.RectangleToScreen(qr.ClientRectangle));
-        bool qrInViewport = qrBounds.Left >= 0 && qrBounds.Top >= 0 &&
-            qrBounds.Right <= homeScroll.ClientSize.Width && qrBounds.Bottom <= homeScroll.ClientSize.Height;
-        if (currentPage == "home" &&
-            (homeScroll.HorizontalScroll.Visible || qr.Width != Px(272) || !pairingCard.Visible || !qrInViewport))
-            throw new InvalidOperationException(
-                $"Dashboard QR layout mismatch: qr={qrBounds}, viewport={homeScroll.ClientSize}, scroll={homeScroll.AutoScrollPosition}, width={qr.Width}/{Px(272)}, horizontal={homeScroll.HorizontalScroll.Visible}.");
+        homeNavigation.Click += (_, _) => Navigate("home"); activityNavigation.Click += (_, _) => Navigate("activity"); phonesNavigation.Click += (_, _) => Navigate("phones"); printersNavigation.Click += (_, _) => Navigate("printers"); settingsNavigation.Click += (_, _) => Navigate("settings"); Navigate("home");
 
-        return new
+        var menu = new ContextMenuStrip();
+        menu.Items.Add(UiText.Get("S291") + "Remote print - QR inteligente", null, handlers.OpenPrinterDialog);
+        menu.Items.Add(UiText.Get("S114"), null, handlers.OpenWindow);
+        menu.Items.Add(UiText.Get("S067"), null, handlers.Exit);
+        tray = new NotifyIcon
         {
-            deviceDpi = DeviceDpi,
-            graphicsDpi = graphics.DpiX,
-            autoScaleMode = AutoScaleMode.ToString(),
-            autoScaleWidth = AutoScaleDimensions.Width,
-            fontPoints = Font.SizeInPoints,
-            fontUnit = Font.Unit.ToString(),
-            width = Width,
-            height = Height,
-            navigationWidth = homeNavigation.Width,
-            navigationHeight = homeNavigation.Height,
-            navigationTextHeight = textHeight,
-            navigationTextRatio = textRatio,
-            qrWidth = qr.Width,
-            sidebarHostWidth = homeNavigation.Parent?.Parent?.Width,
-            iconColumnWidth = grid?.Columns[0].Width,
-            iconColumnDisplayIndex = grid?.Columns[0].DisplayIndex,
-            taggedRows = grid?.Rows.Cast<DataGridViewRow>().Count(row => row.Tag != null),
-            untaggedRows = grid?.Rows.Cast<DataGridViewRow>().Count(row => row.Tag == null),
-            horizontalScroll = homeScroll.HorizontalScroll.Visible,
-            pairingCardVisible = pairingCard.Visible,
-            qrInViewport = currentPage == "home" ? qrInViewport : (bool?)null,
-            chartModelChanges = charts.ModelChanges
+            Icon = Icon,
+            Text = "Remote print - QR inteligente",
+            Visible = !preview,
+            ContextMenuStrip = menu
         };
-    }
-
-    internal void ConfigureDiagnosticViewport(bool small, int? simulatedDpi)
-    {
-        if (!preview) throw new InvalidOperationException("Synthetic preview only.");
-        if (simulatedDpi is int dpi)
+        tray.DoubleClick += handlers.TrayOpenWindow;
+        pair.Click += handlers.RetryPair;
+        manual.LinkClicked += handlers.ToggleManual;
+        copyManualCode.Click += handlers.CopyManualCode;
+        pause.Click += handlers.PauseClick;
+        printerChange.Click += handlers.OpenPrinterDialog;
+        clear.Click += (_, _) => storage.ClearCache(); activity.Click += handlers.ActivityClick;
+        agent.Changed += AgentChanged;
+        pairingFlow.Changed += PairingChanged; pairingFlow.Completed += PairingCompleted;
+        VisibleChanged += handlers.VisibilityChanged;
+        Resize += handlers.VisibilityChanged;
+        Load += handlers.FitToMonitor;
+        DpiChanged += handlers.DpiChanged;
+        Shown += (_, _) =>
         {
-            if (dpi != 144) throw new ArgumentOutOfRangeException(nameof(simulatedDpi));
-            Dictionary<Control, Font> fonts = AllControls(this).ToDictionary(control => control, control => control.Font);
-            float scale = (float)dpi / DeviceDpi;
-            diagnosticExpectedFontPoints = Font.SizeInPoints * dpi / DeviceDpi;
-            IntPtr suggested = Marshal.AllocHGlobal(16);
-            try
-            {
-                Marshal.Copy(new[] { Left, Top, Left + 1650, Top + 1260 }, 0, suggested, 4);
-                Message message = Message.Create(Handle, WmDpiChanged, new IntPtr(dpi | dpi << 16), suggested);
-                WndProc(ref message);
-                SuspendLayout();
-                foreach (var (control, font) in fonts)
-                    control.Font = new Font(font.FontFamily, font.SizeInPoints * scale, font.Style, GraphicsUnit.Point);
-                charts.DiagnosticDpi = dpi;
-                foreach (Card card in fonts.Keys.OfType<Card>()) card.DiagnosticDpi = dpi;
-                foreach (PickerGrid picker in fonts.Keys.OfType<PickerGrid>()) picker.SetDiagnosticDpi(dpi);
-                ResumeLayout(true);
-            }
-            finally { Marshal.FreeHGlobal(suggested); }
-        }
-        if (small) Size = new Size(Px(840), Px(600));
-        PerformLayout();
+            if (preview) { Navigate(Environment.GetEnvironmentVariable("REMOTE_PRINT_UI_PAGE") switch { "settings" => "settings", "activity" => "activity", "phones" => "phones", _ => "home" }); return; }
+            if (Environment.GetEnvironmentVariable("MY_PRINT_UI_IDLE_SECONDS") is { Length: > 0 } idleText && double.TryParse(idleText, NumberStyles.Float, CultureInfo.InvariantCulture, out double seconds)) { System.Windows.Forms.Timer quit = new() { Interval = Math.Max(1, (int)(seconds * 1000)) }; quit.Tick += (_, _) => { quit.Stop(); Application.Exit(); }; quit.Start(); }
+        };
+        FormClosing += handlers.HideOnClosing;
+        FormClosed += handlers.ReleaseOnClosed;
+        ResumeLayout(false); PerformAutoScale();
     }
-
-    internal object CaptureDiagnosticQrExpiry()
+    private void FitToMonitor()
     {
-        if (!preview || qr.Image is null) throw new InvalidOperationException("Synthetic QR preview required.");
-        qrExpiry.Interval = 25;
-        qrExpiry.Start();
-        Stopwatch waited = Stopwatch.StartNew();
-        while (qrExpiry.Enabled && waited.Elapsed < TimeSpan.FromSeconds(2))
-        {
-            Application.DoEvents();
-            Thread.Sleep(1);
-        }
-        if (qrExpiry.Enabled || qr.Image is not null)
-            throw new InvalidOperationException("Expired QR remained displayed.");
-        return new { ok = true, qrCleared = true, remainingImages = 0 };
+        Rectangle work = Screen.FromControl(this).WorkingArea;
+        MinimumSize = new Size(Math.Min(Px(840), Math.Max(320, work.Width - 40)), Math.Min(Px(600), Math.Max(240, work.Height - 50)));
+        if (WindowState == FormWindowState.Normal && (Width > work.Width || Height > work.Height)) Size = new Size(Math.Min(Width, work.Width), Math.Min(Height, work.Height));
     }
 }
