@@ -123,24 +123,24 @@ internal static class Program
             else { failed++; Console.WriteLine("FAILED " + name); }
         }
         string root = Path.Combine(Path.GetTempPath(), "dalvotor-self-test-" + Guid.NewGuid().ToString("N"));
-        string Directory(string name) => System.IO.Directory.CreateDirectory(Path.Combine(root, name)).FullName;
+        string TestDirectory(string name) => Directory.CreateDirectory(Path.Combine(root, name)).FullName;
         void Test(string name, Func<Task> test)
         {
             SynchronizationContext.SetSynchronizationContext(null); // no WinForms context: the tests block on their own tasks
             try { test().GetAwaiter().GetResult(); }
             catch (Exception error) { Assert(false, $"{name}: {error.GetType().Name}: {error.Message}"); }
         }
-        Test("UxTests", () => UxTests.Run(Directory("ux"), Assert));
-        Test("PrivateTests", () => { PrivateTests.Run(Directory("private"), Assert); return Task.CompletedTask; });
-        Test("SettingsTests", () => { SettingsTests.Run(Directory("settings"), Assert); return Task.CompletedTask; });
-        Test("LocalStateTests", () => LocalStateTests.Run(Directory("state"), Assert));
-        Test("LocalizationTests", () => { LocalizationTests.Run(Directory("localization"), Assert); return Task.CompletedTask; });
+        Test("UxTests", () => UxTests.Run(TestDirectory("ux"), Assert));
+        Test("PrivateTests", () => { PrivateTests.Run(TestDirectory("private"), Assert); return Task.CompletedTask; });
+        Test("SettingsTests", () => { SettingsTests.Run(TestDirectory("settings"), Assert); return Task.CompletedTask; });
+        Test("LocalStateTests", () => LocalStateTests.Run(TestDirectory("state"), Assert));
+        Test("LocalizationTests", () => { LocalizationTests.Run(TestDirectory("localization"), Assert); return Task.CompletedTask; });
         Test("LanTests", () => { LanTests.Run(Assert); return Task.CompletedTask; });
-        Test("PrintTests", () => PrintTests.Run(Directory("print"), Assert));
-        Test("BufferedTests", () => BufferedTests.Run(Directory("buffered"), Assert));
+        Test("PrintTests", () => PrintTests.Run(TestDirectory("print"), Assert));
+        Test("BufferedTests", () => BufferedTests.Run(TestDirectory("buffered"), Assert));
         Test("LegalPreviewDialog", () => { LegalPreviewDialog.RunSelfTests(Assert); return Task.CompletedTask; });
         Test("UpdateDrain", async () => { foreach (string check in await Agent.UpdateDrainSelfTest()) Assert(true, check); });
-        try { System.IO.Directory.Delete(root, true); } catch (IOException) { }
+        try { Directory.Delete(root, true); } catch (IOException) { }
         Console.WriteLine($"{passed} passed, {failed} failed");
         return failed == 0 ? 0 : 1;
     }

@@ -13,7 +13,7 @@ internal sealed partial class Agent : IDisposable
     private readonly SemaphoreSlim printerSync = new(1, 1);
     private readonly SemaphoreSlim inventorySync = new(1, 1);
     private readonly SemaphoreSlim phoneSync = new(1, 1);
-    private readonly CoalescedRefresh completedProbes;
+    private readonly CoalescedRefresh printerRefresh;
     private bool disposed;
     private bool syntheticInventory;
     private readonly List<JournalEntry> journal;
@@ -42,7 +42,7 @@ internal sealed partial class Agent : IDisposable
     public string? PhonesIssue { get; private set; }
     private LanSharedProfile[] lanHintCache = Array.Empty<LanSharedProfile>();
     private DateTimeOffset lanHintCacheAt = DateTimeOffset.MinValue;
-    private readonly Dictionary<string, (long Generation, string Target, string Key)> completedLanHints = new();
+    private readonly Dictionary<string, (long ExpiresAt, string InstallationId, string CacheKey)> completedLanHints = new();
     private readonly Dictionary<string, DateTimeOffset> rejectedLanHints = new();
     private Task? lanHintWork;
     private long nextLanHintsAt;
@@ -67,10 +67,10 @@ internal sealed partial class Agent : IDisposable
         }
         SaveJournal();
         storage.ClearCache();
-        completedProbes = new CoalescedRefresh(
+        printerRefresh = new CoalescedRefresh(
             RefreshPrinters,
             error => storage.Log("inventory_failed", error: error));
-        Printers.SnapshotChanged += completedProbes.Request;
+        Printers.SnapshotChanged += printerRefresh.Request;
     }
 
     public JournalEntry[] History
@@ -796,8 +796,8 @@ internal sealed partial class Agent : IDisposable
     public void Dispose()
     {
         lock (gate) disposed = true;
-        Printers.SnapshotChanged -= completedProbes.Request;
-        completedProbes.Dispose();
+        Printers.SnapshotChanged -= printerRefresh.Request;
+        printerRefresh.Dispose();
         cancellation?.Dispose();
     }
 

@@ -28,7 +28,7 @@ internal sealed partial class Agent
             lanHintCursor = page.Cursor;
             nextLanHintsAt = Environment.TickCount64 + Math.Clamp(page.PollAfterSeconds, 5, 300) * 1000L;
             long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            foreach (var old in completedLanHints.Where(c => c.Value.Generation < now).Select(c => c.Key).ToArray()) completedLanHints.Remove(old);
+            foreach (var old in completedLanHints.Where(c => c.Value.ExpiresAt < now).Select(c => c.Key).ToArray()) completedLanHints.Remove(old);
             foreach (var old in rejectedLanHints.Where(r => r.Value < DateTimeOffset.UtcNow).Select(r => r.Key).ToArray()) rejectedLanHints.Remove(old);
             if (page.Requests is not { Length: > 0 }) return;
             PrinterInfo[] shared;
@@ -43,7 +43,7 @@ internal sealed partial class Agent
             var deviceId = settings.DeviceId!;
             foreach (var item in page.Requests.Take(16))
             {
-                if (rejectedLanHints.ContainsKey(item.RequestId) || completedLanHints.TryGetValue(item.RequestId, out var done) && done.Key == lanHintCacheKey) continue;
+                if (rejectedLanHints.ContainsKey(item.RequestId) || completedLanHints.TryGetValue(item.RequestId, out var done) && done.CacheKey == lanHintCacheKey) continue;
                 string answer;
                 try { answer = AnswerLanHint(item, deviceId, identity.Key, identity.Kid, kid => identity.Sender(deviceId, item.InstallationId, kid), lanHintCache, now); }
                 catch (Exception error) when (error is not OperationCanceledException)

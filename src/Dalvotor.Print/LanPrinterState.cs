@@ -7,7 +7,7 @@ internal sealed class LanPrinterState {
   public List<string> Seen { get; set; }=new();
   internal LanCandidate[] Observe(IEnumerable<LanCandidate> found) {
     var fresh=found.ToArray();
-    for(int i=0;i<Printers.Count;i++) if(fresh.FirstOrDefault(c=>c.Identity==Printers[i].Identity) is { } now) Printers[i]=now;
+    for(int i=0;i<Printers.Count;i++) if(fresh.FirstOrDefault(c=>c.Identity==Printers[i].Identity) is { } current) Printers[i]=current;
     var added=fresh.Where(c=>!Seen.Contains(LanAddress.Key(c.Identity))&&!Ignored.Contains(LanAddress.Key(c.Identity))&&!Printers.Any(p=>p.Identity==c.Identity)).ToArray();
     Seen.AddRange(added.Select(c=>LanAddress.Key(c.Identity))); if(Seen.Count>256) Seen.RemoveRange(0,Seen.Count-256);
     return added;

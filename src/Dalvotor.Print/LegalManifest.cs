@@ -55,8 +55,8 @@ internal sealed record LegalDocumentsManifest(LegalDocument? Terms, LegalDocumen
 
     internal static void RunSelfTests(Action<bool, string> assert)
     {
-        var terms = Parse(ManifestJson());
-        assert(terms.Ready && terms.Terms!.Version == "test-1" && terms.Privacy!.Url.Host == "vendor.example", "legal_manifest_published_pair");
+        var published = Parse(ManifestJson());
+        assert(published.Ready && published.Terms!.Version == "test-1" && published.Privacy!.Url.Host == "vendor.example", "legal_manifest_published_pair");
         var unpublished = Parse(ManifestJson(ready: false));
         assert(!unpublished.Ready && unpublished.Terms is null && unpublished.Privacy is null, "legal_manifest_unpublished_hides_links");
         ExpectInvalid(ManifestJson(schema: 2), "legal_manifest_schema_rejected");

@@ -60,19 +60,19 @@ internal static class ManualTicketTests
     {
         byte[] salt = Convert.FromHexString("000102030405060708090A0B0C0D0E0F"),
                iv = Convert.FromHexString("101112131415161718191A1B");
-        using var sealed_ticket = JsonDocument.Parse(ManualPairingTicket.Seal("ABCDEFGH7284", """
+        using var sealedTicket = JsonDocument.Parse(ManualPairingTicket.Seal("ABCDEFGH7284", """
 qri-print://pair?v=2&server=https%3A%2F%2Fqri.ro&id=aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa&secret=cccccccccccccccccccccccccccccccccccccccccccccccccccccccccccccccc&rk=AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA&ek=AQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQE&exp=1893456000
 """, salt, iv));
-        check(sealed_ticket.RootElement.GetProperty("ciphertext").GetString() ==
+        check(sealedTicket.RootElement.GetProperty("ciphertext").GetString() ==
             "34dz2AfbzQwdJko91LF-1UboDUKAl-ZRirj1YOhGYT-k9MOfzq0nYPObmbly4mg9sYZ9TXY8DBGMjCaTgO2ZzonaSMHZZ-ZoXH120-BFkqnnfzx5_Yjfx5CKan7-TkaDrRZDaL_PUmiW2qBPV2AoMVNS-V3G70FQCBafvNJPGnHRQIp_pXp9TXzSBElShRngkwKYx1ggb5IbctNO_SkcFmyhYsuJOuFgyMTrVdvL61FqvoByfT8FJ3ynuEsLDENu23BLeh0arIfdBdJ8mTCZjeziu_qiHkX5hJLAftIyhbToBPDcDZGRBoxvPAcJ4cv1sgKFvYc1QCaSAPnANisTGNox2I7EsdJ_xUqEik61LTmzmaf9ZY6Axu8", "manual_ticket_matches_independent_openssl_vector");
         check(ManualPairingTicket.Lookup("ABCDEFGH7284") ==
             "3f26410f39fa9966a91bc40eaf383c194caa3c11225c000372f2280126667079",
             "manual_lookup_matches_cross_platform_vector");
         check(ManualPairingTicket.Display("abcd-efgh 7284") == "ABCD EFGH 7284",
             "manual_code_groups_and_normalizes_without_changing_secret");
-        bool old = false;
+        bool legacyRejected = false;
         try { ManualPairingTicket.Normalize("ABCD7284"); }
-        catch (InvalidDataException) { old = true; }
-        check(old, "manual_legacy_eight_character_code_cannot_bypass_private_enrollment");
+        catch (InvalidDataException) { legacyRejected = true; }
+        check(legacyRejected, "manual_legacy_eight_character_code_cannot_bypass_private_enrollment");
     }
 }

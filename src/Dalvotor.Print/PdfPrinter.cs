@@ -39,8 +39,8 @@ internal static class PdfPrinter
                 cancellationToken.ThrowIfCancellationRequested();
                 using PdfPage page = document.GetPage(i);
                 if (page.Size.Width <= 0 || page.Size.Height <= 0 || !double.IsFinite(page.Size.Width) || !double.IsFinite(page.Size.Height)) throw new InvalidDataException(UiText.Get("S350"));
-                const double pointsInchToPixel = 150d / 72d;
-                double scale = Math.Min(pointsInchToPixel, 5000d / Math.Max(page.Size.Width, page.Size.Height));
+                const double pixelsPerPoint = 150d / 72d;
+                double scale = Math.Min(pixelsPerPoint, 5000d / Math.Max(page.Size.Width, page.Size.Height));
                 uint width = (uint)Math.Clamp(Math.Ceiling(page.Size.Width * scale), 1, 5000);
                 uint height = (uint)Math.Clamp(Math.Ceiling(page.Size.Height * scale), 1, 5000);
                 using var rendered = new InMemoryRandomAccessStream();

@@ -23,10 +23,10 @@ internal static class PrivatePhoneDiagnostic
         var token = diagnosticDeadline.Token;
         var settings = new Settings { IsolatedTestMode = true, Origin = origin };
         using var api = new Api(settings);
-        using var senderNear = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var sender = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         using var recipient = RSA.Create();
-        string senderNearKid = PrivateProtocol.Thumbprint(PrivateProtocol.PublicJwk(senderNear));
-        int bufferedClaims = 0; string transport = "relay";
+        string senderKid = PrivateProtocol.Thumbprint(PrivateProtocol.PublicJwk(sender));
+        int claims = 0; string transport = "relay";
         try
         {
         string qr = (await WaitJson(Path.Combine(directory, "pairing.json"), token)).GetProperty("qr_payload").GetString()!;
@@ -38,14 +38,14 @@ internal static class PrivatePhoneDiagnostic
         var recipientJwk = key.GetProperty("private_recipient_jwk"); if (PrivateProtocol.Thumbprint(recipientJwk) != start.RecipientKid || key.GetProperty("recipient_kid").GetString() != start.RecipientKid) throw PrivateProtocol.Invalid();
         recipient.ImportParameters(new RSAParameters { Modulus = PrivateProtocol.Un64(recipientJwk.GetProperty("n").GetString()!, 384), Exponent = PrivateProtocol.Un64(recipientJwk.GetProperty("e").GetString()!, 3) });
         string phoneSecret = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
-        string proof = PrivateTests.Proof(recipient, senderNear, start, phoneSecret);
+        string proof = PrivateTests.Proof(recipient, sender, start, phoneSecret);
         await api.Post<JsonElement>("/v1/pairing/request", new { pairing_id = start.PairingId, qr_secret = start.QrSecret, client_secret = phoneSecret, device_name = "Synthetic headless private phone", request_proof = proof }, token);
         while (true) { await Task.Delay(300, token); var poll = await api.Post<JsonElement>("/v1/pairing/mobile-poll", new { pairing_id = start.PairingId, device_secret = phoneSecret }, token); string status = poll.GetProperty("status").GetString()!; if (status is "pending" or "awaiting_confirmation") continue;
-            if (poll.GetProperty("status").GetString() != "approved" || poll.GetProperty("private_sender_kid").GetString() != senderNearKid || poll.GetProperty("recipient_kid").GetString() != start.RecipientKid || PrivateProtocol.Thumbprint(poll.GetProperty("private_recipient_jwk")) != start.RecipientKid) throw PrivateProtocol.Invalid();
+            if (poll.GetProperty("status").GetString() != "approved" || poll.GetProperty("private_sender_kid").GetString() != senderKid || poll.GetProperty("recipient_kid").GetString() != start.RecipientKid || PrivateProtocol.Thumbprint(poll.GetProperty("private_recipient_jwk")) != start.RecipientKid) throw PrivateProtocol.Invalid();
             settings.DeviceToken = poll.GetProperty("token").GetString() ?? throw PrivateProtocol.Invalid(); break; }
         var ready = await WaitJson(Path.Combine(directory, "ready.json"), token);
         string device = ready.GetProperty("device_id").GetString()!; string printer = ready.GetProperty("printers")[0].GetProperty("id").GetString()!;
-        var request = new { idempotency_key = Guid.NewGuid().ToString("D"), device_id = device, printer_id = printer, private_sender_kid = senderNearKid, private_recipient_kid = start.RecipientKid, copies = 1, page_mode = "mono", sides = "simplex", media = "a4" };
+        var request = new { idempotency_key = Guid.NewGuid().ToString("D"), device_id = device, printer_id = printer, private_sender_kid = senderKid, private_recipient_kid = start.RecipientKid, copies = 1, page_mode = "mono", sides = "simplex", media = "a4" };
         string jobId = (await api.Post<PrivateJobResponse>("/v2/private/jobs", request, token, true)).Job.Id; string? attempt = null;
         while (true) {
             var job = (await api.GetJson<PrivateJobResponse>("/v2/private/jobs/" + jobId, token)).Job;
@@ -56,7 +56,7 @@ internal static class PrivatePhoneDiagnostic
                 job_status = job.Status,
                 pages = job.VerifiedPages,
                 resubmits = job.ResubmitCount,
-                bridge_claims = bufferedClaims,
+                bridge_claims = claims,
                 transport = transport,
                 near_codec_proven = true,
                 job_id = job.Id };
@@ -66,13 +66,13 @@ internal static class PrivatePhoneDiagnostic
                 {
                     var ticket = await api.Post<PrivateRelayTicket>("/v2/private/jobs/" + job.Id + "/relay", new { }, token, true);
                     job = job with { LeaseExpiresAt = ticket.LeaseExpiresAt };
-                    string outerWire = PrivateTests.Envelope(recipient, senderNear, job, bytes, null);
+                    string envelope = PrivateTests.Envelope(recipient, sender, job, bytes, null);
                     if (ticket.Transport == "buffered_https_v1") {
                         PrivateBuffered.Validate(ticket, job, DateTimeOffset.UtcNow);
-                        await api.UploadPrivateTestEnvelope(job, outerWire, token);
+                        await api.UploadPrivateTestEnvelope(job, envelope, token);
                         transport = "buffered_https_v1";
-                    } else { await PrivateRelay.SendSynthetic(ticket, job, outerWire, token); transport = "relay"; }
-                    attempt = job.PrivateAttemptId; bufferedClaims++;
+                    } else { await PrivateRelay.SendSynthetic(ticket, job, envelope, token); transport = "relay"; }
+                    attempt = job.PrivateAttemptId; claims++;
                 }
                 catch (ApiException e) when (e.StatusCode == System.Net.HttpStatusCode.Conflict) { }
             await Task.Delay(500, token); }

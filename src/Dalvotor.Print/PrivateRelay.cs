@@ -36,16 +36,16 @@ static class PrivateRelay
         using var invoker=new System.Net.Http.HttpMessageInvoker(handler);
         using var deadline=CancellationTokenSource.CreateLinkedTokenSource(token);deadline.CancelAfter(TimeSpan.FromSeconds(35));
         await socket.ConnectAsync(uri,invoker,deadline.Token);
-        var one=new byte[65_536];
-        var first=await socket.ReceiveAsync(one.AsMemory(),deadline.Token);
-        if(!(await ReadControl(socket,one,first,deadline.Token)).AsSpan().SequenceEqual("{\"type\":\"ready\"}"u8))throw PrivateProtocol.Invalid();
+        var buffer=new byte[65_536];
+        var first=await socket.ReceiveAsync(buffer.AsMemory(),deadline.Token);
+        if(!(await ReadControl(socket,buffer,first,deadline.Token)).AsSpan().SequenceEqual("{\"type\":\"ready\"}"u8))throw PrivateProtocol.Invalid();
         deadline.CancelAfter(TimeSpan.FromSeconds(125));
         using var encrypted=new MemoryStream();var messageBytes=0;for(;;)
         {
-            var result=await socket.ReceiveAsync(one.AsMemory(),deadline.Token);
-            if(result.MessageType==WebSocketMessageType.Text){if(messageBytes!=0||!(await ReadControl(socket,one,result,deadline.Token)).AsSpan().SequenceEqual("{\"type\":\"end\"}"u8)||encrypted.Length==0)throw PrivateProtocol.Invalid();await FinishReceive(socket,one,token);return Encoding.ASCII.GetString(encrypted.GetBuffer(),0,checked((int)encrypted.Length));}
+            var result=await socket.ReceiveAsync(buffer.AsMemory(),deadline.Token);
+            if(result.MessageType==WebSocketMessageType.Text){if(messageBytes!=0||!(await ReadControl(socket,buffer,result,deadline.Token)).AsSpan().SequenceEqual("{\"type\":\"end\"}"u8)||encrypted.Length==0)throw PrivateProtocol.Invalid();await FinishReceive(socket,buffer,token);return Encoding.ASCII.GetString(encrypted.GetBuffer(),0,checked((int)encrypted.Length));}
             if(result.MessageType!=WebSocketMessageType.Binary||result.Count==0)throw new IOException(UiText.Get("S275"));messageBytes+=result.Count;if(messageBytes>65_536||encrypted.Length+result.Count>30_000_000)throw PrivateProtocol.Invalid();
-            for(var i=0;i<result.Count;i++)if(one[i]>127)throw PrivateProtocol.Invalid();encrypted.Write(one,0,result.Count);if(result.EndOfMessage)messageBytes=0;
+            for(var i=0;i<result.Count;i++)if(buffer[i]>127)throw PrivateProtocol.Invalid();encrypted.Write(buffer,0,result.Count);if(result.EndOfMessage)messageBytes=0;
         }
     }
     private static async Task FinishReceive(ClientWebSocket socket,byte[] buffer,CancellationToken token){using var close=CancellationTokenSource.CreateLinkedTokenSource(token);close.CancelAfter(TimeSpan.FromSeconds(2));try{var finalResult=await socket.ReceiveAsync(buffer.AsMemory(),close.Token);if(finalResult.MessageType==WebSocketMessageType.Close)await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure,"complete",close.Token);}catch(Exception e) when(e is WebSocketException or OperationCanceledException or IOException){}token.ThrowIfCancellationRequested();}

@@ -85,8 +85,7 @@ static class PrivateTests
         assert(qr.Contains("v=2&") && qr.Contains("&rk=" + kid) && qr.Contains("&ek=" + session.EnrollmentSecret) && !qr.Contains(session.PollToken), "private_qrv2_pins_key_and_separate_secret_not_poll_credential");
         Reject(() => PairingCoordinator.QrPayload("https://vendor.example", session with { EnrollmentSecret = null }, false), "legacy_qr_cannot_silently_downgrade");
         var job = Job(kid, senderKid);
-        ReadOnlySpan<byte> worstPdf = "%PDF-1.4\nSYNTHETIC CRYPTO FIXTURE ONLY\n%%EOF"u8;
-        var pdf = worstPdf.ToArray();
+        var pdf = "%PDF-1.4\nSYNTHETIC CRYPTO FIXTURE ONLY\n%%EOF"u8.ToArray();
         const string pinnedWelcomeSha = "4ac8355532f2de445f3389e4e6a5506d0977ea023f8eb391dfdca2a87fd9af5d";
         assert(WelcomeTestPage.Matches(pinnedWelcomeSha, 1, 1) && !WelcomeTestPage.Matches(pinnedWelcomeSha, 2, 1) &&
             !WelcomeTestPage.Matches(pinnedWelcomeSha, 1, 2) && !WelcomeTestPage.Matches(new string('0', 64), 1, 1),
@@ -145,20 +144,20 @@ static class PrivateTests
         {
             privateKid = identity.Kid; var marker = storage.LoadSettings().PrivacyRecipientKid;
             assert(marker == privateKid && !Encoding.UTF8.GetString(File.ReadAllBytes(Path.Combine(storage.DirectoryPath, "private-identity.dpapi"))).Contains("PRIVATE"), "private_identity_and_key_marker_persist_dpapi");
-            using var sender2 = ECDsa.Create(ECCurve.NamedCurves.nistP256); var session2 = Session(privateKid); var pending2 = Pending(identity.Key, sender2, session2);
-            identity.Stage(session2, pending2); var senderKid = PrivateProtocol.Thumbprint(PrivateProtocol.PublicJwk(sender2));
-            assert(identity.PendingKid(session2.PairingId, pending2.RequestId) == senderKid, "private_sender_pin_durable_before_approval");
-            var approved = new PairingStatus("approved", new string('2', 32), "synthetic-token", pending2.RequestId, null, null, null, false, null, null, null, new string('4', 32), senderKid, identity.PublicJwk, privateKid);
-            identity.Complete(session2.PairingId, pending2.RequestId, approved); identity.Complete(session2.PairingId, pending2.RequestId, approved);
+            using var sender = ECDsa.Create(ECCurve.NamedCurves.nistP256); var session = Session(privateKid); var pending = Pending(identity.Key, sender, session);
+            identity.Stage(session, pending); var senderKid = PrivateProtocol.Thumbprint(PrivateProtocol.PublicJwk(sender));
+            assert(identity.PendingKid(session.PairingId, pending.RequestId) == senderKid, "private_sender_pin_durable_before_approval");
+            var approved = new PairingStatus("approved", new string('2', 32), "synthetic-token", pending.RequestId, null, null, null, false, null, null, null, new string('4', 32), senderKid, identity.PublicJwk, privateKid);
+            identity.Complete(session.PairingId, pending.RequestId, approved); identity.Complete(session.PairingId, pending.RequestId, approved);
             assert(PrivateProtocol.Thumbprint(identity.Sender(approved.DeviceId, approved.InstallationId, senderKid)) == senderKid, "private_approved_mapping_idempotent_and_installation_scoped");
             // Pair many phones now; cleanup must not touch approved mappings and must retain the pin of the active pairing session.
             var store = storage.ReadPrivate<PrivateIdentityState>();
-            for (var i = 0; i < 70; i++) store.Pending.Add(new PendingPrivatePin(Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N"), senderKid, PrivateProtocol.PublicJwk(sender2), session2.ExpiresAt));
-            storage.WritePrivate(store); identity.KeepPendingSession(session2.PairingId);
+            for (var i = 0; i < 70; i++) store.Pending.Add(new PendingPrivatePin(Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N"), senderKid, PrivateProtocol.PublicJwk(sender), session.ExpiresAt));
+            storage.WritePrivate(store); identity.KeepPendingSession(session.PairingId);
             var cleaned = storage.ReadPrivate<PrivateIdentityState>();
-            assert(cleaned.Pending.Count == 1 && cleaned.Pending[0].PairingId == session2.PairingId && cleaned.Phones.Count == 1, "private_pending_cleanup_preserves_active_recovery_and_unlimited_phone_pins");
+            assert(cleaned.Pending.Count == 1 && cleaned.Pending[0].PairingId == session.PairingId && cleaned.Phones.Count == 1, "private_pending_cleanup_preserves_active_recovery_and_unlimited_phone_pins");
             reject(() => identity.Sender(new string('9', 32), approved.InstallationId, senderKid), "sender_pin_never_crosses_device");
-            reject(() => identity.Complete(session2.PairingId, pending2.RequestId, approved with { PrivateSenderKid = privateKid }), "approved_key_mismatch_rejected");
+            reject(() => identity.Complete(session.PairingId, pending.RequestId, approved with { PrivateSenderKid = privateKid }), "approved_key_mismatch_rejected");
             identity.Revoke(approved.DeviceId, approved.InstallationId);
             reject(() => identity.Sender(approved.DeviceId, approved.InstallationId, senderKid), "revoked_phone_pin_not_usable");
         }
@@ -226,10 +225,10 @@ static class PrivateTests
         }
         foreach (var pages in new[] { 0, 201 })
         {
-            var requests = 0; var replayRejected = false;
+            var requests = 0; var rejected = false;
             try { await Agent.AuthorizeAndSubmit(new JournalEntry { Status = "prepared" }, pages, () => { }, () => { requests++; return Task.FromResult(new PrivateAuthorization(true, true, "spooling")); }, () => Task.CompletedTask, CancellationToken.None); }
-            catch (InvalidDataException) { replayRejected = true; }
-            assert(replayRejected && requests == 0, "private_local_page_bound_precedes_quota_request_" + pages);
+            catch (InvalidDataException) { rejected = true; }
+            assert(rejected && requests == 0, "private_local_page_bound_precedes_quota_request_" + pages);
         }
     }
     internal static object Export(string path)

@@ -80,10 +80,10 @@ internal sealed class Storage {
  private void Write<T>(string name,T value) {
   lock(gate){
    // Acquire the cross-process lease before first observation and until the write completes.
-   bool settings=name=="settings.dpapi";
-   using var leaseHandle=settings?LocalStateLease.SettingsWrite(DirectoryPath):null;
+   bool isSettingsFile=name=="settings.dpapi";
+   using var leaseHandle=isSettingsFile?LocalStateLease.SettingsWrite(DirectoryPath):null;
    var path=Path.Combine(DirectoryPath,name);
-   if(settings){
+   if(isSettingsFile){
     // Settings are the shared identity/revocation root: never overwrite unseen state.
     string? currentFingerprint=File.Exists(path)?Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path))):null;
     if(!settingsObserved&&currentFingerprint!=null||settingsObserved&&currentFingerprint!=settingsFingerprint)
@@ -97,7 +97,7 @@ internal sealed class Storage {
     stream.Write(protectedBytes);stream.Flush(flushToDisk:true);
    }
    File.Move(temp,path,overwrite:true);
-   if(settings){settingsFingerprint=Convert.ToHexString(SHA256.HashData(protectedBytes));settingsObserved=true;}
+   if(isSettingsFile){settingsFingerprint=Convert.ToHexString(SHA256.HashData(protectedBytes));settingsObserved=true;}
   }
  }
  public void Log (string eventName,string? jobId=null,Exception?error=null) {

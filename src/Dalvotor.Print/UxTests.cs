@@ -104,11 +104,11 @@ internal static class UxTests {
             "qr_confirmation_serialized_against_poll");
         await serial.Stop(); await serial.Confirm("request-1",true);
         assert(serialized.Confirms==1, "qr_shutdown_cancels_consent_without_ui_exception");
-        var gates=new UiUpdateGate(); var queued=0;
-        Parallel.For(0,100,_=>{ if(gates.Queue()) Interlocked.Increment(ref queued); });
+        var gate=new UiUpdateGate(); var queued=0;
+        Parallel.For(0,100,_=>{ if(gate.Queue()) Interlocked.Increment(ref queued); });
         assert(queued==1, "ui_change_burst_coalesces_to_one_dispatch");
-        gates.Drain(); assert(gates.Queue(), "ui_dispatch_accepts_next_real_change");
-        assert(gates.Changed("same") && !gates.Changed("same") && gates.Changed("new"),
+        gate.Drain(); assert(gate.Queue(), "ui_dispatch_accepts_next_real_change");
+        assert(gate.Changed("same") && !gate.Changed("same") && gate.Changed("new"),
             "ui_identical_snapshot_skips_layout");
         assert(!UiUpdateGate.ShouldRender(false,false) && !UiUpdateGate.ShouldRender(true,true)
             && UiUpdateGate.ShouldRender(true,false), "hidden_or_minimized_form_skips_visual_work");
@@ -482,9 +482,9 @@ internal static class UxTests {
         assert(success.SequenceEqual(new[]{"stop","revoke","forget"}), "confirmed_disconnect_forgets_only_after_revoke_without_restart");
         var stopping=new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         bool revoked=false;
-        var dup=Agent.DisconnectSequence(()=>stopping.Task,()=>{ revoked=true; return Task.CompletedTask; },()=>{},_=>false,()=>{});
+        var disconnecting=Agent.DisconnectSequence(()=>stopping.Task,()=>{ revoked=true; return Task.CompletedTask; },()=>{},_=>false,()=>{});
         assert(!revoked, "disconnect_waits_for_worker_stop_before_revocation");
-        stopping.SetResult(); await dup;
+        stopping.SetResult(); await disconnecting;
     }
     private sealed class FakeSession:IPairingSession {
         private Func<DateTimeOffset> clock;

@@ -6,17 +6,17 @@ namespace Dalvotor.Print;
 
 sealed partial class MainForm : Form
 {
-    sealed partial class hq
+    sealed partial class PrinterPickerRefresh
     {
         internal async void RefreshInventory(object? sender, EventArgs e)
         {
-            bqz();
+            fillGrid();
             if (diagnostic) return;
-            try { await bqt.agent.RefreshPrinters(); bqz(); }
-            catch (Exception error) { bqt.storage.Log("inventory_failed", null, error); }
+            try { await form.agent.RefreshPrinters(); fillGrid(); }
+            catch (Exception error) { form.storage.Log("inventory_failed", null, error); }
         }
-        internal void UnsubscribeOnClosed(object? sender, FormClosedEventArgs e) { bqt.agent.Changed -= brb; }
-        internal void UnsubscribeOnDisposed(object? sender, EventArgs e) { bqt.agent.Changed -= brb; }
+        internal void UnsubscribeOnClosed(object? sender, FormClosedEventArgs e) { form.agent.Changed -= queueFill; }
+        internal void UnsubscribeOnDisposed(object? sender, EventArgs e) { form.agent.Changed -= queueFill; }
     }
 
     sealed class PrinterKeyMatch
@@ -147,7 +147,7 @@ sealed partial class MainForm : Form
         internal async void RefreshPhones(object? sender, EventArgs e) { await form.RefreshPhonesUi(agent.PhoneOffset); }
         internal void ConnectAnotherPhone(object? sender, EventArgs e) { form.ConnectAnotherPhone(); }
 
-        internal async void RenamePhone(object? sender, EventArgs e)
+        internal async void RevokePhone(object? sender, EventArgs e)
         {
             if (!form.phonesBusy && form.phonesGrid.CurrentRow?.Tag is LinkedPhone phone && MessageBox.Show(form, UiText.Get("S290") + CleanText(phone.Name) + UiText.Get("S113"), UiText.Get("S094"), MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
             {
@@ -231,7 +231,7 @@ sealed partial class MainForm : Form
         }
     }
 
-    sealed partial class ic
+    sealed partial class CardLabelFitter
     {
         public FlowLayoutPanel printerBody = null!;
         public FlowLayoutPanel details = null!;

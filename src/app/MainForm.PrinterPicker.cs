@@ -198,8 +198,8 @@ internal sealed partial class MainForm : Form {
         preferredRow.Controls.Add(preferenceActions, 0, 1);
         layout.Controls.Add(heading, 0, 0); layout.Controls.Add(notice, 0, 1); layout.Controls.Add(table, 0, 2); layout.Controls.Add(preferredRow, 0, 3); layout.Controls.Add(buttons, 0, 4);
         WhenSelectorHandleAvailable(dialog, preferred, FillGrid);
-        var inventory = new hq { bqt = this, bqz = FillGrid, brb = () => { if (dialog.IsHandleCreated && !dialog.IsDisposed) QueueGridFill(); }, diagnostic = diagnostic };
-        agent.Changed += inventory.brb; dialog.FormClosed += inventory.UnsubscribeOnClosed; dialog.Disposed += inventory.UnsubscribeOnDisposed; dialog.Shown += inventory.RefreshInventory;
+        var inventory = new PrinterPickerRefresh { form = this, fillGrid = FillGrid, queueFill = () => { if (dialog.IsHandleCreated && !dialog.IsDisposed) QueueGridFill(); }, diagnostic = diagnostic };
+        agent.Changed += inventory.queueFill; dialog.FormClosed += inventory.UnsubscribeOnClosed; dialog.Disposed += inventory.UnsubscribeOnDisposed; dialog.Shown += inventory.RefreshInventory;
         dialog.Controls.Add(layout);
         void FillPreferenceWidth(object? _, EventArgs __) {
             var layoutWidth = new Size(Math.Max(1, layout.ClientSize.Width - description.Margin.Horizontal), 0);

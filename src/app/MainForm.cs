@@ -140,7 +140,7 @@ internal sealed partial class MainForm : Form
         var printerChange = ActionButton(UiText.Get("S100"), true);
         savedPrinterNotice.ForeColor = Teal; savedPrinterNotice.Visible = false;
         printerBody.Controls.AddRange([printerState, printerMark, printerName, printerDetail, printerChange, savedPrinterNotice]);
-        printerCard.Controls.Add(printerBody); cards = new ic { printerBody = printerBody, body = body, heroRow = heroRow, printerCard = printerCard, handlers = handlers }; printerBody.Resize += cards.FitPrinterLabels;
+        printerCard.Controls.Add(printerBody); cards = new CardLabelFitter { printerBody = printerBody, body = body, heroRow = heroRow, printerCard = printerCard, handlers = handlers }; printerBody.Resize += cards.FitPrinterLabels;
 
         pairingCard = new Card { Dock = DockStyle.Fill, AutoSize = true, MinimumSize = new Size(0, L(340)), Padding = new Padding(L(18)), Margin = Padding.Empty };
         var details = Vertical(); details.Dock = DockStyle.Top;
@@ -183,8 +183,8 @@ internal sealed partial class MainForm : Form
         historyGrid.Columns[0].DisplayIndex = 1;
         historyGrid.CellPainting += PaintStatusPill;
         historyGrid.CellDoubleClick += handlers.HistoryCellDoubleClick; historyGrid.KeyDown += handlers.HistoryKeyDown;
-        var bearings = TextLabel(UiText.Get("S109"), 10); bearings.ForeColor = Muted; bearings.AutoSize = false; bearings.Height = L(65); bearings.Dock = DockStyle.Top;
-        activityPage.Controls.Add(historyGrid); activityPage.Controls.Add(charts); activityPage.Controls.Add(bearings);
+        var activityIntro = TextLabel(UiText.Get("S109"), 10); activityIntro.ForeColor = Muted; activityIntro.AutoSize = false; activityIntro.Height = L(65); activityIntro.Dock = DockStyle.Top;
+        activityPage.Controls.Add(historyGrid); activityPage.Controls.Add(charts); activityPage.Controls.Add(activityIntro);
 
         phonesGrid.ReadOnly = true;
         AddLeadingIcon(phonesGrid, RowIcon.Phone);
@@ -206,7 +206,7 @@ internal sealed partial class MainForm : Form
         nextPhones.Click += handlers.NextPhones;
         clearPhones.Click += async (_, _) => { if (MessageBox.Show(this, UiText.Get("S126"), UiText.Get("S111"), MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes) await RunUi(async () => { foreach (var phone in agent.Phones) await agent.RevokePhone(phone.Id); }); };
         addPhone.Click += handlers.ConnectAnotherPhone;
-        revokePhone.Click += handlers.RenamePhone;
+        revokePhone.Click += handlers.RevokePhone;
 
         homeNavigation.Click += (_, _) => Navigate("home"); activityNavigation.Click += (_, _) => Navigate("activity"); phonesNavigation.Click += (_, _) => Navigate("phones"); printersNavigation.Click += (_, _) => Navigate("printers"); settingsNavigation.Click += (_, _) => Navigate("settings"); Navigate("home");
 

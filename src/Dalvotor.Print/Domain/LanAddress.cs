@@ -24,8 +24,8 @@ internal static class LanAddress
     {
         if (value.Length > 512 || !Uri.TryCreate(value, UriKind.Absolute, out var u) || u.Scheme is not ("ipp" or "ipps") || u.UserInfo.Length != 0 || u.Query.Length != 0 || u.Fragment.Length != 0 || u.Port is < 1 or > 65535)
             throw new ArgumentException("Invalid local IPP endpoint.");
-        var host = System.Net.IPAddress.TryParse(u.DnsSafeHost, out var ip) && Private(ip);
-        if (!host) throw new ArgumentException("Invalid local IPP endpoint.");
+        var privateHost = System.Net.IPAddress.TryParse(u.DnsSafeHost, out var ip) && Private(ip);
+        if (!privateHost) throw new ArgumentException("Invalid local IPP endpoint.");
         return u;
     }
     internal static string? Ipp(string address, int port, string path, bool secure = false)
