@@ -1,8 +1,3 @@
-using System.IO;
-using System.Net.Http.Json;
-using System.Text.Json;
-using System.Threading.Tasks;
-
 namespace Dalvotor.Print;
 
 internal sealed partial class Agent : IDisposable

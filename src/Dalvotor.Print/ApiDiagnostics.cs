@@ -1,5 +1,3 @@
-using System.Net;
-
 namespace Dalvotor.Print;
 
 internal static class ApiDiagnostics

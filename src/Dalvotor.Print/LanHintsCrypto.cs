@@ -1,6 +1,4 @@
-using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using Jose;
 namespace Dalvotor.Print;
 internal sealed record LanHintRequest(string RequestId,string DeviceId,string InstallationId,string SenderKid,string RecipientKid,string Nonce,byte[] ResponseKey,long ExpiresAt):IDisposable{ public void Dispose()=>CryptographicOperations.ZeroMemory(ResponseKey); }

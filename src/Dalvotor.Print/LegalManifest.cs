@@ -1,6 +1,3 @@
-using System.IO;
-using System.Text.Json;
-
 namespace Dalvotor.Print;
 
 internal sealed record LegalDocument(string Version, Uri Url);

@@ -1,5 +1,4 @@
 using System.Drawing.Printing;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 
 namespace Dalvotor.Print;

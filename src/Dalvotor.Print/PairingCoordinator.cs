@@ -1,12 +1,3 @@
-using System.Drawing.Imaging;
-using System.Net.Http;
-using System.Net.WebSockets;
-using System.Runtime.InteropServices;
-using System.Security.Principal;
-using System.Text;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace Dalvotor.Print;
 
 internal static class PrinterSelection

@@ -1,6 +1,5 @@
 using System.Drawing.Imaging;
 using System.Drawing.Printing;
-using System.Runtime.InteropServices;
 using Windows.Data.Pdf;
 using Windows.Storage;
 using Windows.Storage.Streams;

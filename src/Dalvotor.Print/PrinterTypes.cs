@@ -1,6 +1,3 @@
-using System.Drawing.Printing;
-using System.Text.Json.Serialization;
-
 namespace Dalvotor.Print;
 
 internal sealed record MediaSize(string Id, string Label, int WidthMils, int HeightMils);

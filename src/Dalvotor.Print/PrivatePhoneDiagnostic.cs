@@ -1,7 +1,3 @@
-using System.Text.Json;
-using System.Net;
-using System.Security.Cryptography;
-using Talrira.Print.Protocols;
 namespace Dalvotor.Print;
 
 internal static class PrivatePhoneDiagnostic

@@ -1,8 +1,5 @@
-using System.Buffers;
 using System.Buffers.Text;
 using System.Text;
-using System.Security.Cryptography;
-using System.Text.Json;
 
 namespace Dalvotor.Print;
 

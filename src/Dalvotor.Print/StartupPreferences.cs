@@ -1,28 +1,4 @@
-using System;
-using System.IO;
-using System.Buffers;
-using System.Buffers.Binary;
-using System.Buffers.Text;
-using System.Collections.Concurrent;
-using System.Collections.Frozen;
-using System.Diagnostics.CodeAnalysis;
-using System.Diagnostics.Metrics;
-using System.IO.Pipes;
-using System.Net.Http.Json;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Net.WebSockets;
-using System.Numerics;
-using System.Runtime.CompilerServices;
-using System.Runtime.Versioning;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Principal;
-using System.Text.Json;
-using Jose;
 using Microsoft.Win32;
-using QRCoder;
-using Talrira.Print.Protocols;
 
 namespace Dalvotor.Print;
 

@@ -1,24 +1,4 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Net;
-using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Net.Http.Json;
-using System.Net.NetworkInformation;
-using System.IO.Pipes;
-using System.Runtime.InteropServices;
-using Microsoft.Win32;
-using System.Runtime;
-using System.Linq;
-using System.Drawing.Printing;
-using System.Runtime.Versioning;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using QRCoder;
 
 namespace Dalvotor.Print {
 internal static class UxTests {

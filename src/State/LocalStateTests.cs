@@ -1,6 +1,3 @@
-using System.Diagnostics;
-using System.Security.Cryptography;
-
 namespace Dalvotor.Print;
 
 internal static class LocalStateTests

@@ -1,6 +1,3 @@
-using System.Drawing;
-using System.Windows.Forms;
-
 namespace Dalvotor.Print;
 
 // Local UI-only review. Intentionally does not record acceptance.

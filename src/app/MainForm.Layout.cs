@@ -1,7 +1,3 @@
-using System.Text.Json;
-using System.Drawing.Imaging;
-using QRCoder;
-
 namespace Dalvotor.Print;
 
 internal sealed partial class MainForm : Form

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Drawing.Drawing2D;
-using System.Text.Json;
 
 namespace Dalvotor.Print;
 

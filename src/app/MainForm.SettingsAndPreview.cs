@@ -1,7 +1,4 @@
-using System.Diagnostics;
-using System.Drawing;
 using System.Runtime.InteropServices;
-using System.Windows.Forms;
 
 namespace Dalvotor.Print;
 

@@ -1,9 +1,4 @@
-using System.Drawing.Drawing2D;
 using System.Globalization;
-using System.Linq;
-using System.Net.NetworkInformation;
-using System.Text.Json;
-using QRCoder;
 
 namespace Dalvotor.Print;
 

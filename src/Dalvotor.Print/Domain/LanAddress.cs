@@ -1,7 +1,4 @@
-using System;
-using System.Linq;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 namespace Dalvotor.Print;
 /// <summary>One printer registration after LAN transport deduplication.</summary>
