@@ -167,8 +167,7 @@ internal sealed partial class Agent : IDisposable
                 await RefreshPrinters();
                 printers = PrinterList.Where(IsAllowedPrinter).ToArray();
             }
-            var pdfCapabilities = printers[0].Capabilities;
-            var pdfMedia = pdfCapabilities?.MediaSizes.SingleOrDefault(m => m.Id == "a4") ??
+            var pdfMedia = printers[0].Capabilities?.MediaSizes.SingleOrDefault(m => m.Id == "a4") ??
                 throw new InvalidOperationException("Microsoft PDF must report A4 for the synthetic system-printer fixture.");
             printers =
             [
@@ -218,7 +217,7 @@ internal sealed partial class Agent : IDisposable
             if (!settings.PrinterDefaultsInitialized && settings.SharedPrinters.Count == 0 &&
                 !PrinterList.Any(PrinterSelection.CanChoose))
                 throw new InvalidOperationException(UiText.Get("S005"));
-            foreach (var choice in choices.Where(c => c.Value == true && !settings.SharedPrinters.GetValueOrDefault(c.Key)))
+            foreach (var choice in choices.Where(c => c.Value && !settings.SharedPrinters.GetValueOrDefault(c.Key)))
             {
                 var candidate = PrinterList.SingleOrDefault(p => p.Key == choice.Key);
                 if (!PrinterSelection.CanChoose(candidate))

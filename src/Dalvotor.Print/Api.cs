@@ -53,7 +53,7 @@ internal sealed class Api(Settings settings, HttpMessageHandler? handler = null)
         string? code = null;
         try { using var error = JsonDocument.Parse(await Read(response.Content, 65536, token)); code = error.RootElement.GetProperty("error").GetString(); }
         catch (Exception e) when (e is JsonException or InvalidOperationException or KeyNotFoundException or InvalidDataException) { }
-        var retry = response.Headers.RetryAfter is not { } after ? (double?)null
+        var retry = response.Headers.RetryAfter is not { } after ? null
             : after.Delta?.TotalSeconds ?? (after.Date - DateTimeOffset.UtcNow)?.TotalSeconds;
         code = ApiDiagnostics.ControlledCode(code);
         throw new ApiException(response.StatusCode, $"The service refused the request (HTTP {(int)response.StatusCode}, {ApiDiagnostics.StageLabel(stage)}{(code is null ? "" : ", " + code)}).",

@@ -120,7 +120,7 @@ internal static partial class BufferedTests
                             if (await stream.ReadAsync(one, Token) == 0 || headerBytes.Length >= 32 * 1024) throw new IOException("synthetic request");
                             headerBytes.WriteByte(one[0]);
                         } while (!Encoding.ASCII.GetString(headerBytes.GetBuffer(), 0, (int)headerBytes.Length).EndsWith("\r\n\r\n", StringComparison.Ordinal));
-                        var text = Encoding.ASCII.GetString(headerBytes.GetBuffer(), 0, (int)headerBytes.Length); var lines = text.Split("\r\n"); var first = lines[0].Split(' ');
+                        var lines = Encoding.ASCII.GetString(headerBytes.GetBuffer(), 0, (int)headerBytes.Length).Split("\r\n"); var first = lines[0].Split(' ');
                         var headers = lines.Skip(1).Where(l => l.Contains(':')).Select(l => l.Split(':', 2)).ToDictionary(p => p[0], p => p[1].Trim(), StringComparer.OrdinalIgnoreCase);
                         var count = headers.TryGetValue("Content-Length", out var rawLength) ? int.Parse(rawLength) : 0;
                         var chunked = headers.GetValueOrDefault("Transfer-Encoding") == "chunked";
@@ -133,8 +133,7 @@ internal static partial class BufferedTests
                         var chunk = new byte[count]; await stream.ReadExactlyAsync(chunk, Token); receivedBody.Write(chunk);
                             if (chunked) await ReadLine(stream, Token);
                         } while (chunked);
-                        var body = receivedBody.ToArray();
-                        Requests.Add(new(first[0], first[1], headers, body));
+                        Requests.Add(new(first[0], first[1], headers, receivedBody.ToArray()));
                         var encoded = Encoding.UTF8.GetBytes(response.Body);
                         await stream.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 {response.Status} Synthetic\r\nContent-Type: {response.Type}\r\nContent-Length: {encoded.Length}\r\n{response.Extra}Connection: close\r\n\r\n"), Token);
                         await stream.WriteAsync(encoded, Token);

@@ -87,7 +87,7 @@ internal static class LanIppProbe
             }
             catch (OperationCanceledException) { return null; }
         }
-        var probes = printers.Select(p => p.LocalConnection.IppUri).Where(uri => uri != null).Cast<string>().Distinct(StringComparer.Ordinal)
+        var probes = printers.Select(p => p.LocalConnection.IppUri).Where(uri => uri != null).Distinct(StringComparer.Ordinal)
             .ToDictionary(a => a, Bounded, StringComparer.Ordinal);
         await Task.WhenAll(probes.Values);
         return [.. printers.Select(p =>

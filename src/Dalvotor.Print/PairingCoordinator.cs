@@ -107,10 +107,9 @@ internal sealed class PairingCoordinator : IPairingSession
     {
         // Check token first to decide which bootstrap family the server should use.
         bool authenticated = !string.IsNullOrEmpty(settings.DeviceToken);
-        var boundDeviceId = authenticated
+        BoundDeviceId = authenticated
             ? settings.DeviceId ?? throw new InvalidOperationException(UiText.Get("S224"))
             : null;
-        BoundDeviceId = boundDeviceId;
 
         var identity = new PrivateIdentity(storage, settings);
         try

@@ -13,7 +13,7 @@ internal sealed class PairingFlow(IPairingSession pairing, Func<bool> paired, Ac
     private int failures;
     private DateTimeOffset retryAt;
     private string message = UiText.Get("S235");
-    public PairingView View { get; private set; } = new((PairingStart?)null, null, UiText.Get("S235"), false, false, false, false); public event Action? Changed, Completed; public bool AdditionalPhoneRequested { get; private set; }
+    public PairingView View { get; private set; } = new(null, null, UiText.Get("S235"), false, false, false, false); public event Action? Changed, Completed; public bool AdditionalPhoneRequested { get; private set; }
     public bool HasAmbiguousApproval => pairing.ApprovalRequested;
 
     // Settings resets are a fallback for a disconnected flow. They never interrupt

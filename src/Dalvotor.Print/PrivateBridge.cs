@@ -13,7 +13,7 @@ internal static class PrivateBridgeDiagnostic {
         var pairingPath=Path.Combine(directory,"pairing.json");
         var settings=new Settings { IsolatedTestMode=true, Origin=origin, DeviceName="Synthetic private Windows bridge" };
         var storage=new Storage(Path.Combine(directory,"state"),true);
-        using var api=new Api(settings,default);
+        using var api=new Api(settings);
         using var agent=new Agent(storage,settings,output,true);
         var coordinator=new PairingCoordinator(api,settings,storage);
         using var flow=new PairingFlow(coordinator,() => !string.IsNullOrEmpty(settings.DeviceToken), error => storage.Log("private_bridge_pairing",null,error));

@@ -37,7 +37,7 @@ internal static class PrivatePhoneDiagnostic
         string proof = PrivateTests.Proof(recipient, sender, start, phoneSecret);
         await api.Post<JsonElement>("/v1/pairing/request", new { pairing_id = start.PairingId, qr_secret = start.QrSecret, client_secret = phoneSecret, device_name = "Synthetic headless private phone", request_proof = proof }, token);
         while (true) { await Task.Delay(300, token); var poll = await api.Post<JsonElement>("/v1/pairing/mobile-poll", new { pairing_id = start.PairingId, device_secret = phoneSecret }, token); string status = poll.GetProperty("status").GetString()!; if (status is "pending" or "awaiting_confirmation") continue;
-            if (poll.GetProperty("status").GetString() != "approved" || poll.GetProperty("private_sender_kid").GetString() != senderKid || poll.GetProperty("recipient_kid").GetString() != start.RecipientKid || PrivateProtocol.Thumbprint(poll.GetProperty("private_recipient_jwk")) != start.RecipientKid) throw PrivateProtocol.Invalid();
+            if (status != "approved" || poll.GetProperty("private_sender_kid").GetString() != senderKid || poll.GetProperty("recipient_kid").GetString() != start.RecipientKid || PrivateProtocol.Thumbprint(poll.GetProperty("private_recipient_jwk")) != start.RecipientKid) throw PrivateProtocol.Invalid();
             settings.DeviceToken = poll.GetProperty("token").GetString() ?? throw PrivateProtocol.Invalid(); break; }
         var ready = await WaitJson(Path.Combine(directory, "ready.json"), token);
         string device = ready.GetProperty("device_id").GetString()!; string printer = ready.GetProperty("printers")[0].GetProperty("id").GetString()!;

@@ -48,8 +48,7 @@ internal sealed class Storage {
  internal T? ReadPrivate<T>() => Read<T>("private-identity.dpapi");
  internal void WritePrivate<T>(T value) => Write("private-identity.dpapi",value);
  internal LanPrinterState LoadLanPrinters() {
-  LanPrinterState value=Read<LanPrinterState>("lan-printers.dpapi")??new LanPrinterState();
-  return value.Checked();
+  return (Read<LanPrinterState>("lan-printers.dpapi")??new LanPrinterState()).Checked();
  }
  internal void SaveLanPrinters(LanPrinterState value) {
   Write("lan-printers.dpapi",value.Checked());

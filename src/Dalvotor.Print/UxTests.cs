@@ -60,7 +60,7 @@ internal static class UxTests {
         using var cooled=new PairingFlow(cooling,()=>false,_=>{},()=>now,false);
         cooled.SetVisible(true); await cooled.Step(default); await cooled.Step(default);
         cooling.PollError=new ApiException(HttpStatusCode.TooManyRequests,"Controlled",ApiStage.Other,null,900);
-        delay=await cooled.Step(default); await cooled.Confirm("request-1",true);
+        await cooled.Step(default); await cooled.Confirm("request-1",true);
         assert(cooling.Confirms==0 && cooled.View.Busy, "consent_button_cannot_bypass_pairing_retry_after");
         now=now.AddMinutes(6); await cooled.Step(default);
         assert(cooling.Starts==1 && cooled.View.Session==null && cooled.View.Request==null,

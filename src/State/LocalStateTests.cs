@@ -244,14 +244,13 @@ internal static class LocalStateTests
 
     private static Process StartFixture(string directory, string mode)
     {
-        var started = Process.Start(new ProcessStartInfo(Environment.ProcessPath!)
+        return Process.Start(new ProcessStartInfo(Environment.ProcessPath!)
         {
             UseShellExecute = false,
             CreateNoWindow = true,
             WindowStyle = ProcessWindowStyle.Hidden,
             ArgumentList = { "--state-lease-fixture", directory, mode }
-        });
-        return started ??
+        }) ??
             throw new InvalidOperationException("Synthetic state fixture could not start.");
     }
 

@@ -50,7 +50,7 @@ internal sealed partial class MainForm : Form
         // During these synchronous event frames the card can be measured against
         // its transient hero bounds. Repeat after pending layout/docking work ends.
         if (IsHandleCreated && !IsDisposed)
-            BeginInvoke(new Action(() => RefitCards()));
+            BeginInvoke(new Action(RefitCards));
     }
     private void OnBodyResize(object? sender, EventArgs e) => LayoutForSize();
     private void OnDpiChanged(object? sender, DpiChangedEventArgs e)

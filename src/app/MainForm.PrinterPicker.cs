@@ -84,9 +84,8 @@ internal sealed partial class MainForm : Form {
     private Form? ShowPrinterPicker(string? preselect = null) {
         if (InvokeRequired) return (Form?)Invoke(new Func<Form?>(() => ShowPrinterPicker(preselect)));
         if (printerPickers.Count is not 0) {
-            var activePicker = printerPickers.Last();
-            var existing = activePicker.Window;
-            existing.Activate(); if (FormWindowState.Minimized == existing.WindowState) { existing.WindowState = FormWindowState.Normal; }
+            var existing = printerPickers.Last().Window;
+            existing.Activate(); if (existing.WindowState == FormWindowState.Minimized) { existing.WindowState = FormWindowState.Normal; }
             return existing;
         }
         if ((agent.PrinterList.Count == 0 || agent.IsLoadingPrinters) && printerLoadTask is not { IsCompleted: false }) printerLoadTask = Task.Run(agent.RefreshPrinters);
@@ -207,8 +206,7 @@ internal sealed partial class MainForm : Form {
         }
         layout.Layout += FillPreferenceWidth;
         dialog.FormClosing += (_, close) => { if (selecting) { close.Cancel = true; description.Text = UiText.Get("S165"); } };
-        var pickerView = new PrinterPickerUi(dialog, table, makeDefault, description, preferred, Choose);
-        RegisterPrinterPicker(pickerView, FillGrid);
+        RegisterPrinterPicker(new PrinterPickerUi(dialog, table, makeDefault, description, preferred, Choose), FillGrid);
         return dialog;
     }
 

@@ -292,12 +292,12 @@ internal sealed partial class MainForm : Form
         if (exiting || IsDisposed || !IsHandleCreated || !updates.Queue()) return;
         try
         {
-            BeginInvoke((Action)(() =>
+            BeginInvoke(() =>
             {
                 updates.Drain();
                 if (exiting || IsDisposed) return;
                 Render();
-            }));
+            });
         }
         catch (InvalidOperationException) { updates.Drain(); }
     }
@@ -374,8 +374,7 @@ internal sealed partial class MainForm : Form
         var pairing = preview ? previewSession : displayedPairing;
         if (!preview && PairingVisible && pairing is not null)
         {
-            var expires = pairing.ExpiresAt;
-            if (qrDeadline != expires || !qrExpiry.Enabled)
+            if (qrDeadline != pairing.ExpiresAt || !qrExpiry.Enabled)
             {
                 qrDeadline = pairing.ExpiresAt;
                 qrExpiry.Interval = (int)Math.Clamp(Math.Ceiling(

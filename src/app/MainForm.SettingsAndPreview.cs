@@ -113,7 +113,7 @@ internal sealed partial class MainForm : Form
         bool paired = !string.IsNullOrEmpty(settings.DeviceToken);
         settingsPhones.Text = paired
             ? UiText.Get("S317") + (agent.PhoneCount is int count
-                ? UiText.Format("S341", new object[] { count }) : UiText.Get("S171"))
+                ? UiText.Format("S341", count) : UiText.Get("S171"))
             : UiText.Get("S196");
         settingsPhones.AccessibleName = paired ? UiText.Get("S292") : UiText.Get("S080");
         settingsPhones.AccessibleDescription = paired ? UiText.Get("S171") : UiText.Get("S197");
