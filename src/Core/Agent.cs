@@ -179,7 +179,7 @@ internal sealed partial class Agent : IDisposable
                 }
             ];
         }
-        await api.Post<JsonElement>("/v1/agent/heartbeat", new { agent_version = "1.0.1", printers }, token);
+        await api.Post<JsonElement>("/v1/agent/heartbeat", new { agent_version = Product.Version, printers }, token);
     }
 
     internal async Task<JournalEntry> RunOneTest(Api api, CancellationToken token)
@@ -431,7 +431,7 @@ internal sealed partial class Agent : IDisposable
             printers = BuildSharedInventory(
                 PrinterList, settings.SharedPrinters, testOutput is not null);
         }
-        await api.Post<JsonElement>("/v1/agent/heartbeat", new { agent_version = "1.0.1", printers }, token);
+        await api.Post<JsonElement>("/v1/agent/heartbeat", new { agent_version = Product.Version, printers }, token);
     }
 
     private bool HasInventorySnapshot => syntheticInventory || Printers.HasInventorySnapshot;
@@ -729,7 +729,7 @@ internal sealed partial class Agent : IDisposable
 
     internal static void ValidatePageCount(int? authoritativePages, int renderedPages)
     {
-        if (renderedPages is < 1 or > 200 ||
+        if (renderedPages is < 1 or > PdfPrinter.MaxPages ||
             authoritativePages.HasValue && authoritativePages != renderedPages)
             throw new InvalidDataException(UiText.Get("S030"));
     }
@@ -962,7 +962,7 @@ internal sealed partial class Agent : IDisposable
     }
 
     internal static bool PrivateHasKnownSubmission(IEnumerable<JournalEntry> history, PrivateJob job) =>
-        job.ResubmitCount == 1 && job.VerifiedPages is >= 1 and <= 200 &&
+        job.ResubmitCount == 1 && job.VerifiedPages is >= 1 and <= PdfPrinter.MaxPages &&
         history.Any(e => e.IsPrivate && e.DeviceId == job.DeviceId && e.Id == job.Id &&
             e.Status == "submitted" && e.PermissionRequested);
 

@@ -119,7 +119,7 @@ internal sealed class PairingCoordinator : IPairingSession
                 {
                     label = settings.DeviceName,
                     platform = "windows",
-                    app_version = "1.0.1",
+                    app_version = Product.Version,
                     requested_transport = "qr",
                     supports_primary_transport = true,
                     sender_public_jwk = identity.PublicJwk
@@ -395,7 +395,7 @@ internal static class PairingDiagnostic
         return new
         {
             passed = paired && phoneApproved && cleanupDevice && cleanupMobile,
-            applicationVersion = "1.0.1", isolatedTestMode = true, automaticApproval = true,
+            applicationVersion = Product.Version, isolatedTestMode = true, automaticApproval = true,
             pairingSucceeded = paired, phoneApproved, deviceCleanupSucceeded = cleanupDevice,
             phoneCleanupSucceeded = cleanupMobile, submittedPrintPiece = false, openedPrintSettings = false
         };

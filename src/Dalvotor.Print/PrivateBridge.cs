@@ -38,7 +38,7 @@ internal static class PrivateBridgeDiagnostic {
             if(!File.Exists(output) || new FileInfo(output).Length<5) throw new IOException("Synthetic spool output is missing.");
             var remote=await api.GetJson<PrivateJobResponse>("/v2/private/agent/jobs/"+entry.Id,t);
             using var prepared=await PdfPrinter.Prepare(output,storage.CacheDirectory,t);
-            return new { ready=true, product="1.0.1", api=true, script=true, state=entry.Status, acknowledged=entry.Acknowledged, jobId=entry.Id, attemptId=entry.PrivateAttemptId, resubmits=entry.PrivateResubmitCount, remote=remote.Job.Status, verifiedPages=remote.Job.VerifiedPages, spool=output, pages=prepared.Pages.Count, bytes=new FileInfo(output).Length, spoolerExecuted=true, processAttestationReceived=false };
+            return new { ready=true, product=Product.Version, api=true, script=true, state=entry.Status, acknowledged=entry.Acknowledged, jobId=entry.Id, attemptId=entry.PrivateAttemptId, resubmits=entry.PrivateResubmitCount, remote=remote.Job.Status, verifiedPages=remote.Job.VerifiedPages, spool=output, pages=prepared.Pages.Count, bytes=new FileInfo(output).Length, spoolerExecuted=true, processAttestationReceived=false };
         } finally {
             await flow.Stop();
             if(File.Exists(pairingPath)) File.Delete(pairingPath);

@@ -12,7 +12,7 @@ internal static class PrivatePhoneDiagnostic
             throw new ArgumentException("Synthetic private phone requires loopback.");
         string directory = Path.GetFullPath(args[i + 2]);
         string file = Path.GetFullPath(args[i + 3]);
-        FileInfo info = new(file); if (info.Length is < 5 or > 20 * 1024 * 1024) throw PrivateProtocol.Invalid();
+        FileInfo info = new(file); if (info.Length is < 5 or > Product.MaxPdfBytes) throw PrivateProtocol.Invalid();
         byte[] bytes = await File.ReadAllBytesAsync(file);
         if (!"%PDF-"u8.SequenceEqual(bytes.AsSpan(0, 5))) throw PrivateProtocol.Invalid();
         using var diagnosticDeadline = new CancellationTokenSource(TimeSpan.FromMinutes(8));

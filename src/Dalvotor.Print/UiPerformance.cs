@@ -39,7 +39,7 @@ internal static class UiPerformance {
    };
    form.Shown+=(_,_)=>timer.Start();
    System.Windows.Forms.Application.Run(form);
-   File.WriteAllText(Path.GetFullPath(reportPath),JsonSerializer.Serialize(new{onscreen=samples.Count==2,version="1.0.1",visibleDpi,synthetic=true,installedAgentMeasured=false,legacyMeasured=false,networkUsed=false,samples,notes="Synthetic UI only, not an installed-agent or old/new performance comparison. OS paint/automation activity can affect results."},Product.Json));
+   File.WriteAllText(Path.GetFullPath(reportPath),JsonSerializer.Serialize(new{onscreen=samples.Count==2,version=Product.Version,visibleDpi,synthetic=true,installedAgentMeasured=false,legacyMeasured=false,networkUsed=false,samples,notes="Synthetic UI only, not an installed-agent or old/new performance comparison. OS paint/automation activity can affect results."},Product.Json));
    return samples.Count==2?0:1;
   } catch(Exception ex) {
    File.WriteAllText(Path.GetFullPath(reportPath),JsonSerializer.Serialize(new{onscreen=false,type=ex.GetType().Name,message=ex.Message},Product.Json));

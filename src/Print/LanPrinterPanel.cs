@@ -41,7 +41,7 @@ sealed class LanPrinterPanel : UserControl
         grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = LanText.Get("L009"), AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill, FillWeight = 26 });
         grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = LanText.Get("L010"), AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill, FillWeight = 32 });
         qrHint.Visible = false;
-        status.ForeColor = Color.FromArgb(91, 117, 146);
+        status.ForeColor = MainForm.Muted;
         body.Controls.Add(hint); body.Controls.Add(actions); body.Controls.Add(status); body.Controls.Add(grid);
         body.Controls.Add(endpointHint); body.Controls.Add(endpoints);
         body.Controls.Add(qr); body.Controls.Add(qrHint);

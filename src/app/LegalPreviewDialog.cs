@@ -25,7 +25,7 @@ internal sealed class LegalPreviewDialog : Form
         AutoScaleMode = AutoScaleMode.Dpi;
         Text = UiText.Get("S068");
         Font = new Font("Segoe UI", 11F);
-        BackColor = Color.FromArgb(245, 249, 252); ForeColor = Color.FromArgb(23, 43, 61);
+        BackColor = MainForm.Canvas; ForeColor = MainForm.Ink;
         Size = new Size(680, 430); MinimumSize = new Size(480, 400);
         Padding = new Padding(20); StartPosition = FormStartPosition.CenterParent;
         MinimizeBox = MaximizeBox = false;

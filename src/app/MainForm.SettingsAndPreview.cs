@@ -253,7 +253,7 @@ internal sealed partial class MainForm : Form
         settingsPage.AutoScrollPosition = Point.Empty;
         return new
         {
-            ok = true, version = "1.0.1", checks, deviceDpi = DeviceDpi, width = Width, height = Height,
+            ok = true, version = Product.Version, checks, deviceDpi = DeviceDpi, width = Width, height = Height,
             persistence = "memory_only", registryWritten = false, networkUsed = false, realPhoneUsed = false
         };
     }
