@@ -113,8 +113,8 @@ internal sealed partial class Agent : IDisposable
 
     public bool IsShared(string key) { lock (gate) return settings.SharedPrinters.GetValueOrDefault(key); }
     internal bool OwnsAttempt(JournalEntry entry) => !string.IsNullOrWhiteSpace(settings.DeviceId) && entry.DeviceId == settings.DeviceId;
-    internal static bool InvalidatesCredentials(System.Net.HttpStatusCode statusCode) =>
-        statusCode == System.Net.HttpStatusCode.Unauthorized;
+    internal static bool InvalidatesCredentials(HttpStatusCode statusCode) =>
+        statusCode == HttpStatusCode.Unauthorized;
     internal void MarkConnectionHealthy()
     {
         if (ConnectionIssue is null) return;
@@ -410,8 +410,8 @@ internal sealed partial class Agent : IDisposable
 
     internal static bool CanDeferAcknowledgement(Exception error, CancellationToken token) =>
         !token.IsCancellationRequested && (error is ApiException apiError
-            ? apiError.StatusCode != System.Net.HttpStatusCode.Unauthorized
-            : error is System.Net.Http.HttpRequestException or IOException or OperationCanceledException);
+            ? apiError.StatusCode != HttpStatusCode.Unauthorized
+            : error is HttpRequestException or IOException or OperationCanceledException);
 
     private async Task RefreshDefault(Api api, CancellationToken token)
     {
@@ -569,7 +569,7 @@ internal sealed partial class Agent : IDisposable
         catch (Exception error)
         {
             storage.Log("phones_refresh_failed", error: error);
-            if (error is ApiException { StatusCode: System.Net.HttpStatusCode.Unauthorized })
+            if (error is ApiException { StatusCode: HttpStatusCode.Unauthorized })
                 RecordConnectionFailure(error);
             var issue = UiText.Get("S016");
             if (PhonesIssue != issue) { PhonesIssue = issue; Changed?.Invoke(); }
@@ -918,12 +918,12 @@ internal sealed partial class Agent : IDisposable
                 var quota = entry.Status == "permission_requested"
                     && error is ApiException
                     {
-                        StatusCode: System.Net.HttpStatusCode.PaymentRequired,
+                        StatusCode: HttpStatusCode.PaymentRequired,
                         BackendErrorCode: "quota_exceeded"
                     };
-                if (error is ApiException { StatusCode: System.Net.HttpStatusCode.PaymentRequired })
+                if (error is ApiException { StatusCode: HttpStatusCode.PaymentRequired })
                     failureCode = "quota_exceeded";
-                else if (error is ApiException { StatusCode: System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden })
+                else if (error is ApiException { StatusCode: HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden })
                     failureCode = "grant_revoked";
                 entry.Status = entry.PermissionRequested && !quota
                     ? "needs_attention" : failureCode == "transfer_interrupted" ? "retry" : "failed";
@@ -942,7 +942,7 @@ internal sealed partial class Agent : IDisposable
                 entry.Acknowledged = true; SaveJournal();
             }
             catch (Exception cleanupError) { storage.Log("status_ack_pending", entry.Id, cleanupError); }
-            if (error is ApiException { StatusCode: System.Net.HttpStatusCode.Unauthorized }) throw;
+            if (error is ApiException { StatusCode: HttpStatusCode.Unauthorized }) throw;
         }
         finally
         {

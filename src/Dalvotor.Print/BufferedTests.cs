@@ -20,7 +20,7 @@ internal static partial class BufferedTests
         using var server = new Server(new Response(409, "{\"error\":\"envelope_not_ready\"}", "application/json", "Retry-After: 3\r\n"), new Response(200, "synthetic.jwe.envelope", "application/jose"),
             Json(200, "{\"ok\":true}"), Json(409, "{\"error\":\"buffer_busy\"}"));
         using var api = server.Api();
-        var waited = System.Diagnostics.Stopwatch.StartNew();
+        var waited = Stopwatch.StartNew();
         var envelope = await PrivateBuffered.Receive(api, descriptor, job, server.Token);
         assert(waited.Elapsed >= TimeSpan.FromSeconds(3), "buffered_not_ready_waits_the_service_retry_hint");
         assert(envelope == "synthetic.jwe.envelope" && server.Requests.Count == 2 && server.Requests.All(r => r.Target == $"/v2/private/agent/jobs/{job.Id}/envelope"
@@ -48,7 +48,7 @@ internal static partial class BufferedTests
             try { await PrivateBuffered.Receive(synthetic, descriptor with { ExpiresAt = expires }, job, guard.Token); return null; } catch (Exception e) { return e; }
         }
         assert(await Body(30_000_001, descriptor.ExpiresAt) is InvalidDataException, "buffered_oversized_envelope_cut_off");
-        var stalled = System.Diagnostics.Stopwatch.StartNew();
+        var stalled = Stopwatch.StartNew();
         assert(await Body(-1, DateTimeOffset.UtcNow.AddSeconds(2)) is OperationCanceledException && stalled.Elapsed < TimeSpan.FromSeconds(10), "buffered_stalled_envelope_cut_off_at_descriptor_expiry");
 
         await ReconcileTests(directory, assert);

@@ -7,7 +7,7 @@ internal static class LanIppProbe
 {
     private static readonly HttpClient Client = new(new HttpClientHandler { AllowAutoRedirect = false, UseProxy = false }) { Timeout = TimeSpan.FromSeconds(3) };
 
-    internal static int NextRequestId() => System.Security.Cryptography.RandomNumberGenerator.GetInt32(1, 32768);
+    internal static int NextRequestId() => RandomNumberGenerator.GetInt32(1, 32768);
 
     internal static byte[] Request(Uri endpoint, int requestId) => IppRequestWriter.Request(endpoint, requestId);
 

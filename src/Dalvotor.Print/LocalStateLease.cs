@@ -16,7 +16,7 @@ internal sealed class LocalStateLease : IDisposable
 
     internal static LocalStateLease SettingsWrite(string directory)
     {
-        var timer = System.Diagnostics.Stopwatch.StartNew();
+        var timer = Stopwatch.StartNew();
         while (true)
         {
             try { return Open(Path.Combine(directory, "settings.write.lock")); }

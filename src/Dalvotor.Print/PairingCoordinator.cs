@@ -114,7 +114,7 @@ internal sealed class PairingCoordinator : IPairingSession
         var identity = new PrivateIdentity(storage, settings);
         try
         {
-            var enrollmentSecret = PrivateProtocol.B64(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+            var enrollmentSecret = PrivateProtocol.B64(RandomNumberGenerator.GetBytes(32));
             var session = await api.Post<PairingStart>("/v1/pairing/start", new
                 {
                     label = settings.DeviceName,
@@ -345,9 +345,9 @@ internal static class PairingDiagnostic
             var session = flow.View.Session;
             if (!coordinator.AutomaticApprovalAllowed || !storage.LoadSettings().PendingPairing!.AutomaticApprovalAllowed)
                 throw new InvalidOperationException("Fresh automatic policy not persisted.");
-            string nonce = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
+            string nonce = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
             using var identity = new PrivateIdentity(storage, settings);
-            using var sender = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
+            using var sender = ECDsa.Create(ECCurve.NamedCurves.nistP256);
             string proof = PrivateTests.Proof(identity.Key, sender, session, nonce);
             await api.Post<JsonElement>("/v1/pairing/request", new
             {

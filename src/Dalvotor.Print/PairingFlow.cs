@@ -136,7 +136,7 @@ internal sealed class PairingFlow(IPairingSession pairing, Func<bool> paired, Ac
         catch (Exception exception)
         {
             log(exception); retryConsent = pairing.ApprovalRequested;
-            if (exception is ApiException { StatusCode: System.Net.HttpStatusCode.NotFound or System.Net.HttpStatusCode.Gone })
+            if (exception is ApiException { StatusCode: HttpStatusCode.NotFound or HttpStatusCode.Gone })
             // A vanished pending request is not proof that an already approved
             // phone should start over. Only discard an unapproved request; clearing
             // an approval would need an explicit user workflow.
@@ -150,8 +150,8 @@ internal sealed class PairingFlow(IPairingSession pairing, Func<bool> paired, Ac
                 }
                 pairing.Reset();
             }
-            else if (exception is ApiException { StatusCode: < System.Net.HttpStatusCode.InternalServerError
-                    and not System.Net.HttpStatusCode.TooManyRequests }
+            else if (exception is ApiException { StatusCode: < HttpStatusCode.InternalServerError
+                    and not HttpStatusCode.TooManyRequests }
                 or InvalidDataException or ArgumentException)
             {
                 // A definitive protocol/configuration rejection will repeat until the

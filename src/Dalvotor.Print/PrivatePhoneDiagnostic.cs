@@ -70,7 +70,7 @@ internal static class PrivatePhoneDiagnostic
                     } else { await PrivateRelay.SendSynthetic(ticket, job, envelope, token); transport = "relay"; }
                     attempt = job.PrivateAttemptId; claims++;
                 }
-                catch (ApiException e) when (e.StatusCode == System.Net.HttpStatusCode.Conflict) { }
+                catch (ApiException e) when (e.StatusCode == HttpStatusCode.Conflict) { }
             await Task.Delay(500, token); }
         }
         finally

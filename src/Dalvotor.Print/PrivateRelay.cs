@@ -10,8 +10,8 @@ static class PrivateRelay
         if (!uri.IsLoopback || encrypted.Length is < 1 or > 30_000_000 || encrypted.Any(static c => c > 127)) throw PrivateProtocol.Invalid();
         using var socket = new ClientWebSocket();
         socket.Options.SetRequestHeader("Authorization", "Bearer "+ticket.Ticket);
-        using var handler = new System.Net.Http.SocketsHttpHandler{AllowAutoRedirect=false,UseProxy=false};
-        using var invoker = new System.Net.Http.HttpMessageInvoker(handler);
+        using var handler = new SocketsHttpHandler{AllowAutoRedirect=false,UseProxy=false};
+        using var invoker = new HttpMessageInvoker(handler);
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token); deadline.CancelAfter(TimeSpan.FromSeconds(35));
         await socket.ConnectAsync(uri,invoker,deadline.Token);
         var buffer = new byte[65_536]; var receive = await socket.ReceiveAsync(buffer.AsMemory(),deadline.Token);
@@ -32,8 +32,8 @@ static class PrivateRelay
     {
         var uri=Validate(ticket,job,isolated,DateTimeOffset.UtcNow);
         using var socket=new ClientWebSocket();socket.Options.SetRequestHeader("Authorization","Bearer "+ticket.Ticket);
-        using var handler=new System.Net.Http.SocketsHttpHandler{AllowAutoRedirect=false,UseProxy=false};
-        using var invoker=new System.Net.Http.HttpMessageInvoker(handler);
+        using var handler=new SocketsHttpHandler{AllowAutoRedirect=false,UseProxy=false};
+        using var invoker=new HttpMessageInvoker(handler);
         using var deadline=CancellationTokenSource.CreateLinkedTokenSource(token);deadline.CancelAfter(TimeSpan.FromSeconds(35));
         await socket.ConnectAsync(uri,invoker,deadline.Token);
         var buffer=new byte[65_536];

@@ -11,6 +11,6 @@ internal static class Product
         PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower, WriteIndented = true,
         PropertyNameCaseInsensitive = true
     };
-    public static string DefaultDataDirectory => Path.Combine(System.Environment.GetFolderPath(
-        System.Environment.SpecialFolder.LocalApplicationData), "DALVOTOR Print");
+    public static string DefaultDataDirectory => Path.Combine(Environment.GetFolderPath(
+        Environment.SpecialFolder.LocalApplicationData), "DALVOTOR Print");
 }

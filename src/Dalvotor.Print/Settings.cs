@@ -15,7 +15,7 @@ internal sealed class Settings
     public string Language { get; set; }
     public string DeviceId { get; set; }
     public string DeviceToken { get; set; }
-    public string DeviceName { get; set; } = System.Environment.MachineName;
+    public string DeviceName { get; set; } = Environment.MachineName;
     public bool StartWithWindows { get; set; }
     public bool RequiresRePairAfterDomainChange { get; set; }
     public Dictionary<string, bool> SharedPrinters { get; set; } = new();

@@ -38,7 +38,7 @@ internal static class UiPerformance {
     timer.Stop();form.Close();
    };
    form.Shown+=(_,_)=>timer.Start();
-   System.Windows.Forms.Application.Run(form);
+   Application.Run(form);
    File.WriteAllText(Path.GetFullPath(reportPath),JsonSerializer.Serialize(new{onscreen=samples.Count==2,version=Product.Version,visibleDpi,synthetic=true,installedAgentMeasured=false,legacyMeasured=false,networkUsed=false,samples,notes="Synthetic UI only, not an installed-agent or old/new performance comparison. OS paint/automation activity can affect results."},Product.Json));
    return samples.Count==2?0:1;
   } catch(Exception ex) {

@@ -12,7 +12,7 @@ internal static class WelcomeTestPage
         var fields = new Dictionary<string, object?>(StringComparer.Ordinal) { ["attempt_token"] = job.AttemptToken, ["private_attempt_id"] = job.PrivateAttemptId, ["verified_pages"] = pages, ["copies"] = job.Copies };
         if (pages == 1 && job.Copies == 1)
         {
-            var digest = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(document)).ToLowerInvariant();
+            var digest = Convert.ToHexString(SHA256.HashData(document)).ToLowerInvariant();
             if (Matches(digest, pages, job.Copies)) fields["welcome_template_sha256"] = digest;
         }
         return fields;

@@ -96,7 +96,7 @@ internal sealed class LegalPreviewDialog : Form
     private void OpenDocument(LegalDocument document)
     {
         if (closed || !manifest.Ready || document is null) return;
-        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(document.Url.AbsoluteUri)
+        try { Process.Start(new ProcessStartInfo(document.Url.AbsoluteUri)
             { UseShellExecute = true }); }
         catch (Exception) { status.Text = UiText.Get("S073"); }
     }

@@ -10,7 +10,7 @@ internal sealed record LanScanResult(LanCandidate[] Candidates, bool NetworkAvai
 /// <summary>RFC1918, link-local and IPv6 ULA predicate used for every LAN trust decision.</summary>
 internal static class LanAddress
 {
-    internal static bool Private(System.Net.IPAddress ip)
+    internal static bool Private(IPAddress ip)
     {
         if (ip.IsIPv4MappedToIPv6) return Private(ip.MapToIPv4());
         var b = ip.GetAddressBytes();
@@ -21,13 +21,13 @@ internal static class LanAddress
     {
         if (value.Length > 512 || !Uri.TryCreate(value, UriKind.Absolute, out var u) || u.Scheme is not ("ipp" or "ipps") || u.UserInfo.Length != 0 || u.Query.Length != 0 || u.Fragment.Length != 0 || u.Port is < 1 or > 65535)
             throw new ArgumentException("Invalid local IPP endpoint.");
-        var privateHost = System.Net.IPAddress.TryParse(u.DnsSafeHost, out var ip) && Private(ip);
+        var privateHost = IPAddress.TryParse(u.DnsSafeHost, out var ip) && Private(ip);
         if (!privateHost) throw new ArgumentException("Invalid local IPP endpoint.");
         return u;
     }
     internal static string? Ipp(string address, int port, string path, bool secure = false)
     {
-        var privateHost = System.Net.IPAddress.TryParse(address, out var ip) && Private(ip);
+        var privateHost = IPAddress.TryParse(address, out var ip) && Private(ip);
         if (!privateHost || port is < 1 or > 65535 || path.Length > 256 || path.IndexOfAny(new[] { '?', '#', '\\', '\r', '\n', '\0' }) >= 0) return null;
         try { return CheckedUri($"{(secure ? "ipps" : "ipp")}://{(ip!.AddressFamily == AddressFamily.InterNetworkV6 ? "[" + ip + "]" : (object)ip)}:{port}/{path.TrimStart('/')}").AbsoluteUri; }
         catch (ArgumentException) { return null; }

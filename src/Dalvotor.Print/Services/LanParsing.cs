@@ -77,9 +77,9 @@ internal static class LanDns
             var texts = records.Where(r => r.Type == 16 && r.Name.Equals(srv.Name, StringComparison.OrdinalIgnoreCase))
                               .SelectMany(r => Text(r.Value)).GroupBy(p => p.Key, StringComparer.OrdinalIgnoreCase)
                               .ToDictionary(g => g.Key, g => g.Last().Value, StringComparer.OrdinalIgnoreCase);
-            var addr = records.FirstOrDefault(r => r.Name.Equals(srv.Target, StringComparison.OrdinalIgnoreCase) && ((r.Type == 1 && r.Value.Length == 4) || (r.Type == 28 && r.Value.Length == 16)) && new System.Net.IPAddress(r.Value) is var a && LanAddress.Private(a) && !a.IsIPv6LinkLocal);
+            var addr = records.FirstOrDefault(r => r.Name.Equals(srv.Target, StringComparison.OrdinalIgnoreCase) && ((r.Type == 1 && r.Value.Length == 4) || (r.Type == 28 && r.Value.Length == 16)) && new IPAddress(r.Value) is var a && LanAddress.Private(a) && !a.IsIPv6LinkLocal);
             if (addr is null) continue;
-            var ip = new System.Net.IPAddress(addr.Value);
+            var ip = new IPAddress(addr.Value);
             var model = LanAddress.Clean(texts.GetValueOrDefault("ty", srv.Name[..srv.Name.IndexOf("._", StringComparison.Ordinal)]));
             if (string.IsNullOrWhiteSpace(model)) model = LanAddress.Clean(srv.Name[..srv.Name.IndexOf("._", StringComparison.Ordinal)]);
             string identity = LanAddress.Uuid(texts.GetValueOrDefault("UUID")) ?? "dns:" + LanAddress.Key(scope + "|" + srv.Name.ToLowerInvariant());
@@ -94,7 +94,7 @@ internal static class LanDns
 internal static class LanWsd
 {
     internal static byte[] Probe(string id) => System.Text.Encoding.UTF8.GetBytes($"<?xml version=\"1.0\"?><s:Envelope xmlns:s=\"http://www.w3.org/2003/05/soap-envelope\" xmlns:a=\"http://schemas.xmlsoap.org/ws/2004/08/addressing\" xmlns:d=\"http://schemas.xmlsoap.org/ws/2005/04/discovery\"><s:Header><a:Action>http://schemas.xmlsoap.org/ws/2005/04/discovery/Probe</a:Action><a:MessageID>urn:uuid:{id}</a:MessageID><a:ReplyTo><a:Address>http://schemas.xmlsoap.org/ws/2004/08/addressing/role/anonymous</a:Address></a:ReplyTo><a:To>urn:schemas-xmlsoap-org:ws:2005:04:discovery</a:To></s:Header><s:Body><d:Probe><d:Types xmlns:p=\"http://schemas.microsoft.com/windows/2006/08/wdp/print\">p:PrintDeviceType</d:Types></d:Probe></s:Body></s:Envelope>");
-    internal static LanCandidate[] Parse(byte[] value, System.Net.IPAddress sender, string probeId)
+    internal static LanCandidate[] Parse(byte[] value, IPAddress sender, string probeId)
     {
         if (value.Length > 32768 || !LanAddress.Private(sender)) return [];
         try
@@ -113,7 +113,7 @@ internal static class LanWsd
                 string types = match.Descendants().FirstOrDefault(e => e.Name.LocalName == "Types")?.Value ?? "";
                 if (uuid is null || !types.Contains("PrintDeviceType", StringComparison.Ordinal)) continue;
                 var xaddrs = match.Descendants().FirstOrDefault(e => e.Name.LocalName == "XAddrs")?.Value; if (xaddrs is null) continue;
-                if (!xaddrs.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Any(e => Uri.TryCreate(e, UriKind.Absolute, out var u) && u.Scheme is "http" or "https" && u.UserInfo.Length == 0 && System.Net.IPAddress.TryParse(u.DnsSafeHost, out var ip) && ip.Equals(sender)))
+                if (!xaddrs.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Any(e => Uri.TryCreate(e, UriKind.Absolute, out var u) && u.Scheme is "http" or "https" && u.UserInfo.Length == 0 && IPAddress.TryParse(u.DnsSafeHost, out var ip) && ip.Equals(sender)))
                     continue;
                 result.Add(new(uuid, "WSD " + sender, "WSD", sender.ToString(), null));
             }
