@@ -362,8 +362,8 @@ internal sealed partial class MainForm : Form
         if (exiting || IsDisposed) return;
         var view = pairingFlow.View;
         var paired = !string.IsNullOrEmpty(settings.DeviceToken);
-        var display = view.Request is not null || previewPending;
-        var connection = ConnectionLabel(paired, agent.Paused, agent.ConnectionIssue is not null, display);
+        var confirmingPhone = view.Request is not null || previewPending;
+        var connection = ConnectionLabel(paired, agent.Paused, agent.ConnectionIssue is not null, confirmingPhone);
         var tooltip = "Remote print - QR inteligente • " + connection;
         if (tray.Text != tooltip) tray.Text = tooltip;
         if (!UiUpdateGate.ShouldRender(Visible, WindowState == FormWindowState.Minimized)) return;
@@ -429,7 +429,7 @@ internal sealed partial class MainForm : Form
         try
         {
             state.Text = HomeStatus(paired, agent.Paused, agent.ConnectionIssue is not null,
-                defaultPrinter ?? printers.FirstOrDefault(p => p.Online && p.Capabilities is not null) ?? printers.FirstOrDefault(), display);
+                defaultPrinter ?? printers.FirstOrDefault(p => p.Online && p.Capabilities is not null) ?? printers.FirstOrDefault(), confirmingPhone);
             sidebarStatus.Text = paired ? agent.ConnectionIssue is not null ? UiText.Get("S297")
                 : agent.Paused ? UiText.Get("S128") : UiText.Get("S298") : UiText.Get("S129");
             sidebarPhone.Text = !paired ? UiText.Get("S130")
@@ -439,9 +439,9 @@ internal sealed partial class MainForm : Form
             if (currentPage == "settings") RefreshSettingsState();
             pairingCard.Visible = true;
             charts.SetModel(dashboardData);
-            pairingTitle.Text = display ? UiText.Get("S301") : UiText.Get("S080");
+            pairingTitle.Text = confirmingPhone ? UiText.Get("S301") : UiText.Get("S080");
             if (!preview) pairingDetail.Text = view.NeedsReview || view.RetryAvailable ? view.Message
-                : display ? UiText.Get("S131")
+                : confirmingPhone ? UiText.Get("S131")
                 : UiText.Get("S081");
             tips.SetToolTip(pairingDetail, view.Message);
             if (!preview)
@@ -456,13 +456,13 @@ internal sealed partial class MainForm : Form
                 manualCode.Text = ManualPairingCode(pairing);
                 phoneRequest.Text = view.Request?.MobileName is { } mobileName ? CleanText(mobileName) : "";
             }
-            phoneRequest.Visible = display;
+            phoneRequest.Visible = confirmingPhone;
             var manualReady = pairing is { ManualReady: true, ManualCode: not null } &&
                 pairing.ExpiresAt > DateTimeOffset.UtcNow;
             manual.Visible = !manualReady && (!paired || view.AddingPhone) &&
-                manualCode.Text.Length > 0 && !display;
-            manualCode.Visible = !display && (manualReady || (manual.Visible && manualExpanded));
-            copyManualCode.Visible = manualValidity.Visible = manualReady && !display;
+                manualCode.Text.Length > 0 && !confirmingPhone;
+            manualCode.Visible = !confirmingPhone && (manualReady || (manual.Visible && manualExpanded));
+            copyManualCode.Visible = manualValidity.Visible = manualReady && !confirmingPhone;
             copyManualCode.Text = UiText.Get("O001");
             pair.Visible = (!paired || view.AddingPhone) && view.RetryAvailable;
             pair.Text = view.NeedsReview ? UiText.Get("S132")
